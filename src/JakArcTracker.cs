@@ -177,7 +177,7 @@ sealed class JakArcTracker : MonoBehaviour
     {
         float speed = presentation ? presentation.GunSpinSpeed : 0;
         // Age is in units of 60 ticks, so the pitch ramps below stop once it reaches 1.
-        float age = (clock.Now - stateTick) / 60;
+        float age = (clock.Now - stateTick) / 60f;
         bool active = State == Phase.Active;
         // Active: ease-out of spin speed over 109226.664; inactive: linear over twice that, so the
         // spin sound drops faster after release.

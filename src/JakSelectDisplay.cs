@@ -115,7 +115,7 @@ namespace JakSurvivor {
 			JakAudio.Stop(voice);
 			voice = null;
 			if (visuals)
-				visuals.SetSelectionAppearance(darkForm: false, gun: true);
+				visuals.SetSelectionAppearance(value: false, showGun: true);
 			if (darkLight)
 				Destroy(darkLight.gameObject);
 			darkLight = null;

@@ -12,6 +12,13 @@ namespace JakSurvivor {
 	/// </summary>
 	internal static class JakShock {
 		/// <summary>
+		/// Tip particles of the Arc Wielder's shocks: the sparks where the beam ends on a surface,
+		/// and the burst where it strikes a victim.
+		/// </summary>
+		internal static class Channel {
+			internal const int ArcTerminal = 168, ArcImpact = 664;
+		}
+		/// <summary>
 		/// A shared buffer for the non-allocating casts; it holds at most 32 hits per cast.
 		/// </summary>
 		private static readonly RaycastHit[] hits = new RaycastHit[32];

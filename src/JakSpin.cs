@@ -88,6 +88,15 @@ namespace JakSurvivor
         public readonly bool Airborne;
         private readonly JakSpinCatalog.Track track;
         /// <summary>
+        /// The track is in seconds at rate 1, so rate 2 halves every mark; recovery follows the pose.
+        /// </summary>
+        internal JakSpinTimeline(JakSpinVariant variant, float rate, JakSpinCatalog.Track track)
+        {
+            Variant = variant; Rate = rate; this.track = track;
+            ActiveEnd = track.Active / rate; PoseEnd = track.Pose / rate; End = PoseEnd + JakSpin.RecoverySeconds / rate;
+            Airborne = JakSpinRecipe.Get(variant).Airborne;
+        }
+        /// <summary>
         /// A default-valued timeline has no track and never owns the gun.
         /// </summary>
         public bool IsDefault { get { return track == null; } }
@@ -208,6 +217,7 @@ namespace JakSurvivor
             AirVariant(JakSpinVariant.AirBlue, JakSpinForm.Blue, new Overlay(Yellow, 0.2f, 0.5f))
         };
         public static int Count { get { return variants.Length; } }
+        public static Variant Get(JakSpinVariant variant) { return variants[(byte)variant]; }
 
         public static bool TryFaceSource(string clip, out string source)
         {

@@ -536,7 +536,6 @@ namespace JakSurvivor
             => nodeCount < 7 ? -1 : random.Next(3, (nodeCount - 1) / 2 + 1);
     }
 
-    public enum JakDarkEventKind { Sparkle, Probe, Lightning }
     public readonly struct JakDarkEvent
     {
         public readonly JakDarkEventKind Kind;

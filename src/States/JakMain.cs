@@ -53,7 +53,7 @@ public class JakMain : GenericCharacterMain {
             if (characterMotor.jumpCount != count) jump.Cancel();
             return;
         }
-        var kind = count == 0 ? JakJump.Kind.Ground : JakJump.Kind.Air;
+        var kind = count == 0 ? JakJump.Kind.Ground : JakJump.Kind.Double;
         // The vertical speed is read before the base jump overwrites it.
         float momentum = characterMotor.velocity.y;
         base.ProcessJump();

@@ -58,7 +58,7 @@ namespace JakSurvivor.States
             if (!shot.Spinning) StartAimMode(GetAimRay(), 2f);
             PlayCrossfade("Gesture, Override", "FireBlaster", "Blaster.playbackRate", duration, duration / 8f);
             PlayAnimation("Gun", "FireBlaster", "Blaster.playbackRate", duration);
-            JakAudio.Play("blaster", gameObject, "Play_commando_M1", volume: .8f);
+            JakAudio.Play("blaster", gameObject, "Play_commando_M1", gain: .8f);
             JakEffectPlayer.Spawn("muzzle", FindModelChild("MuzzleRight")).ShotDirection = ray.direction;
             AddRecoil(-.5f, -.8f, -.15f, .15f);
             if (isAuthority) new BulletAttack { owner = gameObject, weapon = gameObject, origin = ray.origin, aimVector = ray.direction, damage = 2.4f * damageStat, damageType = new DamageTypeCombo(DamageType.Generic, DamageTypeExtended.Generic, DamageSource.Primary), procCoefficient = 1f, force = 120f, isCrit = RollCrit(), radius = .15f, maxDistance = 250f, falloffModel = BulletAttack.FalloffModel.None, smartCollision = true, tracerEffectPrefab = JakEffects.Get("tracer"), hitEffectPrefab = JakEffects.Get("hit"), hitCallback = Hit, muzzleName = "MuzzleRight" }.Fire();

@@ -25,6 +25,48 @@ public sealed class SpinAttack : JakMain, ISkillState {
     internal float EntryHeading => entryHeading;
     internal JakSpinTimeline Timeline => timeline;
 
+    public override void OnEnter() {
+        base.OnEnter();
+        combat = GetComponent<JakWeaponCombat>();
+        controller = GetComponent<JakController>();
+        // Only the authority picks the variant, rate and heading; other peers take them from
+        // OnDeserialize, which runs before this.
+        if (isAuthority) {
+            bool airborne = !characterMotor.isGrounded || characterMotor.Motor.MustUnground();
+            bool blue = skillLocator.primary.skillDef == JakContent.ArcWielder;
+            variant = airborne ? blue ? JakSpinVariant.AirBlue : JakSpinVariant.AirYellow
+                : blue ? JakSpinVariant.GroundBlue : JakSpinVariant.GroundYellow;
+            rate = JakWeaponRules.SampleRate(attackSpeedStat);
+            Vector3 forward = characterDirection.forward;
+            entryHeading = Mathf.Atan2(forward.x, forward.z) * Mathf.Rad2Deg;
+        }
+        timeline = JakContent.SpinCatalog.Timeline(variant, rate);
+        attack = new OverlapAttack {
+            attacker = gameObject,
+            inflictor = gameObject,
+            teamIndex = GetTeam(),
+            damage = 4f * damageStat,
+            procCoefficient = 1f,
+            pushAwayForce = 1000f,
+            hitBoxGroup = FindHitBoxGroup("JakSpin"),
+            isCrit = RollCrit(),
+            damageType = new DamageTypeCombo(DamageType.Generic, DamageTypeExtended.Generic, DamageSource.Secondary),
+            modifyOverlapAttackResults = FlattenPush,
+        };
+        if (isAuthority && timeline.Airborne) Hop();
+        var recipe = JakSpinRecipe.Get(variant);
+        JakAudio.Play(recipe.Sound, gameObject);
+        // The action clip lasts the recipe's pose, so it plays at the sampled rate.
+        PlayCrossfade("BodyAction", JakAnimator.Spin.ActionState(variant), "Spin.playbackRate", recipe.PoseSeconds / rate, recipe.EntryBlend);
+        // The air variants' upper body plays its overlay from the overlay's own start and speed,
+        // unless a weapon action holds the gesture layer.
+        var animator = GetModelAnimator();
+        if (recipe.UpperBody.Clip != null && animator && !JakAnimator.HasWeaponAction(animator)) {
+            animator.SetFloat("SpinUpper.playbackRate", recipe.UpperBody.Speed * rate);
+            animator.PlayInFixedTime(JakAnimator.Spin.UpperState, animator.GetLayerIndex("Gesture, Override"), recipe.UpperBody.ClipStart);
+        }
+    }
+
     public override void HandleMovements() {
         base.HandleMovements();
         if (isAuthority && timeline.OwnsGun(fixedAge)) {
@@ -119,7 +161,7 @@ public sealed class SpinAttack : JakMain, ISkillState {
     }
 
     public override InterruptPriority GetMinimumInterruptPriority() =>
-        !timeline.IsDefault && timeline.PhaseAt(fixedAge) != JakSpinPhase.Lead
+        !timeline.IsDefault && timeline.PhaseAt(fixedAge) != JakSpinPhase.Active
             ? InterruptPriority.Skill : InterruptPriority.PrioritySkill;
 
     public override void OnSerialize(NetworkWriter writer) {

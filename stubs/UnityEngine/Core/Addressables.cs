@@ -1,0 +1,164 @@
+// Stand-in for the host: Unity's Addressables (UnityEngine.AddressableAssets) and the resource
+// manager's operation handles (UnityEngine.ResourceManagement.AsyncOperations). Keys resolve through a
+// registry the game's stand-in fills with factories.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using UnityEngine.ResourceManagement.AsyncOperations;
+
+namespace UnityEngine.ResourceManagement.AsyncOperations
+{
+    public enum AsyncOperationStatus { None = 0, Succeeded = 1, Failed = 2 }
+
+    internal sealed class AddressableOperation
+    {
+        internal object result;
+        internal AsyncOperationStatus status;
+        internal Exception exception;
+        internal bool done;
+        internal Action<object> completed;
+        internal void Finish(object r, Exception e)
+        {
+            result = r; exception = e; done = true;
+            status = e == null ? AsyncOperationStatus.Succeeded : AsyncOperationStatus.Failed;
+            var c = completed; completed = null; c?.Invoke(this);
+        }
+    }
+
+    /// <summary>A handle to a load; yield it in a coroutine to wait for it.</summary>
+    public partial struct AsyncOperationHandle<TObject> : IEnumerator, IEquatable<AsyncOperationHandle<TObject>>
+    {
+        internal AddressableOperation m_Op;
+        internal AsyncOperationHandle(AddressableOperation op) { m_Op = op; }
+
+        public bool IsValid() => m_Op != null;
+        public bool IsDone => m_Op == null || m_Op.done;
+        public AsyncOperationStatus Status => m_Op?.status ?? AsyncOperationStatus.None;
+        public float PercentComplete => IsDone ? 1f : 0f;
+        public Exception OperationException => m_Op?.exception;
+        public TObject Result => m_Op != null && m_Op.result is TObject t ? t : default;
+        public TObject WaitForCompletion() => Result;
+        public event Action<AsyncOperationHandle<TObject>> Completed
+        {
+            add
+            {
+                if (m_Op == null) return;
+                var self = this;
+                if (m_Op.done) value?.Invoke(self); else m_Op.completed += _ => value?.Invoke(self);
+            }
+            remove { }
+        }
+        object IEnumerator.Current => null;
+        bool IEnumerator.MoveNext() => !IsDone;
+        void IEnumerator.Reset() { }
+        public bool Equals(AsyncOperationHandle<TObject> other) => ReferenceEquals(m_Op, other.m_Op);
+        public override bool Equals(object obj) => obj is AsyncOperationHandle<TObject> h && Equals(h);
+        public override int GetHashCode() => m_Op?.GetHashCode() ?? 0;
+        public static implicit operator AsyncOperationHandle(AsyncOperationHandle<TObject> h) => new AsyncOperationHandle(h.m_Op);
+    }
+
+    public partial struct AsyncOperationHandle : IEnumerator
+    {
+        internal AddressableOperation m_Op;
+        internal AsyncOperationHandle(AddressableOperation op) { m_Op = op; }
+        public bool IsValid() => m_Op != null;
+        public bool IsDone => m_Op == null || m_Op.done;
+        public AsyncOperationStatus Status => m_Op?.status ?? AsyncOperationStatus.None;
+        public object Result => m_Op?.result;
+        public Exception OperationException => m_Op?.exception;
+        object IEnumerator.Current => null;
+        bool IEnumerator.MoveNext() => !IsDone;
+        void IEnumerator.Reset() { }
+    }
+}
+
+namespace UnityEngine.AddressableAssets
+{
+    public static partial class Addressables
+    {
+        static readonly Dictionary<string, Func<Object>> s_Factories = new Dictionary<string, Func<Object>>(StringComparer.Ordinal);
+        static readonly Dictionary<string, Object> s_Loaded = new Dictionary<string, Object>(StringComparer.Ordinal);
+
+        /// <summary>Stand-in only: makes `key` loadable; the factory runs on the first load and its asset is kept.</summary>
+        public static void Register(string key, Func<Object> factory)
+        {
+            s_Factories[key] = factory ?? throw new ArgumentNullException(nameof(factory));
+            s_Loaded.Remove(key);
+        }
+        /// <summary>Stand-in only: makes `key` load this asset.</summary>
+        public static void Register(string key, Object asset) { s_Factories[key] = () => asset; s_Loaded[key] = asset; }
+        /// <summary>Stand-in only: whether `key` is registered.</summary>
+        public static bool IsRegistered(string key) => key != null && s_Factories.ContainsKey(key);
+
+        /// <summary>Stand-in only: the asset for `key` (loading it on first use), or null when unknown.</summary>
+        public static Object Resolve(string key)
+        {
+            if (key == null) return null;
+            if (s_Loaded.TryGetValue(key, out Object o) && o) return o;
+            if (!s_Factories.TryGetValue(key, out var factory)) return null;
+            o = factory();
+            if (o) s_Loaded[key] = o;
+            return o;
+        }
+
+        public static AsyncOperationHandle<TObject> LoadAssetAsync<TObject>(object key)
+        {
+            var op = new AddressableOperation();
+            string k = key is AssetReference r ? r.RuntimeKey as string : key as string ?? key?.ToString();
+            try
+            {
+                Object asset = Resolve(k);
+                object result = asset;
+                if (asset is GameObject go && typeof(Component).IsAssignableFrom(typeof(TObject))) result = go.GetComponent(typeof(TObject));
+                if (result is TObject)
+                {
+                    Console.WriteLine("[addressables] loaded " + k);
+                    op.Finish(result, null);
+                }
+                else
+                {
+                    var e = new InvalidKeyException("Exception of type 'UnityEngine.AddressableAssets.InvalidKeyException' was thrown., Key=" + k + ", Type=" + typeof(TObject));
+                    Debug.LogError(e.Message);
+                    op.Finish(null, e);
+                }
+            }
+            catch (Exception e) { Debug.LogException(e); op.Finish(null, e); }
+            return new AsyncOperationHandle<TObject>(op);
+        }
+
+        public static void Release<TObject>(AsyncOperationHandle<TObject> handle) { }
+        public static void Release(AsyncOperationHandle handle) { }
+        public static void Release<TObject>(TObject obj) { }
+    }
+
+    public partial class InvalidKeyException : Exception
+    {
+        public InvalidKeyException(string message) : base(message) { }
+    }
+
+    [Serializable]
+    public partial class AssetReference
+    {
+        [SerializeField] string m_AssetGUID = "";
+        public AssetReference() { }
+        public AssetReference(string guid) { m_AssetGUID = guid ?? ""; }
+        public string AssetGUID => m_AssetGUID;
+        public virtual object RuntimeKey => m_AssetGUID;
+        public virtual bool RuntimeKeyIsValid() => !string.IsNullOrEmpty(m_AssetGUID);
+        public AsyncOperationHandle<TObject> LoadAssetAsync<TObject>() => Addressables.LoadAssetAsync<TObject>(RuntimeKey);
+        public override string ToString() => "[" + m_AssetGUID + "]";
+    }
+
+    [Serializable]
+    public partial class AssetReferenceT<TObject> : AssetReference where TObject : Object
+    {
+        public AssetReferenceT(string guid) : base(guid) { }
+        public AsyncOperationHandle<TObject> LoadAssetAsync() => LoadAssetAsync<TObject>();
+    }
+
+    [Serializable]
+    public partial class AssetReferenceGameObject : AssetReferenceT<GameObject>
+    {
+        public AssetReferenceGameObject(string guid) : base(guid) { }
+    }
+}

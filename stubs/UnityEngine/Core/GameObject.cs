@@ -1,0 +1,248 @@
+// Stand-in for the host: the Unity engine's GameObject (components, activation, layer, tag).
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public enum SendMessageOptions { RequireReceiver, DontRequireReceiver }
+
+    public sealed partial class GameObject : Object
+    {
+        internal readonly List<Component> m_Components = new List<Component>();
+        internal Transform m_Transform;
+        internal bool m_ActiveSelf = true;
+        internal int m_Layer;
+        internal string m_Tag = "Untagged";
+        /// <summary>True for a prefab asset root (loaded from a bundle or marked by PlayerLoop.MarkPrefab): never live.</summary>
+        internal bool m_IsPrefabAsset;
+        /// <summary>True while Instantiate/the loader builds this hierarchy: not live yet.</summary>
+        internal bool m_Building;
+        /// <summary>The activation state the lifecycle last acted on (Awake/OnEnable done, OnDisable not).</summary>
+        internal bool m_Live;
+
+        public GameObject() : this("New Game Object") { }
+        public GameObject(string name) : this(name, true) { RefreshSubtree(this); }
+        public GameObject(string name, params Type[] components) : this(name)
+        {
+            foreach (Type t in components) AddComponent(t);
+        }
+        internal GameObject(string name, bool internalCtor)
+        {
+            m_Name = name ?? "";
+            m_Transform = new Transform();
+            m_Transform.m_GameObject = this;
+            m_Components.Add(m_Transform);
+            PlayerLoop.RegisterGameObject(this);
+            PlayerLoop.RegisterComponent(m_Transform);
+        }
+
+        internal override bool IsAlive => !m_Destroyed;
+        public GameObject gameObject => this;
+        public Transform transform { get { ThrowIfDestroyed(); return m_Transform; } }
+        public int layer { get => m_Layer; set => m_Layer = value; }
+        public string tag { get => m_Tag; set => m_Tag = value ?? "Untagged"; }
+        public bool CompareTag(string t) => m_Tag == t;
+        public bool activeSelf => m_ActiveSelf;
+        /// <summary>Active itself and all parents (a prefab asset's hierarchy reports this too, as in Unity).</summary>
+        public bool activeInHierarchy
+        {
+            get
+            {
+                for (Transform t = m_Transform; t != null; t = t.m_Parent)
+                {
+                    GameObject g = t.m_GameObject;
+                    if (!g.m_ActiveSelf || g.m_Destroyed) return false;
+                }
+                return true;
+            }
+        }
+        /// <summary>Active in the scene: not part of a prefab asset or of a hierarchy still being built.</summary>
+        internal bool ShouldBeLive
+        {
+            get
+            {
+                if (m_DestroyQueued) return false;
+                for (Transform t = m_Transform; t != null; t = t.m_Parent)
+                {
+                    GameObject g = t.m_GameObject;
+                    if (!g.m_ActiveSelf || g.m_Destroyed || g.m_IsPrefabAsset || g.m_Building) return false;
+                }
+                return true;
+            }
+        }
+        public bool isStatic { get; set; }
+
+        public void SetActive(bool value)
+        {
+            ThrowIfDestroyed();
+            if (m_ActiveSelf == value) return;
+            m_ActiveSelf = value;
+            RefreshSubtree(this);
+        }
+
+        /// <summary>Runs Awake/OnEnable or OnDisable for every object in the subtree whose live state changed.</summary>
+        internal static void RefreshSubtree(GameObject go)
+        {
+            if (go.m_Destroyed) return;
+            bool now = go.ShouldBeLive;
+            if (now && !go.m_Live)
+            {
+                go.m_Live = true;
+                foreach (Component c in go.m_Components.ToArray())
+                {
+                    if (!go.m_Live) break;
+                    if (c.m_Destroyed) continue;
+                    c.AwakeIfNeeded();
+                    if (go.m_Live) c.EnableIfNeeded();
+                }
+            }
+            else if (!now && go.m_Live)
+            {
+                go.m_Live = false;
+                foreach (Component c in go.m_Components.ToArray()) c.DisableIfNeeded();
+                PlayerLoop.StopCoroutinesOf(go);
+            }
+            foreach (Transform child in go.m_Transform.m_Children.ToArray()) RefreshSubtree(child.m_GameObject);
+        }
+
+        internal void AttachComponent(Component c)
+        {
+            c.m_GameObject = this;
+            m_Components.Add(c);
+            PlayerLoop.RegisterComponent(c);
+        }
+
+        public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
+        public Component AddComponent(Type componentType)
+        {
+            ThrowIfDestroyed();
+            if (componentType == null || !typeof(Component).IsAssignableFrom(componentType) || componentType.IsAbstract)
+                throw new ArgumentException("AddComponent: " + componentType + " is not a concrete Component type.");
+            if (componentType == typeof(Transform)) return m_Transform;
+            foreach (RequireComponent req in componentType.GetCustomAttributes(typeof(RequireComponent), true))
+                foreach (Type t in new[] { req.m_Type0, req.m_Type1, req.m_Type2 })
+                    if (t != null && GetComponent(t) == null) AddComponent(t);
+            if (componentType.IsDefined(typeof(DisallowMultipleComponent), true))
+                foreach (Component existing in m_Components)
+                    if (!existing.m_Destroyed && existing.GetType() == componentType)
+                    {
+                        Debug.LogWarning("Can't add component '" + componentType.Name + "' to " + m_Name + " because such a component is already added to the game object!");
+                        return null;
+                    }
+            var c = (Component)ObjectCloner.CreateInstance(componentType);
+            AttachComponent(c);
+            if (m_Live)
+            {
+                c.AwakeIfNeeded();
+                if (m_Live) c.EnableIfNeeded();
+            }
+            return c;
+        }
+
+        public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
+        public Component GetComponent(Type type)
+        {
+            ThrowIfDestroyed();
+            foreach (Component c in m_Components)
+                if (!c.m_Destroyed && type.IsInstanceOfType(c)) return c;
+            return null;
+        }
+        public Component GetComponent(string type)
+        {
+            foreach (Component c in m_Components)
+                if (!c.m_Destroyed && (c.GetType().Name == type || c.GetType().FullName == type)) return c;
+            return null;
+        }
+        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null && (!(component is Object o) || o); }
+        public bool TryGetComponent(Type type, out Component component) { component = GetComponent(type); return component; }
+        public T[] GetComponents<T>() { var l = new List<T>(); GetComponents(l); return l.ToArray(); }
+        public Component[] GetComponents(Type type) { var l = new List<Component>(); foreach (Component c in m_Components) if (!c.m_Destroyed && type.IsInstanceOfType(c)) l.Add(c); return l.ToArray(); }
+        public void GetComponents<T>(List<T> results)
+        {
+            results.Clear();
+            foreach (Component c in m_Components) if (!c.m_Destroyed && c is T t) results.Add(t);
+        }
+
+        public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
+        public T GetComponentInChildren<T>(bool includeInactive) => (T)(object)GetComponentInChildren(typeof(T), includeInactive);
+        public Component GetComponentInChildren(Type type) => GetComponentInChildren(type, false);
+        public Component GetComponentInChildren(Type type, bool includeInactive)
+        {
+            if (!includeInactive && !activeInHierarchy) return null;
+            Component c = GetComponent(type);
+            if (c) return c;
+            foreach (Transform child in m_Transform.m_Children)
+            {
+                if (child.m_GameObject.m_Destroyed) continue;
+                if (!includeInactive && !child.m_GameObject.m_ActiveSelf) continue;
+                c = child.m_GameObject.GetComponentInChildren(type, includeInactive);
+                if (c) return c;
+            }
+            return null;
+        }
+        public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
+        public T[] GetComponentsInChildren<T>(bool includeInactive) { var l = new List<T>(); GetComponentsInChildren(includeInactive, l); return l.ToArray(); }
+        public void GetComponentsInChildren<T>(List<T> results) => GetComponentsInChildren(false, results);
+        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) { results.Clear(); CollectChildren(this, includeInactive, results); }
+        public Component[] GetComponentsInChildren(Type type, bool includeInactive = false)
+        {
+            var l = new List<Component>(); CollectChildren(this, includeInactive, l);
+            return l.FindAll(type.IsInstanceOfType).ToArray();
+        }
+        static void CollectChildren<T>(GameObject go, bool includeInactive, List<T> results)
+        {
+            if (go.m_Destroyed || (!includeInactive && !go.activeInHierarchy)) return;
+            foreach (Component c in go.m_Components) if (!c.m_Destroyed && c is T t) results.Add(t);
+            foreach (Transform child in go.m_Transform.m_Children) CollectChildren(child.m_GameObject, includeInactive, results);
+        }
+
+        public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
+        public T GetComponentInParent<T>(bool includeInactive) => (T)(object)GetComponentInParent(typeof(T), includeInactive);
+        public Component GetComponentInParent(Type type) => GetComponentInParent(type, false);
+        public Component GetComponentInParent(Type type, bool includeInactive)
+        {
+            for (Transform t = m_Transform; t != null; t = t.m_Parent)
+            {
+                if (!includeInactive && !t.m_GameObject.activeInHierarchy) continue;
+                Component c = t.m_GameObject.GetComponent(type);
+                if (c) return c;
+            }
+            return null;
+        }
+        public T[] GetComponentsInParent<T>(bool includeInactive = false)
+        {
+            var l = new List<T>();
+            for (Transform t = m_Transform; t != null; t = t.m_Parent)
+            {
+                if (!includeInactive && !t.m_GameObject.activeInHierarchy) continue;
+                foreach (Component c in t.m_GameObject.m_Components) if (!c.m_Destroyed && c is T x) l.Add(x);
+            }
+            return l.ToArray();
+        }
+
+        public void SendMessage(string methodName) => SendMessage(methodName, null, SendMessageOptions.RequireReceiver);
+        public void SendMessage(string methodName, object value) => SendMessage(methodName, value, SendMessageOptions.RequireReceiver);
+        public void SendMessage(string methodName, SendMessageOptions options) => SendMessage(methodName, null, options);
+        public void SendMessage(string methodName, object value, SendMessageOptions options)
+        {
+            bool received = false;
+            foreach (Component c in m_Components.ToArray())
+                if (c is MonoBehaviour && !c.m_Destroyed) received |= PlayerLoop.Message(c, methodName, value);
+            if (!received && options == SendMessageOptions.RequireReceiver)
+                Debug.LogError("SendMessage " + methodName + " has no receiver!");
+        }
+
+        public static GameObject Find(string name)
+        {
+            foreach (GameObject g in PlayerLoop.AllGameObjects())
+                if (g.m_Name == name && g.m_Live) return g;
+            return null;
+        }
+        public static GameObject FindWithTag(string tag)
+        {
+            foreach (GameObject g in PlayerLoop.AllGameObjects())
+                if (g.m_Tag == tag && g.m_Live) return g;
+            return null;
+        }
+    }
+}
