@@ -61,6 +61,8 @@ namespace RoR2
             ContentManagement.ContentManager.ResetForBoot();
             isLoaded = false;
             BaseAssets.Register();
+            // The game's physics settings: gravity 30 down.
+            Physics.gravity = new Vector3(0f, -30f, 0f);
             booted = true;
             System.Console.WriteLine($"[game] boot: {ItemCatalog.itemCount} items, {EquipmentCatalog.equipmentCount} equipment, {KeyItemCatalog.keyItemCount} key items; base assets registered");
         }

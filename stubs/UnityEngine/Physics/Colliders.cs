@@ -127,6 +127,44 @@ namespace UnityEngine
             return found;
         }
 
+        // ---- oriented boxes (centre, rotation, half extents) ----
+
+        internal static Bounds BoxBounds(Vector3 c, Quaternion r, Vector3 h)
+        {
+            Vector3 x = r * Vector3.right * h.x, y = r * Vector3.up * h.y, z = r * Vector3.forward * h.z;
+            return new Bounds(c, 2f * new Vector3(Mathf.Abs(x.x) + Mathf.Abs(y.x) + Mathf.Abs(z.x),
+                Mathf.Abs(x.y) + Mathf.Abs(y.y) + Mathf.Abs(z.y), Mathf.Abs(x.z) + Mathf.Abs(y.z) + Mathf.Abs(z.z)));
+        }
+
+        internal static Vector3 BoxClosest(Vector3 c, Quaternion r, Vector3 h, Vector3 position)
+        {
+            Vector3 local = Quaternion.Inverse(r) * (position - c);
+            local = new Vector3(Mathf.Clamp(local.x, -h.x, h.x), Mathf.Clamp(local.y, -h.y, h.y), Mathf.Clamp(local.z, -h.z, h.z));
+            return c + r * local;
+        }
+
+        /// <summary>Slab test in the box's frame; a ray starting inside finds nothing.</summary>
+        internal static bool BoxRay(Vector3 c, Quaternion r, Vector3 h, Vector3 origin, Vector3 direction, float maxDistance, out float distance, out Vector3 normal)
+        {
+            distance = 0f; normal = Vector3.zero;
+            Quaternion inverse = Quaternion.Inverse(r);
+            Vector3 o = inverse * (origin - c), d = inverse * direction;
+            float tMin = float.NegativeInfinity, tMax = float.PositiveInfinity; int axis = -1; float sign = 0f;
+            for (int i = 0; i < 3; i++)
+            {
+                if (Mathf.Abs(d[i]) < 1e-9f) { if (o[i] < -h[i] || o[i] > h[i]) return false; continue; }
+                float t1 = (-h[i] - o[i]) / d[i], t2 = (h[i] - o[i]) / d[i], entrySign = -1f;
+                if (t1 > t2) { float swap = t1; t1 = t2; t2 = swap; entrySign = 1f; }
+                if (t1 > tMin) { tMin = t1; axis = i; sign = entrySign; }
+                if (t2 < tMax) tMax = t2;
+                if (tMin > tMax) return false;
+            }
+            if (axis < 0 || tMin < 0f || tMin > maxDistance) return false;
+            Vector3 n = Vector3.zero; n[axis] = sign;
+            distance = tMin; normal = r * n;
+            return true;
+        }
+
         internal static Vector3 ClosestOnSegment(Vector3 point, Vector3 a, Vector3 b)
         {
             Vector3 ab = b - a; float lengthSq = ab.sqrMagnitude;
@@ -165,54 +203,12 @@ namespace UnityEngine
         public Vector3 center;
         public Vector3 size = Vector3.one;
 
-        internal Vector3 WorldCenter => transform.TransformPoint(center);
-        internal Vector3 HalfExtents { get { Vector3 s = transform.lossyScale; return new Vector3(Mathf.Abs(size.x * s.x), Mathf.Abs(size.y * s.y), Mathf.Abs(size.z * s.z)) * 0.5f; } }
+        private Vector3 Half { get { Vector3 s = transform.lossyScale; return new Vector3(Mathf.Abs(size.x * s.x), Mathf.Abs(size.y * s.y), Mathf.Abs(size.z * s.z)) * 0.5f; } }
 
-        public override Bounds bounds
-        {
-            get
-            {
-                Quaternion r = transform.rotation; Vector3 h = HalfExtents;
-                Vector3 x = r * Vector3.right * h.x, y = r * Vector3.up * h.y, z = r * Vector3.forward * h.z;
-                Vector3 extents = new Vector3(Mathf.Abs(x.x) + Mathf.Abs(y.x) + Mathf.Abs(z.x),
-                    Mathf.Abs(x.y) + Mathf.Abs(y.y) + Mathf.Abs(z.y), Mathf.Abs(x.z) + Mathf.Abs(y.z) + Mathf.Abs(z.z));
-                return new Bounds(WorldCenter, extents * 2f);
-            }
-        }
-
-        public override Vector3 ClosestPoint(Vector3 position)
-        {
-            Quaternion r = transform.rotation, inverse = Quaternion.Inverse(r);
-            Vector3 c = WorldCenter, h = HalfExtents;
-            Vector3 local = inverse * (position - c);
-            local = new Vector3(Mathf.Clamp(local.x, -h.x, h.x), Mathf.Clamp(local.y, -h.y, h.y), Mathf.Clamp(local.z, -h.z, h.z));
-            return c + r * local;
-        }
-
+        public override Bounds bounds => BoxBounds(transform.TransformPoint(center), transform.rotation, Half);
+        public override Vector3 ClosestPoint(Vector3 position) => BoxClosest(transform.TransformPoint(center), transform.rotation, Half, position);
         internal override bool RaycastShape(Vector3 origin, Vector3 direction, float maxDistance, out float distance, out Vector3 normal)
-        {
-            distance = 0f; normal = Vector3.zero;
-            Quaternion r = transform.rotation, inverse = Quaternion.Inverse(r);
-            Vector3 h = HalfExtents;
-            Vector3 o = inverse * (origin - WorldCenter), d = inverse * direction;
-            float tMin = float.NegativeInfinity, tMax = float.PositiveInfinity; int axis = -1; float sign = 0f;
-            for (int i = 0; i < 3; i++)
-            {
-                float oi = o[i], di = d[i], hi = h[i];
-                if (Mathf.Abs(di) < 1e-9f) { if (oi < -hi || oi > hi) return false; continue; }
-                float t1 = (-hi - oi) / di, t2 = (hi - oi) / di;
-                float entrySign = -1f;
-                if (t1 > t2) { float swap = t1; t1 = t2; t2 = swap; entrySign = 1f; }
-                if (t1 > tMin) { tMin = t1; axis = i; sign = entrySign; }
-                if (t2 < tMax) tMax = t2;
-                if (tMin > tMax) return false;
-            }
-            // Origin inside (entry behind it) or box behind the ray: no hit.
-            if (axis < 0 || tMin < 0f || tMin > maxDistance) return false;
-            Vector3 localNormal = Vector3.zero; localNormal[axis] = sign;
-            distance = tMin; normal = r * localNormal;
-            return true;
-        }
+            => BoxRay(transform.TransformPoint(center), transform.rotation, Half, origin, direction, maxDistance, out distance, out normal);
     }
 
     public partial class CapsuleCollider : Collider
@@ -267,49 +263,12 @@ namespace UnityEngine
         public bool convex;
         public Mesh sharedMesh;
 
-        private Bounds LocalBounds => sharedMesh ? sharedMesh.bounds : new Bounds(Vector3.zero, Vector3.zero);
+        private Bounds Local => sharedMesh ? sharedMesh.bounds : new Bounds(Vector3.zero, Vector3.zero);
+        private Vector3 Half { get { Vector3 s = transform.lossyScale, e = Local.extents; return new Vector3(Mathf.Abs(e.x * s.x), Mathf.Abs(e.y * s.y), Mathf.Abs(e.z * s.z)); } }
 
-        private Vector3 Center => transform.TransformPoint(LocalBounds.center);
-        private Vector3 Half { get { Vector3 s = transform.lossyScale, e = LocalBounds.extents; return new Vector3(Mathf.Abs(e.x * s.x), Mathf.Abs(e.y * s.y), Mathf.Abs(e.z * s.z)); } }
-
-        public override Bounds bounds
-        {
-            get
-            {
-                Quaternion r = transform.rotation; Vector3 h = Half;
-                Vector3 x = r * Vector3.right * h.x, y = r * Vector3.up * h.y, z = r * Vector3.forward * h.z;
-                return new Bounds(Center, 2f * new Vector3(Mathf.Abs(x.x) + Mathf.Abs(y.x) + Mathf.Abs(z.x),
-                    Mathf.Abs(x.y) + Mathf.Abs(y.y) + Mathf.Abs(z.y), Mathf.Abs(x.z) + Mathf.Abs(y.z) + Mathf.Abs(z.z)));
-            }
-        }
-
-        public override Vector3 ClosestPoint(Vector3 position)
-        {
-            Quaternion r = transform.rotation; Vector3 h = Half, c = Center;
-            Vector3 local = Quaternion.Inverse(r) * (position - c);
-            local = new Vector3(Mathf.Clamp(local.x, -h.x, h.x), Mathf.Clamp(local.y, -h.y, h.y), Mathf.Clamp(local.z, -h.z, h.z));
-            return c + r * local;
-        }
-
+        public override Bounds bounds => BoxBounds(transform.TransformPoint(Local.center), transform.rotation, Half);
+        public override Vector3 ClosestPoint(Vector3 position) => BoxClosest(transform.TransformPoint(Local.center), transform.rotation, Half, position);
         internal override bool RaycastShape(Vector3 origin, Vector3 direction, float maxDistance, out float distance, out Vector3 normal)
-        {
-            distance = 0f; normal = Vector3.zero;
-            Quaternion r = transform.rotation; Vector3 h = Half;
-            Vector3 o = Quaternion.Inverse(r) * (origin - Center), d = Quaternion.Inverse(r) * direction;
-            float tMin = float.NegativeInfinity, tMax = float.PositiveInfinity; int axis = -1; float sign = 0f;
-            for (int i = 0; i < 3; i++)
-            {
-                if (Mathf.Abs(d[i]) < 1e-9f) { if (o[i] < -h[i] || o[i] > h[i]) return false; continue; }
-                float t1 = (-h[i] - o[i]) / d[i], t2 = (h[i] - o[i]) / d[i], entrySign = -1f;
-                if (t1 > t2) { float swap = t1; t1 = t2; t2 = swap; entrySign = 1f; }
-                if (t1 > tMin) { tMin = t1; axis = i; sign = entrySign; }
-                if (t2 < tMax) tMax = t2;
-                if (tMin > tMax) return false;
-            }
-            if (axis < 0 || tMin < 0f || tMin > maxDistance) return false;
-            Vector3 n = Vector3.zero; n[axis] = sign;
-            distance = tMin; normal = r * n;
-            return true;
-        }
+            => BoxRay(transform.TransformPoint(Local.center), transform.rotation, Half, origin, direction, maxDistance, out distance, out normal);
     }
 }
