@@ -19,6 +19,7 @@ static class Program
     static readonly Dictionary<string, Action> Scenarios = new Dictionary<string, Action>(StringComparer.OrdinalIgnoreCase)
     {
         ["Select"] = Select,
+        ["Face"] = Face,
         ["Jump"] = Jump,
         ["Blaster"] = () => Fire(null, Button.Skill1, hold: 0.6f),
         ["ArcWielder"] = () => Fire(JakContent.ArcWielder, Button.Skill1, hold: 1.5f, second: true),
@@ -33,6 +34,7 @@ static class Program
     };
 
     static GameObject ground;
+    static int drawn;
     static float stageX;
 
     static int Main(string[] args)
@@ -112,6 +114,10 @@ static class Program
 
     static void Health(params CharacterBody[] bodies)
     {
+        var model = bodies[0].modelLocator.modelTransform;
+        System.Console.WriteLine($"  {Graphics.drawMeshCount - drawn} meshes drawn; weapon shown {model.GetComponent<JakVisuals>().WeaponMode}, " +
+            $"Daxter on {(model.GetComponent<JakDaxter>().OnBoard ? "board" : "shoulder")}");
+        drawn = Graphics.drawMeshCount;
         foreach (var body in bodies)
             System.Console.WriteLine($"  {body.name} at {Vector3.Distance(body.footPosition, bodies[0].footPosition):0.#} m: health {body.healthComponent.health:0.#}/{body.maxHealth:0.#}");
     }
@@ -140,6 +146,23 @@ static class Program
         }
         UnityEngine.Object.Destroy(slot.gameObject);
         PlayerLoop.Tick();
+    }
+
+    static void Face()
+    {
+        var jak = SpawnJak();
+        var face = jak.modelLocator.modelTransform.GetComponent<JakFace>();
+        var mesh = face.renderers[0];
+        for (int i = 0; i < 12; i++)
+        {
+            float lid = 0f;
+            for (int frame = 0; frame < 30; frame++) { PlayerLoop.Tick(); lid = Mathf.Max(lid, face.Left.Lid); }
+            System.Console.WriteLine($"  {face.CurrentClip} frame {face.CurrentFrame:0.0}: weights " +
+                string.Join(" ", Enumerable.Range(0, 4).Select(s => mesh.GetBlendShapeWeight(s).ToString("0.0"))) +
+                $", eye lid {face.Left.Lid:0.00} (most closed {lid:0.00}{(lid > 0.95f ? ", blinked" : "")})");
+            if (i == 3) jak.inputBank.Tap(Button.Jump);
+        }
+        Clear(jak);
     }
 
     static void Jump()
@@ -256,6 +279,7 @@ static class Program
         jak.inputBank.Tap(Button.Skill3);
         PlayerLoop.Run(1f);
         System.Console.WriteLine($"  mounted: body {State(jak, "Body")}, sprinting {jak.isSprinting}, speed {jak.characterMotor.velocity.magnitude:0.0}, cooldown {jak.skillLocator.utility.cooldownRemaining:0.0}");
+        Health(jak);
         float floor = jak.footPosition.y, top = floor;
         jak.inputBank.Tap(Button.Jump);
         for (int i = 0; i < 60; i++) { PlayerLoop.Tick(); top = Mathf.Max(top, jak.footPosition.y); }
@@ -313,14 +337,22 @@ static class Program
     static void Network()
     {
         var jak = SpawnJak(secondary: JakContent.Spin);
+        var remote = SpawnJak(secondary: JakContent.Spin);
         jak.inputBank.Tap(Button.Skill2);
         PlayerLoop.Run(0.2f);
-        var machine = EntityStateMachine.FindByCustomName(jak.gameObject, "Body");
+        var state = State(jak, "Body");
         var writer = new NetworkWriter();
-        machine.state.OnSerialize(writer);
-        var copy = (EntityState)Activator.CreateInstance(machine.state.GetType());
+        machineOf(jak).state.OnSerialize(writer);
+        // The remote peer's machine makes the state, reads it, then enters it.
+        var copy = (EntityState)Activator.CreateInstance(machineOf(jak).state.GetType());
+        copy.outer = machineOf(remote);
         copy.OnDeserialize(new NetworkReader(writer.ToArray()));
-        System.Console.WriteLine($"  {machine.state.GetType().Name} written in {writer.ToArray().Length} bytes and read back");
-        Clear(jak);
+        var again = new NetworkWriter();
+        copy.OnSerialize(again);
+        System.Console.WriteLine($"  {state} written in {writer.ToArray().Length} bytes; read back at age {copy.fixedAge:0.000} s " +
+            $"(written at {machineOf(jak).state.fixedAge:0.000} s), writes {(again.ToArray().SequenceEqual(writer.ToArray()) ? "the same" : "different")} bytes");
+        Clear(jak, remote);
     }
+
+    static EntityStateMachine machineOf(CharacterBody body) => EntityStateMachine.FindByCustomName(body.gameObject, "Body");
 }
