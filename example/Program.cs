@@ -119,7 +119,8 @@ static class Program
             $"Daxter on {(model.GetComponent<JakDaxter>().OnBoard ? "board" : "shoulder")}");
         drawn = Graphics.drawMeshCount;
         foreach (var body in bodies)
-            System.Console.WriteLine($"  {body.name} at {Vector3.Distance(body.footPosition, bodies[0].footPosition):0.#} m: health {body.healthComponent.health:0.#}/{body.maxHealth:0.#}");
+            System.Console.WriteLine($"  {body.name} at {Vector3.Distance(body.footPosition, bodies[0].footPosition):0.#} m: health {body.healthComponent.health:0.#}/{body.maxHealth:0.#}" +
+                (body != bodies[0] && body.modelLocator.modelTransform.GetComponentInChildren<JakColorEffect>() ? ", model tinted by Jak's lightning" : ""));
     }
 
     static void Clear(params CharacterBody[] bodies)
@@ -311,15 +312,16 @@ static class Program
         PlayerLoop.Run(2.5f);
         System.Console.WriteLine($"  bomb: secondary stock {skills.secondary.stock}");
         Health(jak, enemy, far);
-        Aim(jak, far);
+        var target = SpawnEnemy(jak, 12f);
+        Aim(jak, target);
         jak.inputBank.Hold(Button.Skill4);
         PlayerLoop.Run(0.8f);
         jak.inputBank.Release(Button.Skill4);
         PlayerLoop.Run(2f);
-        Health(jak, enemy, far);
+        Health(jak, target);
         PlayerLoop.Run(6f);
         System.Console.WriteLine($"  after the buff: buff {jak.HasBuff(JakContent.DarkBuff)}, skills {skills.primary.skillDef.skillName}/{skills.secondary.skillDef.skillName}/{skills.special.skillDef.skillName}");
-        Clear(jak, enemy, far);
+        Clear(jak, enemy, far, target);
     }
 
     static void Death()

@@ -63,6 +63,9 @@ namespace EntityStates
             base.OnEnter();
             if (characterMotor) { characterMotor.moveDirection = Vector3.zero; characterMotor.velocity = new Vector3(0f, Mathf.Min(0f, characterMotor.velocity.y), 0f); }
             if (characterDirection) characterDirection.moveVector = Vector3.zero;
+            // A dead body's hurt boxes are switched off, so attacks and aim pass through it.
+            var group = modelLocator && modelLocator.modelTransform ? modelLocator.modelTransform.GetComponent<HurtBoxGroup>() : null;
+            if (group) foreach (var box in group.hurtBoxes) if (box && box.collider) box.collider.enabled = false;
             PlayDeathAnimation();
             System.Console.WriteLine("[game] " + (gameObject ? gameObject.name : "?") + " died (" + GetType().Name + ")");
         }
