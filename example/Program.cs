@@ -244,6 +244,8 @@ static class Program
         jak.inputBank.Release(Button.Skill1);
         System.Console.WriteLine($"  after: body {State(jak, "Body")}");
         Health(jak, enemy);
+        // The spin's cooldown runs out before the air spin.
+        PlayerLoop.Run(2f);
         jak.inputBank.Tap(Button.Jump);
         PlayerLoop.Run(0.25f);
         float before = jak.footPosition.y;
