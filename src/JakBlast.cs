@@ -50,10 +50,10 @@ internal static class JakBlast
         float rx = vx - nx * 1.2f * dot, ry = vy - ny * 1.2f * dot, rz = vz - nz * 1.2f * dot;
         float horizontal = (float)Math.Sqrt(rx * rx + ry * ry + rz * rz);
         float y = Math.Min(.4f, horizontal <= 1e-8f ? 0f : ry / horizontal) / 4096f;
-        float factor = speed / (float)Math.Sqrt(vx * vx + y * y + vz * vz);
+        float factor = speed / (float)Math.Sqrt(rx * rx + y * y + rz * rz);
         // A zero horizontal velocity makes the factor infinite; the speed then goes straight up.
         if (float.IsInfinity(factor) || float.IsNaN(factor)) { vx = vz = 0f; vy = speed; return hurt; }
-        vx = vx * factor; vy = y * factor; vz = vz * factor;
+        vx = rx * factor; vy = y * factor; vz = rz * factor;
         return hurt;
     }
 

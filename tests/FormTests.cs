@@ -1,4 +1,4 @@
-// J10-J16, J21, J22: roll, board, Dark Jak and its skills, dark presentation, death, replication.
+// J10-J16, J21, J22.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -9,253 +9,256 @@ using RoR2;
 using UnityEngine;
 using UnityEngine.Networking;
 using Xunit;
+using static Xunit.Assert;
+using C = JakSurvivor.JakContent;
 using Button = RoR2.InputBankTest.Button;
+using static RoR2.InputBankTest.Button;
 using P = JakSurvivor.JakBoardPhysics;
+using K = JakSurvivor.JakDarkEventKind;
 
 public class FormTests
 {
-    static float Flat(CharacterBody b) { var v = b.characterMotor.velocity; v.y = 0f; return v.magnitude; }
-    static T Model<T>(CharacterBody b) => b.modelLocator.modelTransform.GetComponent<T>();
-    static void Ticks(int n) { for (int i = 0; i < n; i++) PlayerLoop.Tick(); }
-    static CharacterBody Dark()
+  static FormTests() => Host.Load(); // skill defs exist only after the load
+  const JakBoardPhase R = JakBoardPhase.Riding, D = JakBoardPhase.Dismounting;
+  static float Flat(CharacterBody b) { var v = b.characterMotor.velocity; v.y = 0f; return v.magnitude; }
+  static T Model<T>(CharacterBody b) => b.modelLocator.modelTransform.GetComponent<T>();
+  static EntityState Body(CharacterBody b) => Host.State(b, "Body");
+  static EntityState Weapon(CharacterBody b) => Host.State(b, "Weapon");
+  static InputBankTest I(CharacterBody b) => b.inputBank;
+  static NetworkReader Rd(NetworkWriter w) => new NetworkReader(w.ToArray());
+  static JakBlastProjectile[] Shots() => UnityEngine.Object.FindObjectsOfType<JakBlastProjectile>();
+  static void Run(float t) => PlayerLoop.Run(t);
+  static void Ticks(int n) { for (int i = 0; i < n; i++) PlayerLoop.Tick(); }
+  static CharacterBody Tough(CharacterBody e) { e.baseMaxHealth = 1000f; e.RecalculateStats(); e.healthComponent.health = e.maxHealth; return e; }
+  static CharacterBody Dark()
+  {
+    var j = Host.Jak(); I(j).Tap(Skill4); Run(1f); return j;
+  }
+  [Fact]
+  public void J10_RollThenLeap()
+  {
+    var j = Host.Jak(); I(j).moveVector = Vector3.forward; I(j).Tap(Skill3); Ticks(3);
+    IsType<DodgeRoll>(Body(j)); True(Flat(j) > j.moveSpeed * 2f && j.characterMotor.velocity.z > 0f);
+    I(j).Tap(Jump);
+    int t = 3;
+    while (t < 30 && Body(j) is DodgeRoll) { Ticks(1); t++; }
+    IsType<RollLeap>(Body(j)); InRange(t, 15, 17);
+    True(j.characterMotor.velocity.y > 0f && Flat(j) > j.moveSpeed); Run(1.5f); IsType<JakMain>(Body(j)); Run(4f);
+    I(j).Tap(Skill3);
+    Ticks(26); IsType<DodgeRoll>(Body(j)); Ticks(2); IsType<JakMain>(Body(j));
+  }
+  [Fact]
+  public void RollSpeedCurve()
+  {
+    Equal(7f * 2.8f, JakRoll.Speed(7f, 0f), 3); Equal(15.55f, JakRoll.Speed(7f, 0.225f), 2);
+    Equal(7f * 23f / 14f, JakRoll.Speed(7f, 2f), 3);
+  }
+  [Fact]
+  public void J11_BoardRideJumpCooldown()
+  {
+    var j = Host.Jak(utility: C.JetBoard); var u = j.skillLocator.utility;
+    I(j).moveVector = Vector3.forward; I(j).Tap(Skill3); Run(0.6f);
+    var board = IsType<JetBoard>(Body(j)); True(j.isSprinting);
+    Equal(R, Model<JakBoardRig>(j).Phase); Equal(board.TargetSpeed, Flat(j), 1);
+    True(board.TargetSpeed >= j.moveSpeed * 2.6f); float held = u.cooldownRemaining;
+    Tap(j, Skill3, 5);
+    IsType<JetBoard>(Body(j)); True(held > 5.9f && u.cooldownRemaining == held);
+    float floor = j.footPosition.y, top = floor; I(j).Tap(Jump);
+    for (int i = 0; i < 40; i++) { Ticks(1); top = Mathf.Max(top, j.footPosition.y); }
+    True(top - floor > 0.3f); Run(0.5f); Tap(j, Skill3, 2); IsType<JakMain>(Body(j));
+    NotEqual(R, Model<JakBoardRig>(j).Phase); Run(1f); InRange(u.cooldownRemaining, 4.5f, 5.5f);
+    Equal(JakBoardPhase.Off, Model<JakBoardRig>(j).Phase);
+  }
+  static void Tap(CharacterBody j, Button b, int ticks) { I(j).Tap(b); Ticks(ticks); }
+  [Fact]
+  public void BoardRideEndsAtFourSeconds()
+  {
+    var j = Host.Jak(utility: C.JetBoard); Tap(j, Skill3, 0); Run(3.8f); IsType<JetBoard>(Body(j));
+    Run(0.3f); IsType<JakMain>(Body(j));
+  }
+  [Fact]
+  public void BoardPhysicsRules()
+  {
+    var riding = P.Step(default, 0f, R, true, 0f, 0f);
+    False(riding.QuickJumpWindow);
+    var off = P.Step(new P.State(R, cushion: 1f, shock: 2f), 0.1f, JakBoardPhase.Off, true, 0f, 0f);
+    Equal(0f, off.Lift); Equal(0f, new P.State(R, cushion: 0.2f, shock: -0.75f).Lift);
+    Equal(1f, P.CushionTarget(R, true, 9f)); Equal(0.5f, P.CushionTarget(R, false, 1.5f));
+    Equal(0f, P.CushionTarget(D, true, 0f)); True(P.UsesAirPose(false, 0.1f, 1.01f));
+    False(P.UsesAirPose(false, 0.09f, 5f)); False(P.UsesAirPose(false, 1f, 1f));
+    True(P.CanQuickJump(R, 0.1f, 0.49f)); False(P.CanQuickJump(R, 0.1f, 0.5f)); False(P.CanQuickJump(D, 1f, 0f));
+    Equal(0.65f, P.BounceGain(-6.5f), 4); Equal(0.3f, P.BounceGain(0f), 4);
+    var hard = P.StepSpring(new P.Spring(0f, 0f), 0.1f, true, -80f, 0f, 0f);
+    True(hard.Bounce && hard.Offset == -0.75f && hard.Velocity == 0f && hard.BounceGain == 1f);
+    var soft = P.StepSpring(new P.Spring(-0.74f, -2f), 0.1f, true, 0f, 0f, 0f); False(soft.Bounce); Equal(-0.75f, soft.Offset);
+    var high = P.StepSpring(new P.Spring(9.9f, 50f), 0.1f, true, 0f, 0f, 0f); Equal(10f, high.Offset); Equal(0f, high.Velocity);
+    var air = P.StepSpring(new P.Spring(0.5f, 0f), 0.1f, false, 0f, 0f, 0f);
+    Equal(0.5f * MathF.Pow(0.99f, 6f), air.Offset, 4);
+    var flying = P.Step(riding, 0.2f, R, false, 2f, -8f);
+    var landed = P.Step(P.Step(flying, 0.016f, R, true, 0f, 0f), 0.05f, R, true, 0f, 0f);
+    Equal(0.05f, landed.SecondsSinceLanding, 4); var down = P.Step(landed, 0.2f, D, true, 0f, 0f);
+    False(down.GetOffFinished); True(P.Step(down, 0.1f, D, true, 0f, 0f).GetOffFinished);
+    Equal(0f, P.Step(down, 0.1f, R, true, 0f, 0f).DismountAge);
+  }
+  [Fact]
+  public void J12_DarkFormSwapsSkills()
+  {
+    var j = Dark(); var s = j.skillLocator; True(j.HasBuff(C.DarkBuff));
+    Same(C.DarkClaws, s.primary.skillDef); Same(C.DarkBomb, s.secondary.skillDef);
+    Same(C.DarkBlast, s.special.skillDef); Run(8.5f); True(j.HasBuff(C.DarkBuff)); Run(0.8f); False(j.HasBuff(C.DarkBuff));
+    Equal(new[] { "JakBlaster", "JakScatter", "JakDark" }, new[] { s.primary, s.secondary, s.special }.Select(k => k.skillDef.skillName));
+    j = Dark(); j.healthComponent.TakeDamage(new DamageInfo { damage = 1e6f, position = j.corePosition }); Run(0.2f);
+    True(j.HasBuff(C.DarkBuff)); Equal("JakBlaster", j.skillLocator.primary.skillDef.skillName);
+  }
+  [Fact]
+  public void J13_ClawCombo()
+  {
+    var j = Dark(); var enemy = Host.Enemy(j, 2f); Host.Aim(j, enemy);
+    var steps = new List<int>(); var lost = new List<float>();
+    for (int i = 0; i < 4; i++)
     {
-        var jak = Host.Jak();
-        jak.inputBank.Tap(Button.Skill4);
-        PlayerLoop.Run(1f);
-        return jak;
+      if (i == 3) Run(0.6f);
+      Tough(enemy); I(j).Tap(Skill1); Ticks(2); steps.Add(IsType<DarkClaws>(Weapon(j)).Step); Run(0.6f);
+      lost.Add(Host.Lost(enemy));
     }
-
-    [Fact]
-    public void J10_RollCarriesAlongInputAndJumpTurnsIntoLeap()
+    Equal(new[] { 0, 1, 2, 0 }, steps); True(Balance.ClawCombo[2].Finisher && !Balance.ClawCombo[0].Finisher);
+    True(lost[0] > 10f); InRange(lost[1], lost[0] - 1f, lost[0] + 1f); InRange(lost[2], 2f * lost[0] - 1f, 2f * lost[0] + 1f);
+  }
+  [Fact]
+  public void J14_BombStunsAndSharesCharges()
+  {
+    var j = Host.Jak();
+    I(j).Tap(Skill2);
+    Run(0.5f); I(j).Tap(Skill4); Run(1f); var secondary = j.skillLocator.secondary;
+    Equal(1, secondary.stock); var near = Tough(Host.Enemy(j, 12f)); var far = Host.Enemy(j, 16f, 3f);
+    I(j).Tap(Skill2); for (int i = 0; i < 90 && Host.Lost(near) < 1f; i++) Ticks(1);
+    True(Host.Lost(near) > 50f); Ticks(2); IsType<StunState>(Host.State(near, "Body"));
+    Equal(0f, Host.Lost(far)); Equal(0, secondary.stock); Equal(0, secondary.baseStock);
+  }
+  [Fact]
+  public void J15_DarkBlastProjectile()
+  {
+    var j = Dark(); var a = Tough(Host.Enemy(j, 14f)); var b = Tough(Host.Enemy(j, 24f, 1f));
+    I(j).aimDirection = Vector3.forward; I(j).Hold(Skill4); Run(0.6f);
+    Equal(DarkBlast.Phase.Charge, IsType<DarkBlast>(Body(j)).CurrentPhase);
+    Empty(Shots()); I(j).Release(Skill4); JakBlastProjectile shot = null;
+    for (int i = 0; i < 60 && !shot; i++) { Ticks(1); shot = Shots().FirstOrDefault(); }
+    NotNull(shot); Ticks(20); True(shot.Radius > 2f);
+    InRange(shot.transform.position.y - j.footPosition.y, 0f, shot.Radius); Run(1f);
+    float hitA = Host.Lost(a), hitB = Host.Lost(b); True(hitA > 10f); InRange(hitB, hitA - 1f, hitA + 1f);
+    Equal(2, shot.HitCount); Run(3f);
+    False(shot);
+  }
+  [Fact]
+  public void BlastRules()
+  {
+    Equal(2f, JakBlast.Radius(-1f)); Equal(5f, JakBlast.Radius(0.5f)); Equal(6f, JakBlast.Radius(9f));
+    Equal(3f, JakBlast.Flatten(5f, 0.1f), 4); Equal(-3f, JakBlast.Flatten(-5f, 0.1f), 4); Equal(0f, JakBlast.Flatten(1f, 0.1f));
+    Equal(0.1f, JakBlast.Lift(0f, 0f, 2f, 0.01f), 5); Equal(0f, JakBlast.Lift(1.5f, 0f, 2f, 0.01f));
+    Equal(0f, JakBlast.SegmentFraction(1f, 1f, 1f, 0f, 0f, 0f)); Equal(1f, JakBlast.SegmentFraction(5f, 0f, 0f, 2f, 0f, 0f));
+    False(JakBlast.Impacts(false, 9f, 0f, 0f)); False(JakBlast.Impacts(true, 1.4f, 0f, 60f));
+    True(JakBlast.Impacts(true, -1.5f, 0f, 60f)); True(JakBlast.Impacts(true, 0f, 0f, 4f)); float x = 0f, y = -60f, z = 0f;
+    True(JakBlast.Slide(ref x, ref y, ref z, 0f, 1f, 0f));
+    Equal(60f, new Vector3(x, y, z).magnitude, 2);
+    False(new JakBlast.Stall().Record(0f, true));
+    Equal(new[] { true, false, true }, new[] { (0.4f, true), (0.4f, false), (0.04f, false) }.Select(c =>
+    { var st = new JakBlast.Stall(); bool r = false; for (int i = 0; i < 16; i++) r = st.Record(c.Item1, c.Item2); return r; }));
+  }
+  [Fact]
+  public void J16_AuraAndVictimLightning()
+  {
+    var j = Dark(); var enemy = Host.Enemy(j, 2f); Host.Aim(j, enemy); var dark = Model<JakDarkPresentation>(j);
+    True(dark.AuraDrawn && dark.Sparkles > 0); I(j).Tap(Skill1); Run(0.3f);
+    Equal(enemy.netId, Single(j.GetComponent<JakDarkCombat>().Victims).NetId);
+    Equal(1, dark.ActiveVictimCount); True(dark.VictimSparkles > 0 && dark.BetweenRequests > 0);
+    NotNull(Model<JakColorEffect>(enemy));
+  }
+  [Fact]
+  public void DarkAuraRules()
+  {
+    var aura = new JakDarkAura(new System.Random(3));
+    Action<JakDarkEvent> none = _ => { };
+    foreach (var bad in new[] { double.NaN, double.PositiveInfinity, -0.01 })
+      Throws<ArgumentOutOfRangeException>(() => aura.Advance(bad, 1f, true, 20, none));
+    Throws<ArgumentNullException>(() => aura.Advance(0.1, 1f, true, 20, null));
+    Equal(new[] { true, true, true, true, true, false }, Enumerable.Range(0, 6).Select(_ => aura.TrySpendVictimBolt()));
+    int frames = 0; var events = new List<JakDarkEvent>(); aura.Advance(1.0 / 120, 1f, true, 20, events.Add, _ => frames++);
+    Equal(0, frames);
+    aura.Advance(3.0 / 120, 1f, true, 20, events.Add, _ => frames++);
+    Equal(2, frames); Equal(10, aura.AgeTicks); Equal(8, aura.LightningCount);
+    aura.Advance(1.0, 1f, true, 20, events.Add, _ => frames++);
+    Equal(17, frames); Equal(310, aura.AgeTicks); Equal(0, aura.LightningCount);
+    var sparkles = events.Where(e => e.Kind == K.Sparkle).ToList(); Equal(17, sparkles.Count);
+    All(sparkles, e => InRange(e.SourceJoint, 3, 19));
+    All(events.Where(e => e.Kind == K.Probe), e => InRange(e.SourceJoint, 3, 9)); events.Clear();
+    aura.Advance(0.5, 0.4f, true, 20, events.Add); aura.Advance(0.5, 1f, false, 20, events.Add);
+    Empty(events);
+    aura.Advance(0.05, 1f, true, 6, events.Add);
+    All(events, e => Equal(-1, e.SourceJoint));
+  }
+  [Fact]
+  public void DarkVictimEffectRules()
+  {
+    var r = new System.Random(5);
+    Throws<ArgumentOutOfRangeException>(() => new JakDarkVictimEffect(r, -1));
+    Throws<ArgumentOutOfRangeException>(() => new JakDarkVictimEffect(r, 0, -1));
+    Equal(30, new JakDarkVictimEffect(r, 0.1).AgeTicks); var aura = new JakDarkAura(r);
+    var fresh = new JakDarkVictimEffect(r); var late = new JakDarkVictimEffect(r, 1.0);
+    Throws<ArgumentNullException>(() => fresh.AdvanceFrame(null, true, true, 62, 20, _ => { }));
+    aura.Advance(1.0 / 60, 0f, true, 20, _ => { }); var a = new List<JakDarkEvent>(); var b = new List<JakDarkEvent>();
+    fresh.AdvanceFrame(aura, true, true, 62, 20, a.Add);
+    fresh.AdvanceFrame(aura, true, true, 62, 20, a.Add);
+    late.AdvanceFrame(aura, true, true, 62, 20, b.Add); Equal(new[] { K.Sparkle, K.DarkTint, K.Between }, a.Select(e => e.Kind));
+    Equal(new[] { K.Sparkle, K.DarkTint, K.ShockTint, K.Probe }, b.Select(e => e.Kind));
+    Equal(4, aura.LightningCount);
+    a.Clear(); aura.Advance(1.0 / 60, 0f, true, 20, _ => { }); fresh.AdvanceFrame(aura, true, false, 62, 20, a.Add);
+    aura.Advance(1.0 / 60, 0f, true, 20, _ => { }); fresh.AdvanceFrame(aura, true, true, 62, 20, a.Add);
+    Equal(K.End, Single(a).Kind); False(fresh.Active);
+  }
+  [Fact]
+  public void J21_Death()
+  {
+    var j = Host.Jak(utility: C.JetBoard); I(j).Tap(Skill3); Run(0.5f);
+    j.healthComponent.TakeDamage(new DamageInfo { damage = 1e6f, position = j.corePosition }); Run(0.3f);
+    IsType<JakDeath>(Body(j)); Equal(JakBoardPhase.Off, Model<JakBoardRig>(j).Phase); var anim = Model<Animator>(j);
+    True(anim.GetCurrentAnimatorStateInfo(anim.GetLayerIndex("FullBody, Override")).IsName("Empty"));
+  }
+  static T RoundTrip<T>(T state) where T : EntityState, new()
+  { var w = new NetworkWriter(); state.OnSerialize(w); var copy = new T(); copy.OnDeserialize(Rd(w)); return copy; }
+  [Fact]
+  public void J22_StatesRoundTrip()
+  {
+    var j = Dark(); I(j).aimDirection = Vector3.forward; I(j).Hold(Skill4); Ticks(10); I(j).Release(Skill4); Ticks(8);
+    var blast = IsType<DarkBlast>(Body(j)); var b = RoundTrip(blast);
+    Equal((DarkBlast.Phase.Release, blast.Rate, blast.Launched), (b.CurrentPhase, b.Rate, b.Launched));
+    Equal(blast.Age, b.Age, 3); Run(1.5f); I(j).Tap(Skill1); Ticks(2);
+    Equal(0, RoundTrip((DarkClaws)Weapon(j)).Step); Run(0.6f); I(j).Tap(Skill1); Ticks(2);
+    Equal(1, RoundTrip((DarkClaws)Weapon(j)).Step); Run(1f); I(j).Tap(Skill2); Ticks(4);
+    var bomb = IsType<DarkBomb>(Weapon(j)); var m = RoundTrip(bomb);
+    Equal((bomb.CurrentPhase, bomb.Rate), (m.CurrentPhase, m.Rate)); Equal(bomb.ClipTime, m.ClipTime, 3);
+  }
+  [Fact]
+  public void J22_CombatSnapshots()
+  {
+    var j = Host.Jak(secondary: C.WaveConcussor); I(j).Hold(Skill2); Run(0.4f);
+    var combat = j.GetComponent<JakWeaponCombat>(); True(combat.IsCharging);
+    var w = new NetworkWriter(); combat.OnSerialize(w, true); var client = new GameObject("client"); NetworkServer.active = false;
+    try
     {
-        var jak = Host.Jak();
-        jak.inputBank.moveVector = Vector3.forward;
-        jak.inputBank.Tap(Button.Skill3);
-        Ticks(3);
-        Assert.IsType<DodgeRoll>(Host.State(jak, "Body"));
-        Assert.True(Flat(jak) > jak.moveSpeed * 2f && jak.characterMotor.velocity.z > 0f);
-        jak.inputBank.Tap(Button.Jump); // early press is remembered until the 0.25 s mark
-        Ticks(14);
-        var leap = Assert.IsType<RollLeap>(Host.State(jak, "Body"));
-        Assert.True(jak.characterMotor.velocity.y > 0f && leap.carry.z > jak.moveSpeed);
-        PlayerLoop.Run(1.5f);
-        Assert.IsType<JakMain>(Host.State(jak, "Body"));
-        // Without move input the roll goes along the facing; without jump it ends at 0.45 s.
-        jak.inputBank.moveVector = Vector3.zero;
-        jak.characterDirection.forward = Vector3.right;
-        jak.inputBank.Tap(Button.Skill3);
-        Ticks(3);
-        Assert.True(jak.characterMotor.velocity.x > jak.moveSpeed && Math.Abs(jak.characterMotor.velocity.z) < 0.5f);
-        PlayerLoop.Run(0.5f);
-        Assert.IsType<JakMain>(Host.State(jak, "Body"));
+      var copy = client.AddComponent<JakWeaponCombat>(); copy.OnDeserialize(Rd(w), true);
+      Equal((JakWeaponCombat.Kind.Charge, combat.ActionId, combat.SampledAttackSpeed), (copy.ActionKind, copy.ActionId, copy.SampledAttackSpeed));
+      Equal(combat.WaveCharge, copy.WaveCharge, 4); var bad = new NetworkWriter();
+      bad.Write(9u); bad.Write(1u); bad.Write((byte)0); bad.Write(0u); bad.Write(1f); bad.Write(0f); bad.Write((byte)33);
+      Throws<InvalidOperationException>(() => copy.OnDeserialize(Rd(bad), false));
+      var dark = client.AddComponent<JakDarkCombat>();
+      var snap = new NetworkWriter(); snap.Write(5u); snap.Write(1); snap.Write(new NetworkInstanceId(77)); snap.Write(2.5f);
+      dark.OnDeserialize(Rd(snap), false);
+      Equal((new NetworkInstanceId(77), 2.5f), (dark.Victims[0].NetId, dark.Victims[0].StartedAt));
+      var stale = new NetworkWriter(); stale.Write(4u); stale.Write(0); dark.OnDeserialize(Rd(stale), false);
+      Single(dark.Victims); var neg = new NetworkWriter(); neg.Write(6u); neg.Write(-1);
+      Throws<InvalidOperationException>(() => dark.OnDeserialize(Rd(neg), false));
     }
-
-    [Fact]
-    public void RollSpeedFallsLinearlyThenHolds()
-    {
-        Assert.Equal(7f * 2.8f, JakRoll.Speed(7f, 0f), 3);
-        Assert.Equal(15.55f, JakRoll.Speed(7f, 0.225f), 2);
-        Assert.Equal(7f * 23f / 14f, JakRoll.Speed(7f, 0.45f), 3);
-        Assert.Equal(7f * 23f / 14f, JakRoll.Speed(7f, 2f), 3);
-        Assert.Equal("roll-stn", JakRoll.RollSound(new Vector3(0f, 500f, 0f))); // no ground below
-    }
-
-    [Fact]
-    public void J11_BoardRidesAtSprintJumpsAndCooldownStartsWhenRideEnds()
-    {
-        var jak = Host.Jak(utility: JakContent.JetBoard);
-        var utility = jak.skillLocator.utility;
-        jak.inputBank.moveVector = Vector3.forward;
-        jak.inputBank.Tap(Button.Skill3);
-        PlayerLoop.Run(0.6f);
-        var board = Assert.IsType<JetBoard>(Host.State(jak, "Body"));
-        Assert.True(jak.isSprinting);
-        Assert.Equal(JakBoardPhase.Riding, Model<JakBoardRig>(jak).Phase);
-        Assert.Equal(board.TargetSpeed, Flat(jak), 1);
-        Assert.True(board.TargetSpeed >= jak.moveSpeed * 2.6f);
-        Assert.Equal(6f, utility.cooldownRemaining, 2);
-        Tap(jak, Button.Skill3, 5); // before 1 s a skill press does not end the ride
-        Assert.IsType<JetBoard>(Host.State(jak, "Body"));
-        float floor = jak.footPosition.y, top = floor;
-        jak.inputBank.Tap(Button.Jump);
-        for (int i = 0; i < 40; i++) { PlayerLoop.Tick(); top = Mathf.Max(top, jak.footPosition.y); }
-        Assert.True(top - floor > 0.3f);
-        PlayerLoop.Run(0.5f);
-        Tap(jak, Button.Skill3, 2);
-        Assert.IsType<JakMain>(Host.State(jak, "Body"));
-        Assert.NotEqual(JakBoardPhase.Riding, Model<JakBoardRig>(jak).Phase);
-        PlayerLoop.Run(1f);
-        Assert.InRange(utility.cooldownRemaining, 4.5f, 5.5f);
-        Assert.Equal(JakBoardPhase.Off, Model<JakBoardRig>(jak).Phase);
-    }
-
-    static void Tap(CharacterBody jak, Button b, int ticks) { jak.inputBank.Tap(b); Ticks(ticks); }
-
-    [Fact]
-    public void BoardRideEndsByItselfAfterFourSeconds()
-    {
-        var jak = Host.Jak(utility: JakContent.JetBoard);
-        jak.inputBank.Tap(Button.Skill3);
-        PlayerLoop.Run(3.8f);
-        Assert.IsType<JetBoard>(Host.State(jak, "Body"));
-        PlayerLoop.Run(0.3f);
-        Assert.IsType<JakMain>(Host.State(jak, "Body"));
-    }
-
-    [Fact]
-    public void BoardPhysicsRules()
-    {
-        var riding = P.Step(default, 0f, JakBoardPhase.Riding, true, 0f, 0f);
-        Assert.False(riding.QuickJumpWindow); // never-landed state starts at infinity
-        var off = P.Step(new P.State(JakBoardPhase.Riding, cushion: 1f, shock: 2f), 0.1f, JakBoardPhase.Off, true, 0f, 0f);
-        Assert.Equal(0f, off.Lift);
-        Assert.Equal(0f, new P.State(JakBoardPhase.Riding, cushion: 0.2f, shock: -0.75f).Lift);
-        Assert.Equal(1f, P.CushionTarget(JakBoardPhase.Riding, true, 9f));
-        Assert.Equal(0.5f, P.CushionTarget(JakBoardPhase.Riding, false, 1.5f));
-        Assert.Equal(0f, P.CushionTarget(JakBoardPhase.Riding, false, float.PositiveInfinity));
-        Assert.Equal(0f, P.CushionTarget(JakBoardPhase.Dismounting, true, 0f));
-        Assert.True(P.UsesAirPose(false, 0.1f, 1.01f));
-        Assert.False(P.UsesAirPose(false, 0.09f, 5f));
-        Assert.False(P.UsesAirPose(false, 1f, 1f));
-        Assert.False(P.UsesAirPose(true, 1f, 5f));
-        Assert.True(P.CanQuickJump(JakBoardPhase.Riding, 0.1f, 0.49f));
-        Assert.False(P.CanQuickJump(JakBoardPhase.Riding, 0.1f, 0.5f));
-        Assert.False(P.CanQuickJump(JakBoardPhase.Riding, 0f, 0f));
-        Assert.False(P.CanQuickJump(JakBoardPhase.Dismounting, 1f, 0f));
-        Assert.Equal(1f, P.BounceGain(-20f), 4);
-        Assert.Equal(0.65f, P.BounceGain(-6.5f), 4);
-        Assert.Equal(0.3f, P.BounceGain(0f), 4);
-        // A hard landing clamps at -0.75 and bounces; a soft one clamps without a bounce.
-        var hard = P.StepSpring(new P.Spring(0f, 0f), 0.1f, true, -80f, 0f, 0f);
-        Assert.True(hard.Bounce && hard.Offset == -0.75f && hard.Velocity == 0f && hard.BounceGain == 1f);
-        var soft = P.StepSpring(new P.Spring(-0.74f, -2f), 0.1f, true, 0f, 0f, 0f);
-        Assert.False(soft.Bounce); Assert.Equal(-0.75f, soft.Offset);
-        var high = P.StepSpring(new P.Spring(9.9f, 50f), 0.1f, true, 0f, 0f, 0f);
-        Assert.Equal(10f, high.Offset); Assert.Equal(0f, high.Velocity);
-        var air = P.StepSpring(new P.Spring(0.5f, 0f), 0.1f, false, 0f, 0f, 0f);
-        Assert.Equal(0.5f * MathF.Pow(0.99f, 6f), air.Offset, 4); // offset holds in the air, only damped
-        // A landing opens the quick-jump window; the dismount finishes after 0.3 s.
-        var flying = P.Step(riding, 0.2f, JakBoardPhase.Riding, false, 2f, -8f);
-        var landed = P.Step(P.Step(flying, 0.016f, JakBoardPhase.Riding, true, 0f, 0f), 0.05f, JakBoardPhase.Riding, true, 0f, 0f);
-        Assert.Equal(0.05f, landed.SecondsSinceLanding, 4);
-        var down = P.Step(landed, 0.2f, JakBoardPhase.Dismounting, true, 0f, 0f);
-        Assert.False(down.GetOffFinished);
-        Assert.True(P.Step(down, 0.1f, JakBoardPhase.Dismounting, true, 0f, 0f).GetOffFinished);
-        Assert.Equal(0f, P.Step(down, 0.1f, JakBoardPhase.Riding, true, 0f, 0f).DismountAge);
-    }
-
-    [Fact]
-    public void J12_DarkFormSwapsSkillsForTenSecondsAndRestoresThem()
-    {
-        var jak = Dark();
-        var s = jak.skillLocator;
-        Assert.True(jak.HasBuff(JakContent.DarkBuff));
-        Assert.Same(JakContent.DarkClaws, s.primary.skillDef);
-        Assert.Same(JakContent.DarkBomb, s.secondary.skillDef);
-        Assert.Same(JakContent.DarkBlast, s.special.skillDef);
-        PlayerLoop.Run(8.5f);
-        Assert.True(jak.HasBuff(JakContent.DarkBuff));
-        PlayerLoop.Run(0.8f);
-        Assert.False(jak.HasBuff(JakContent.DarkBuff));
-        Assert.Equal(new[] { "JakBlaster", "JakScatter", "JakDark" }, new[] { s.primary, s.secondary, s.special }.Select(k => k.skillDef.skillName));
-        // Death drops the form even while the buff remains.
-        jak = Dark();
-        jak.healthComponent.TakeDamage(new DamageInfo { damage = 1e6f, position = jak.corePosition });
-        PlayerLoop.Run(0.2f);
-        Assert.True(jak.HasBuff(JakContent.DarkBuff));
-        Assert.Equal("JakBlaster", jak.skillLocator.primary.skillDef.skillName);
-    }
-
-    [Fact]
-    public void J13_ClawComboStepsToFinisherAndResetsAfterPause()
-    {
-        var jak = Dark();
-        var enemy = Host.Enemy(jak, 2f);
-        Host.Aim(jak, enemy);
-        var steps = new List<int>(); var lost = new List<float>();
-        for (int i = 0; i < 4; i++)
-        {
-            if (i == 3) PlayerLoop.Run(0.6f); // pause past the 0.4 s grace
-            enemy.healthComponent.health = 1000f;
-            jak.inputBank.Tap(Button.Skill1);
-            Ticks(2);
-            steps.Add(Assert.IsType<DarkClaws>(Host.State(jak, "Weapon")).Step);
-            PlayerLoop.Run(0.6f);
-            lost.Add(1000f - enemy.healthComponent.health);
-        }
-        Assert.Equal(new[] { 0, 1, 2, 0 }, steps);
-        Assert.True(Balance.ClawCombo[2].Finisher && !Balance.ClawCombo[0].Finisher);
-        Assert.True(lost[0] > 0f && lost[1] == lost[0]);
-        Assert.Equal(2f * lost[0], lost[2], 2);
-    }
-
-    [Fact]
-    public void J14_BombBlastsRadiusFourteenWithStunAndSharesSecondaryCharges()
-    {
-        var jak = Host.Jak();
-        jak.inputBank.Tap(Button.Skill2); // a Scatter charge spent before the form
-        PlayerLoop.Run(0.5f);
-        jak.inputBank.Tap(Button.Skill4);
-        PlayerLoop.Run(1f);
-        var secondary = jak.skillLocator.secondary;
-        Assert.Equal(1, secondary.stock);
-        var near = Host.Enemy(jak, 12f); var far = Host.Enemy(jak, 16f, 3f);
-        near.healthComponent.health = 1000f;
-        jak.inputBank.Tap(Button.Skill2);
-        for (int i = 0; i < 90 && near.healthComponent.health == 1000f; i++) PlayerLoop.Tick();
-        Assert.True(near.healthComponent.health < 1000f);
-        Ticks(2);
-        Assert.IsType<StunState>(Host.State(near, "Body"));
-        Assert.Equal(0f, Host.Lost(far));
-        Assert.Equal(0, secondary.stock);
-        Assert.Equal(0, secondary.baseStock);
-    }
-
-    [Fact]
-    public void J15_DarkBlastChargesLaunchesHugsFloorAndHitsEachEnemyOnce()
-    {
-        var jak = Dark();
-        var a = Host.Enemy(jak, 14f); var b = Host.Enemy(jak, 24f, 1f);
-        a.healthComponent.health = b.healthComponent.health = 1000f;
-        jak.inputBank.aimDirection = Vector3.forward;
-        jak.inputBank.Hold(Button.Skill4);
-        PlayerLoop.Run(0.6f);
-        Assert.Equal(DarkBlast.Phase.Charge, Assert.IsType<DarkBlast>(Host.State(jak, "Body")).CurrentPhase);
-        Assert.Empty(UnityEngine.Object.FindObjectsOfType<JakBlastProjectile>());
-        jak.inputBank.Release(Button.Skill4);
-        JakBlastProjectile shot = null;
-        for (int i = 0; i < 60 && !shot; i++) { PlayerLoop.Tick(); shot = UnityEngine.Object.FindObjectsOfType<JakBlastProjectile>().FirstOrDefault(); }
-        Assert.NotNull(shot);
-        Ticks(20);
-        Assert.True(shot.Radius > 2f);
-        Assert.InRange(shot.transform.position.y - jak.footPosition.y, 0f, shot.Radius);
-        PlayerLoop.Run(1f);
-        float hitA = 1000f - a.healthComponent.health, hitB = 1000f - b.healthComponent.health;
-        Assert.True(hitA > 0f); Assert.Equal(hitA, hitB, 2);
-        Assert.Equal(2, shot.HitCount);
-        PlayerLoop.Run(3f);
-        Assert.False(shot); // ends by 4 s on open ground
-    }
-
-    [Fact]
-    public void BlastRules()
-    {
-        Assert.Equal(2f, JakBlast.Radius(-1f)); Assert.Equal(5f, JakBlast.Radius(0.5f)); Assert.Equal(6f, JakBlast.Radius(9f));
-        Assert.Equal(3f, JakBlast.Flatten(5f, 0.1f), 4); Assert.Equal(-3f, JakBlast.Flatten(-5f, 0.1f), 4);
-        Assert.Equal(0f, JakBlast.Flatten(1f, 0.1f));
-        Assert.Equal(0.1f, JakBlast.Lift(0f, 0f, 2f, 0.01f), 5); Assert.Equal(0f, JakBlast.Lift(1.5f, 0f, 2f, 0.01f));
-        Assert.Equal(0f, JakBlast.SegmentFraction(1f, 1f, 1f, 0f, 0f, 0f));
-        Assert.Equal(1f, JakBlast.SegmentFraction(5f, 0f, 0f, 2f, 0f, 0f));
-        Assert.Equal(0f, JakBlast.SegmentFraction(-5f, 0f, 0f, 2f, 0f, 0f));
-        Assert.False(JakBlast.CrossesLaunch(0.23f, 2f)); Assert.True(JakBlast.CrossesLaunch(0.234f, 2f));
-        Assert.False(JakBlast.Impacts(false, 9f, 0f, 0f));
-        Assert.False(JakBlast.Impacts(true, 1.4f, 0f, 60f));
-        Assert.True(JakBlast.Impacts(true, -1.5f, 0f, 60f)); Assert.True(JakBlast.Impacts(true, 0f, 0f, 4f));
-        float x = 0f, y = -60f, z = 0f;
-        Assert.True(JakBlast.Slide(ref x, ref y, ref z, 0f, 1f, 0f)); // head-on into the floor
-        Assert.Equal(60f, new Vector3(x, y, z).magnitude, 2);
-        Assert.False(new JakBlast.Stall().Record(0f, true)); // seeded history keeps a new shot alive
-        Assert.Equal(new[] { true, false, true }, new[] { (0.4f, true), (0.4f, false), (0.04f, false) }.Select(c =>
-        { var st = new JakBlast.Stall(); bool r = false; for (int i = 0; i < 16; i++) r = st.Record(c.Item1, c.Item2); return r; }));
-    }
+    finally { NetworkServer.active = true; UnityEngine.Object.Destroy(client); }
+    I(j).Release(Skill2);
+  }
 }

@@ -160,21 +160,21 @@ namespace EntityStates
             System.Console.WriteLine("[game] " + gameObject.name + " jump " + characterMotor.jumpCount + "/" + characterBody.maxJumpCount + " at " + velocity.y.ToString("0.##") + " m/s");
         }
 
-        /// <summary>The four skill buttons, primary first.</summary>
+        /// <summary>The four skill buttons, primary first; a skill is performed only while its button is down.</summary>
         protected virtual void PerformInputs()
         {
             if (!inputBank || !skillLocator) return;
-            PerformSkill(skillLocator.primary, ref inputBank.skill1);
-            PerformSkill(skillLocator.secondary, ref inputBank.skill2);
-            PerformSkill(skillLocator.utility, ref inputBank.skill3);
-            PerformSkill(skillLocator.special, ref inputBank.skill4);
+            if (inputBank.skill1.down) PerformSkill(skillLocator.primary, ref inputBank.skill1);
+            if (inputBank.skill2.down) PerformSkill(skillLocator.secondary, ref inputBank.skill2);
+            if (inputBank.skill3.down) PerformSkill(skillLocator.utility, ref inputBank.skill3);
+            if (inputBank.skill4.down) PerformSkill(skillLocator.special, ref inputBank.skill4);
         }
 
-        /// <summary>Fires the slot's skill while its button is down; a must-key-press skill fires once per
-        /// press (the press is claimed by the activation).</summary>
+        /// <summary>Fires the slot's skill; a must-key-press skill fires once per press (the press is
+        /// claimed by the activation).</summary>
         protected virtual void PerformSkill(GenericSkill slot, ref InputBankTest.ButtonState buttonState)
         {
-            if (!slot || !slot.skillDef || !buttonState.down) return;
+            if (!slot || !slot.skillDef) return;
             if (slot.skillDef.mustKeyPress && buttonState.hasPressBeenClaimed) return;
             if (!CanExecuteSkill(slot)) return;
             if (slot.ExecuteIfReady()) buttonState.hasPressBeenClaimed = true;
