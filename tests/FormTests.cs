@@ -43,7 +43,7 @@ public class FormTests
     int t = 3;
     while (t < 30 && Body(j) is DodgeRoll) { Ticks(1); t++; }
     IsType<RollLeap>(Body(j)); InRange(t, 15, 17);
-    True(j.characterMotor.velocity.y > 0f && Flat(j) > j.moveSpeed); Run(1.5f); IsType<JakMain>(Body(j)); Run(4f);
+    True(j.characterMotor.velocity.y > 0f && Flat(j) > j.moveSpeed); Ticks(10); IsType<RollLeap>(Body(j)); Run(1.5f); IsType<JakMain>(Body(j)); Run(4f);
     I(j).Tap(Skill3);
     Ticks(26); IsType<DodgeRoll>(Body(j)); Ticks(2); IsType<JakMain>(Body(j));
   }
@@ -160,6 +160,7 @@ public class FormTests
     True(JakBlast.Impacts(true, -1.5f, 0f, 60f)); True(JakBlast.Impacts(true, 0f, 0f, 4f)); float x = 0f, y = -60f, z = 0f;
     True(JakBlast.Slide(ref x, ref y, ref z, 0f, 1f, 0f));
     Equal(60f, new Vector3(x, y, z).magnitude, 2);
+    x = 10f; y = 0f; z = 10f; True(JakBlast.Slide(ref x, ref y, ref z, -1f, 0f, 0f)); True(x < 0f && z > 0f); // turned off the wall
     False(new JakBlast.Stall().Record(0f, true));
     Equal(new[] { true, false, true }, new[] { (0.4f, true), (0.4f, false), (0.04f, false) }.Select(c =>
     { var st = new JakBlast.Stall(); bool r = false; for (int i = 0; i < 16; i++) r = st.Record(c.Item1, c.Item2); return r; }));
