@@ -105,6 +105,15 @@ static class Program
     static string State(CharacterBody body, string machine) =>
         EntityStateMachine.FindByCustomName(body.gameObject, machine).state?.GetType().Name ?? "none";
 
+    // What the model's animator plays on its override layers, and the clip the face follows.
+    static string Pose(CharacterBody jak)
+    {
+        var model = jak.modelLocator.modelTransform;
+        var animator = model.GetComponent<Animator>();
+        string Clip(string layer) => animator.GetCurrentAnimatorClipInfo(animator.GetLayerIndex(layer)).Select(c => c.clip.name).FirstOrDefault() ?? "-";
+        return $"gesture {Clip("Gesture, Override")}, full body {Clip("FullBody, Override")}, face follows {model.GetComponent<JakFace>().CurrentClip}";
+    }
+
     static void Hold(CharacterBody jak, Button button, float seconds)
     {
         jak.inputBank.Hold(button);
@@ -206,7 +215,7 @@ static class Program
         {
             PlayerLoop.Tick();
         }
-        System.Console.WriteLine($"  while held: body {State(jak, "Body")}, weapon {State(jak, "Weapon")}");
+        System.Console.WriteLine($"  while held: body {State(jak, "Body")}, weapon {State(jak, "Weapon")}; {Pose(jak)}");
         jak.inputBank.Release(button);
         PlayerLoop.Run(1f);
         Health(second ? new[] { jak, enemy, other } : new[] { jak, enemy });
@@ -222,7 +231,7 @@ static class Program
         Aim(jak, near);
         jak.inputBank.Hold(Button.Skill2);
         PlayerLoop.Run(1f);
-        System.Console.WriteLine($"  charging: weapon {State(jak, "Weapon")}");
+        System.Console.WriteLine($"  charging: weapon {State(jak, "Weapon")}; {Pose(jak)}");
         jak.inputBank.Release(Button.Skill2);
         PlayerLoop.Run(0.2f);
         System.Console.WriteLine($"  released: weapon {State(jak, "Weapon")}");
@@ -307,11 +316,15 @@ static class Program
         for (int step = 0; step < 3; step++)
         {
             jak.inputBank.Tap(Button.Skill1);
-            PlayerLoop.Run(0.8f);
+            PlayerLoop.Run(0.2f);
+            System.Console.WriteLine($"  claw step {step + 1}: {Pose(jak)}");
+            PlayerLoop.Run(0.6f);
         }
         Health(jak, enemy, far);
         jak.inputBank.Tap(Button.Skill2);
-        PlayerLoop.Run(2.5f);
+        PlayerLoop.Run(0.3f);
+        System.Console.WriteLine($"  bomb: {Pose(jak)}");
+        PlayerLoop.Run(2.2f);
         System.Console.WriteLine($"  bomb: secondary stock {skills.secondary.stock}");
         Health(jak, enemy, far);
         var target = SpawnEnemy(jak, 12f);
