@@ -151,6 +151,8 @@ static class Program
             if (!display) continue;
             var clip = display.GetCurrentAnimatorClipInfo(0).FirstOrDefault().clip;
             string now = clip ? clip.name : "none";
+            var light = slot.displayInstance.GetComponentInChildren<Light>();
+            now += light && light.intensity > 0f ? ", with the dark light" : "";
             if (now != last) System.Console.WriteLine($"  {Time.time:0.00}s display plays {now}");
             last = now;
         }
