@@ -91,12 +91,9 @@ namespace BepInEx.Logging
             LogEvent?.Invoke(level, text);
         }
 
-        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
         public void LogInfo(object data) => Log(LogLevel.Info, data);
-        public void LogDebug(object data) => Log(LogLevel.Debug, data);
     }
 
     /// <summary>The log: every source's lines go to the console (and to <see cref="Lines"/>).</summary>
@@ -127,7 +124,6 @@ namespace BepInEx.Bootstrap
     {
         private static readonly Dictionary<string, PluginInfo> pluginInfos = new Dictionary<string, PluginInfo>();
         private static readonly ManualLogSource log = Logger.CreateLogSource("BepInEx");
-        public static IReadOnlyDictionary<string, PluginInfo> PluginInfos => pluginInfos;
         public static GameObject ManagerObject { get; private set; }
 
         /// <summary>Marks a plug-in GUID as present without a class (libraries such as R2API).</summary>

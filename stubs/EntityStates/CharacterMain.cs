@@ -16,7 +16,6 @@ namespace EntityStates
         public const string forwardSpeed = "forwardSpeed";
         public const string rightSpeed = "rightSpeed";
         public const string upSpeed = "upSpeed";
-        public const string aimWeight = "aimWeight";
     }
 
     /// <summary>Which of the main states' animator parameters the model's controller declares.</summary>

@@ -19,7 +19,6 @@ namespace EntityStates
         [SerializeField] private string _typeName;
 
         public SerializableEntityStateType(Type stateType) { _typeName = stateType == null ? null : stateType.AssemblyQualifiedName; }
-        public SerializableEntityStateType(string typeName) { _typeName = typeName; }
 
         public string typeName { get => _typeName; set => _typeName = value; }
 
@@ -43,22 +42,9 @@ namespace EntityStates
         public override string ToString() => stateType != null ? stateType.Name : "(none)";
     }
 
-    /// <summary>Makes state instances from their types; content packs add their state types here.</summary>
+    /// <summary>Makes state instances from their types.</summary>
     public static partial class EntityStateCatalog
     {
-        private static readonly HashSet<Type> registered = new HashSet<Type>();
-        public static IReadOnlyCollection<Type> stateTypes => registered;
-
-        public static void Register(IEnumerable<Type> types)
-        {
-            foreach (var type in types)
-            {
-                if (type == null || !typeof(EntityState).IsAssignableFrom(type))
-                    throw new ArgumentException("Not an entity state type: " + type);
-                registered.Add(type);
-            }
-        }
-
         public static EntityState InstantiateState(Type stateType)
         {
             if (stateType == null || !typeof(EntityState).IsAssignableFrom(stateType) || stateType.IsAbstract) return null;
@@ -128,7 +114,6 @@ namespace EntityStates
         protected HealthComponent healthComponent => outer ? outer.commonComponents.healthComponent : null;
         protected SkillLocator skillLocator => outer ? outer.commonComponents.skillLocator : null;
         protected ModelLocator modelLocator => outer ? outer.commonComponents.modelLocator : null;
-        protected Rigidbody rigidbody => outer ? outer.commonComponents.rigidbody : null;
 
         public virtual void OnEnter() { }
         public virtual void OnExit() { }
@@ -285,12 +270,8 @@ namespace EntityStates
         public GenericSkill activatorSkillSlot { get; set; }
 
         protected bool IsKeyDownAuthority() => SkillStateMethods.IsKeyDownAuthority(this, skillLocator, inputBank);
-        protected bool IsKeyJustPressedAuthority() => SkillStateMethods.IsKeyJustPressedAuthority(this, skillLocator, inputBank);
     }
 
     /// <summary>The do-nothing state (the Weapon machine's main state).</summary>
     public partial class Idle : EntityState { }
-
-    /// <summary>The state before a machine starts.</summary>
-    public partial class Uninitialized : EntityState { }
 }

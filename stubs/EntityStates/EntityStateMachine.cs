@@ -109,8 +109,6 @@ namespace RoR2
 
         public bool HasPendingState() => nextState != null;
 
-        public bool IsInMainState() => state != null && state.GetType() == mainStateType.stateType;
-
         /// <summary>Switches now: the running state hears of its successor, exits, then the new one enters.</summary>
         public void SetState(EntityState newState)
         {

@@ -43,14 +43,12 @@ namespace EntityStates
 
     public partial class ShockState : TimedReactionState
     {
-        public float shockDuration { get => duration; set => duration = value; }
         protected override string AnimationName => "Shock";
         public override InterruptPriority GetMinimumInterruptPriority() => InterruptPriority.Stun;
     }
 
     public partial class FrozenState : TimedReactionState
     {
-        public float freezeDuration { get => duration; set => duration = value; }
         protected override string AnimationName => "Frozen";
         public override InterruptPriority GetMinimumInterruptPriority() => InterruptPriority.Frozen;
     }
@@ -87,7 +85,7 @@ namespace EntityStates
 
 namespace RoR2
 {
-    /// <summary>Puts the target machine into a hurt, stun, shock or frozen state when told to.</summary>
+    /// <summary>Puts the target machine into a hurt or stun state when told to.</summary>
     public partial class SetStateOnHurt : MonoBehaviour, IOnTakeDamageServerReceiver
     {
         /// <summary>A stunning hit stuns for a second; any other hit of at least 15 % of full health makes it flinch.</summary>
@@ -103,7 +101,6 @@ namespace RoR2
         public SerializableEntityStateType hurtState = new SerializableEntityStateType(typeof(HurtState));
         public bool canBeHitStunned = true;
         public bool canBeStunned = true;
-        public bool canBeFrozen = true;
 
         private void Awake()
         {
@@ -130,18 +127,6 @@ namespace RoR2
         {
             if (!canBeStunned) return false;
             return Interrupt(new StunState { stunDuration = duration }, InterruptPriority.Stun);
-        }
-
-        public bool SetShock(float duration)
-        {
-            if (!canBeStunned) return false;
-            return Interrupt(new ShockState { shockDuration = duration }, InterruptPriority.Stun);
-        }
-
-        public bool SetFrozen(float duration)
-        {
-            if (!canBeFrozen) return false;
-            return Interrupt(new FrozenState { freezeDuration = duration }, InterruptPriority.Frozen);
         }
     }
 

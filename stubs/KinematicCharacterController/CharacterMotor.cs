@@ -59,8 +59,6 @@ namespace RoR2
             this.disableAirControlUntilCollision |= disableAirControlUntilCollision;
         }
 
-        public void AddDisplacement(Vector3 displacement) => transform.position += displacement;
-
         private void Step()
         {
             if (!this || !Motor || !isActiveAndEnabled) return;

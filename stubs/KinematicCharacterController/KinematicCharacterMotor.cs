@@ -7,7 +7,7 @@ using UnityEngine;
 
 namespace KinematicCharacterController
 {
-    public enum StepHandlingMethod { None, Standard, Extra }
+    public enum StepHandlingMethod { None, Standard }
 
     /// <summary>What the last ground probe found.</summary>
     public partial struct CharacterGroundingReport
@@ -65,7 +65,6 @@ namespace KinematicCharacterController
         public bool MustUnground() => mustUnground || mustUngroundTimer > 0f;
 
         public void SetPosition(Vector3 position, bool bypassInterpolation = true) => transform.position = position;
-        public void SetRotation(Quaternion rotation, bool bypassInterpolation = true) => transform.rotation = rotation;
 
         /// <summary>The direction along the surface that keeps the heading of <paramref name="direction"/>.</summary>
         public Vector3 GetDirectionTangentToSurface(Vector3 direction, Vector3 surfaceNormal)

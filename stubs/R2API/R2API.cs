@@ -25,7 +25,6 @@ namespace R2API
     {
         public const string PluginGUID = R2API.PluginGUID + ".prefab";
         private static readonly List<GameObject> networkPrefabs = new List<GameObject>();
-        public static IReadOnlyList<GameObject> NetworkedPrefabs => networkPrefabs;
 
         /// <summary>Copies a prefab (or live object) into a new prefab: kept inactive-as-prefab, never
         /// ticked; Instantiate makes live copies of it.</summary>
@@ -50,7 +49,6 @@ namespace R2API
         public const string PluginGUID = R2API.PluginGUID + ".language";
 
         public static void Add(string key, string value) => RoR2.Language.SetString(key, value);
-        public static void Add(string key, string value, string language) => RoR2.Language.SetString(key, value, language);
     }
 }
 
@@ -76,8 +74,5 @@ namespace RoR2
             if (token == null) return null;
             return tables.TryGetValue(currentLanguageName, out var table) && table.TryGetValue(token, out var text) ? text : token;
         }
-
-        public static bool IsTokenValid(string token) =>
-            token != null && tables.TryGetValue(currentLanguageName, out var table) && table.ContainsKey(token);
     }
 }

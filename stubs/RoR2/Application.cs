@@ -172,7 +172,6 @@ namespace RoR2.ConVar
         public readonly string name;
         protected BaseConVar(string name) { this.name = name; }
         public abstract string GetString();
-        public abstract void SetString(string newValue);
     }
 
     public partial class StringConVar : BaseConVar
@@ -180,7 +179,6 @@ namespace RoR2.ConVar
         private string value;
         public StringConVar(string name, string defaultValue) : base(name) { value = defaultValue; }
         public override string GetString() => value;
-        public override void SetString(string newValue) { value = newValue; }
     }
 }
 
@@ -224,13 +222,8 @@ namespace RoR2.UI
 
 namespace RoR2.Audio
 {
-    /// <summary>Plays a game sound at a point (namespace stand-in; the plug-in imports RoR2.Audio).</summary>
+    /// <summary>The game's point sound player (namespace stand-in; the plug-in imports RoR2.Audio).</summary>
     public static partial class PointSoundManager
     {
-        public static uint EmitSoundLocal(string soundString, Vector3 position)
-        {
-            System.Console.WriteLine($"[audio] game sound {soundString} at {position}");
-            return 1;
-        }
     }
 }

@@ -41,7 +41,6 @@ namespace RoR2
         public struct BulletHit
         {
             public Ray ray;
-            public Vector3 direction => ray.direction;
             public Vector3 point;
             public Vector3 surfaceNormal;
             public float distance;
@@ -290,8 +289,6 @@ namespace RoR2
         public Action<List<OverlapInfo>> modifyOverlapAttackResults;
 
         private readonly List<HealthComponent> ignoredHealthComponentList = new List<HealthComponent>();
-
-        public void ResetIgnoredHealthComponents() => ignoredHealthComponentList.Clear();
 
         /// <summary>Hits each enemy health component with a hurt box inside the group's hit boxes,
         /// once per attack; returns true if anything was hit.</summary>

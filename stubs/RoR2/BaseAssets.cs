@@ -281,7 +281,6 @@ namespace RoR2
     {
         /// <summary>The enemy body prefab the stand-in provides (a lemurian).</summary>
         public static GameObject EnemyBodyPrefab { get { RoR2Application.EnsureBooted(); return BaseAssets.lemurianBody; } }
-        public static GameObject CommandoBodyPrefab { get { RoR2Application.EnsureBooted(); return BaseAssets.commandoBody; } }
 
         /// <summary>Spawns a body from the prefab with its feet at the position, on the team, with a
         /// fresh master (and inventory); returns its CharacterBody.</summary>

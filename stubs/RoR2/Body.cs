@@ -67,10 +67,7 @@ namespace RoR2
         private CharacterMaster _master;
         public CharacterMaster master { get => _master; set { _master = value; RecalculateStats(); } }
         public Inventory inventory => _master ? _master.inventory : null;
-        public bool isPlayerControlled => _master && _master.playerControlled;
-        public bool hasEffectiveAuthority => Util.HasEffectiveAuthority(gameObject);
         public float outOfCombatStopwatch { get; private set; }
-        public bool outOfCombat => outOfCombatStopwatch >= 5f;
 
         private bool _isSprinting;
         public bool isSprinting
@@ -100,11 +97,6 @@ namespace RoR2
         }
 
         public Vector3 aimOrigin => aimOriginTransform ? aimOriginTransform.position : corePosition;
-
-        public float radius
-        {
-            get { var capsule = GetComponent<CapsuleCollider>(); return capsule ? capsule.radius : 1f; }
-        }
 
         // Buffs: a count per buff index plus the timers of timed buffs.
         private int[] buffs = Array.Empty<int>();
@@ -179,7 +171,6 @@ namespace RoR2
         public bool HasBuff(BuffIndex buffType) => GetBuffCount(buffType) > 0;
         public bool HasBuff(BuffDef buffDef) => buffDef && HasBuff(buffDef.buffIndex);
         public int GetBuffCount(BuffIndex buffType) => buffType >= 0 && (int)buffType < buffs.Length ? buffs[(int)buffType] : 0;
-        public int GetBuffCount(BuffDef buffDef) => buffDef ? GetBuffCount(buffDef.buffIndex) : 0;
 
         public void AddBuff(BuffIndex buffType)
         {
@@ -191,7 +182,6 @@ namespace RoR2
             System.Console.WriteLine($"[game] {name} gains buff {(def ? def.name : buffType.ToString())} (count {buffs[(int)buffType]})");
             RecalculateStats();
         }
-        public void AddBuff(BuffDef buffDef) { if (buffDef) AddBuff(buffDef.buffIndex); }
 
         public void RemoveBuff(BuffIndex buffType)
         {
@@ -201,7 +191,6 @@ namespace RoR2
             System.Console.WriteLine($"[game] {name} loses buff {(def ? def.name : buffType.ToString())} (count {buffs[(int)buffType]})");
             RecalculateStats();
         }
-        public void RemoveBuff(BuffDef buffDef) { if (buffDef) RemoveBuff(buffDef.buffIndex); }
 
         /// <summary>Adds the buff for the given seconds; a non-stacking buff only has its timer refreshed.</summary>
         public void AddTimedBuff(BuffIndex buffType, float duration)
@@ -218,7 +207,6 @@ namespace RoR2
             AddBuff(buffType);
             System.Console.WriteLine($"[game] {name}: buff {(def ? def.name : buffType.ToString())} timed for {duration:0.##} s");
         }
-        public void AddTimedBuff(BuffDef buffDef, float duration) { if (buffDef) AddTimedBuff(buffDef.buffIndex, duration); }
         /// <summary>The authority's request; this process is the server, so it applies directly.</summary>
         public void AddTimedBuffAuthority(BuffIndex buffType, float duration) => AddTimedBuff(buffType, duration);
 
@@ -247,18 +235,7 @@ namespace RoR2
     {
         private readonly Dictionary<ItemIndex, int> items = new Dictionary<ItemIndex, int>();
 
-        public void GiveItem(ItemIndex index, int count = 1)
-        {
-            if (index == ItemIndex.None || count <= 0) return;
-            items.TryGetValue(index, out int had);
-            items[index] = had + count;
-            var master = GetComponent<CharacterMaster>();
-            var body = master ? master.GetBody() : null;
-            if (body) body.RecalculateStats();
-        }
-        public void GiveItem(ItemDef def, int count = 1) { if (def) GiveItem(def.itemIndex, count); }
         public int GetItemCount(ItemIndex index) => items.TryGetValue(index, out int count) ? count : 0;
-        public int GetItemCountEffective(ItemIndex index) => GetItemCount(index);
         public int GetItemCountEffective(ItemDef def) => def ? GetItemCount(def.itemIndex) : 0;
     }
 
@@ -267,7 +244,6 @@ namespace RoR2
     {
         public GameObject bodyPrefab;
         public TeamIndex teamIndex = TeamIndex.Monster;
-        public bool playerControlled;
         public float level = 1f;
         private CharacterBody body;
 
@@ -277,17 +253,6 @@ namespace RoR2
         {
             inventory = GetComponent<Inventory>();
             if (!inventory) inventory = gameObject.AddComponent<Inventory>();
-        }
-
-        public CharacterBody GetBody() => body;
-        public GameObject GetBodyObject() => body ? body.gameObject : null;
-
-        /// <summary>Spawns the master's body prefab at the position on the master's team.</summary>
-        public CharacterBody SpawnBody(Vector3 position, Quaternion rotation)
-        {
-            if (!bodyPrefab) throw new InvalidOperationException(name + " has no body prefab.");
-            var instance = StandIn.SpawnBody(bodyPrefab, position, teamIndex, rotation, this);
-            return instance;
         }
 
         internal void AttachBody(CharacterBody value) { body = value; }

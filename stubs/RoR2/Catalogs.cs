@@ -56,7 +56,6 @@ namespace RoR2
     {
         private static readonly NamedCatalog<ItemDef> catalog = new NamedCatalog<ItemDef>();
         public static int itemCount => catalog.defs.Count;
-        public static IReadOnlyList<ItemDef> allItemDefs => catalog.defs;
         public static ItemIndex FindItemIndex(string name) => (ItemIndex)catalog.Find(name);
         public static ItemDef GetItemDef(ItemIndex index) => catalog.Get((int)index);
         internal static void Register(ItemDef def) { def.itemIndex = (ItemIndex)catalog.Add(def); }
@@ -95,8 +94,6 @@ namespace RoR2
     public static partial class BuffCatalog
     {
         private static readonly NamedCatalog<BuffDef> catalog = new NamedCatalog<BuffDef>();
-        public static int buffCount => catalog.defs.Count;
-        public static BuffIndex FindBuffIndex(string name) => (BuffIndex)catalog.Find(name);
         public static BuffDef GetBuffDef(BuffIndex index) => catalog.Get((int)index);
         internal static void Register(BuffDef def) { def.buffIndex = (BuffIndex)catalog.Add(def); }
         internal static void Clear() => catalog.Clear();
@@ -113,7 +110,6 @@ namespace RoR2
         public string mainEndingEscapeFailureFlavorToken;
         public Color primaryColor;
         public float desiredSortPosition;
-        public bool hidden;
     }
 
     /// <summary>The tree of unlockable/viewable things (the "new" markers in menus).</summary>
@@ -125,7 +121,6 @@ namespace RoR2
             public readonly bool isFolder;
             public readonly Node parent;
             public Node(string name, bool isFolder, Node parent = null) { this.name = name; this.isFolder = isFolder; this.parent = parent; }
-            public string fullName => parent == null ? "/" + name : parent.fullName + name + (isFolder ? "/" : "");
         }
     }
 
@@ -138,7 +133,6 @@ namespace RoR2
     public partial struct ItemDisplayRule
     {
         public ItemDisplayRuleType ruleType;
-        public GameObject followerPrefab;
         public AssetReferenceGameObject followerPrefabAddress;
         public string childName;
         public Vector3 localPos;
@@ -151,8 +145,6 @@ namespace RoR2
     public partial struct DisplayRuleGroup
     {
         public ItemDisplayRule[] rules;
-        public static readonly DisplayRuleGroup empty = new DisplayRuleGroup { rules = Array.Empty<ItemDisplayRule>() };
-        public bool isEmpty => rules == null || rules.Length == 0;
     }
 
     /// <summary>How a character shows each item/equipment/key item: rule groups keyed by the definition asset.</summary>
@@ -188,17 +180,6 @@ namespace RoR2
             runtimeValuesGenerated = true;
             System.Console.WriteLine($"[game] item display rule set {name}: {itemGroups.Count} items, {equipmentGroups.Count} equipment, {keyItemGroups.Count} key items");
         }
-
-        public DisplayRuleGroup FindDisplayRuleGroup(UnityEngine.Object keyAsset)
-        {
-            foreach (var group in keyAssetRuleGroups ?? Array.Empty<KeyAssetRuleGroup>())
-                if (group.keyAsset == keyAsset) return group.displayRuleGroup;
-            return DisplayRuleGroup.empty;
-        }
-
-        public DisplayRuleGroup GetItemDisplayRuleGroup(ItemIndex index) => itemGroups.TryGetValue(index, out var g) ? g : DisplayRuleGroup.empty;
-        public DisplayRuleGroup GetEquipmentDisplayRuleGroup(EquipmentIndex index) => equipmentGroups.TryGetValue(index, out var g) ? g : DisplayRuleGroup.empty;
-        public DisplayRuleGroup GetKeyItemDisplayRuleGroup(KeyItemIndex index) => keyItemGroups.TryGetValue(index, out var g) ? g : DisplayRuleGroup.empty;
     }
 
     /// <summary>The base game's own content (filled by RoR2Application.Boot in the stand-in).</summary>

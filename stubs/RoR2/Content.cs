@@ -16,8 +16,6 @@ namespace RoR2
     {
         private readonly List<T> items = new List<T>();
         public int Length => items.Count;
-        public int Count => items.Count;
-        public T this[int index] => items[index];
 
         public void Add(T[] newItems)
         {
@@ -29,7 +27,6 @@ namespace RoR2
             }
         }
 
-        public void Clear() => items.Clear();
         public void CopyFrom(NamedAssetCollection<T> other) { items.Clear(); items.AddRange(other.items); }
         public T[] ToArray() => items.ToArray();
         public IEnumerator<T> GetEnumerator() => items.GetEnumerator();
@@ -112,16 +109,9 @@ namespace RoR2.ContentManagement
 
         private static readonly List<ContentPack> packs = new List<ContentPack>();
         public static IReadOnlyList<ContentPack> allLoadedContentPacks => packs;
-        public static IEnumerable<GameObject> bodyPrefabs => packs.SelectMany(p => p.bodyPrefabs);
-        public static IEnumerable<GameObject> masterPrefabs => packs.SelectMany(p => p.masterPrefabs);
-        public static IEnumerable<SurvivorDef> survivorDefs => packs.SelectMany(p => p.survivorDefs);
-        public static IEnumerable<EffectDef> effectDefs => packs.SelectMany(p => p.effectDefs);
-        public static IEnumerable<GameObject> projectilePrefabs => packs.SelectMany(p => p.projectilePrefabs);
         public static bool loaded { get; private set; }
 
         internal static void ResetForBoot() { packs.Clear(); loaded = false; }
-
-        public static GameObject FindBodyPrefab(string name) => bodyPrefabs.FirstOrDefault(p => p && p.name == name);
 
         /// <summary>Runs every provider's LoadStaticContentAsync, then GenerateContentPackAsync, then
         /// FinalizeAsync (each step for all providers before the next), driving the enumerators one

@@ -39,14 +39,11 @@ namespace RoR2
         public DamageTypeCombo(DamageType type, DamageTypeExtended extended, DamageSource source)
         { damageType = type; damageTypeExtended = extended; damageSource = source; }
 
-        public static implicit operator DamageTypeCombo(DamageType type) => new DamageTypeCombo(type, DamageTypeExtended.Generic, DamageSource.NoneSpecified);
         public static DamageTypeCombo operator |(DamageTypeCombo a, DamageType b) { a.damageType |= b; return a; }
         public bool Has(DamageType type) => (damageType & type) != 0;
         public bool Equals(DamageTypeCombo other) => damageType == other.damageType && damageTypeExtended == other.damageTypeExtended && damageSource == other.damageSource;
         public override bool Equals(object obj) => obj is DamageTypeCombo other && Equals(other);
         public override int GetHashCode() => ((int)damageType * 397) ^ (int)damageTypeExtended ^ ((int)damageSource << 24);
-        public static bool operator ==(DamageTypeCombo a, DamageTypeCombo b) => a.Equals(b);
-        public static bool operator !=(DamageTypeCombo a, DamageTypeCombo b) => !a.Equals(b);
         public override string ToString() => damageType + "/" + damageSource;
     }
 
@@ -54,7 +51,6 @@ namespace RoR2
     [Serializable]
     public partial struct ProcChainMask
     {
-        public uint mask;
     }
 
     public enum AttackerFiltering { Default, AlwaysHit, NeverHitSelf, AlwaysHitSelf }

@@ -13,9 +13,6 @@ namespace RoR2
         public Vector3 start;
         public Quaternion rotation = Quaternion.identity;
         public float scale = 1f;
-        public Color32 color = new Color32(255, 255, 255, 255);
-        public float genericFloat;
-        public uint genericUInt;
         public bool genericBool;
         public GameObject rootObject;
         public short modelChildIndex = -1;
@@ -28,12 +25,6 @@ namespace RoR2
             rootObject = newRootObject;
             var locator = ModelChildLocator(newRootObject);
             modelChildIndex = (short)(locator ? locator.FindChildIndex(childName) : -1);
-        }
-
-        public void SetChildLocatorTransformReference(GameObject newRootObject, int childIndex)
-        {
-            rootObject = newRootObject;
-            modelChildIndex = (short)childIndex;
         }
 
         /// <summary>Attaches the effect to a hurt box: its body object and its index in the group.</summary>
@@ -50,14 +41,6 @@ namespace RoR2
             if (modelChildIndex == -1) return rootObject.transform;
             var locator = ModelChildLocator(rootObject);
             return locator ? locator.FindChild(modelChildIndex) : null;
-        }
-
-        public HurtBox ResolveHurtBoxReference()
-        {
-            if (!rootObject) return null;
-            var locator = rootObject.GetComponent<ModelLocator>();
-            var group = locator && locator.modelTransform ? locator.modelTransform.GetComponent<HurtBoxGroup>() : null;
-            return group && modelChildIndex >= 0 && modelChildIndex < group.hurtBoxes.Length ? group.hurtBoxes[modelChildIndex] : null;
         }
 
         private static ChildLocator ModelChildLocator(GameObject root)
@@ -101,10 +84,6 @@ namespace RoR2
     public partial class EffectDef
     {
         public GameObject prefab;
-        public int index = -1;
-        public string prefabName => prefab ? prefab.name : null;
-        public EffectComponent prefabEffectComponent => prefab ? prefab.GetComponent<EffectComponent>() : null;
-        public VFXAttributes prefabVfxAttributes => prefab ? prefab.GetComponent<VFXAttributes>() : null;
 
         public EffectDef() { }
         public EffectDef(GameObject prefab) { this.prefab = prefab; }

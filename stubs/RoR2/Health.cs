@@ -17,9 +17,7 @@ namespace RoR2
         public bool alive => health > 0f || !started;
         public float fullHealth => body ? body.maxHealth : health;
         public float fullShield => body ? body.maxShield : 0f;
-        public float fullCombinedHealth => fullHealth + fullShield;
         public float combinedHealth => health + shield + barrier;
-        public float combinedHealthFraction => fullCombinedHealth > 0f ? combinedHealth / fullCombinedHealth : 0f;
         public float lastHitTime { get; private set; } = float.NegativeInfinity;
         public GameObject lastHitAttacker { get; private set; }
         private bool started;
@@ -89,14 +87,6 @@ namespace RoR2
                 GlobalEventManager.CharacterDeath(report);
             }
         }
-
-        public float Heal(float amount)
-        {
-            if (!alive || amount <= 0f) return 0f;
-            float before = health;
-            health = Mathf.Min(fullHealth, health + amount);
-            return health - before;
-        }
     }
 
     /// <summary>Points at the body's model (a child object).</summary>
@@ -105,8 +95,6 @@ namespace RoR2
         [SerializeField] private Transform _modelTransform;
         public Transform modelBaseTransform;
         public bool normalizeToFloor;
-        public bool autoUpdateModelTransform = true;
-        public bool dontDetatchFromParent = true;
         public event Action<Transform> onModelChanged;
 
         public Transform modelTransform

@@ -8,12 +8,11 @@ namespace RoR2
 {
     public partial class HurtBox : MonoBehaviour
     {
-        public enum DamageModifier { Normal, SniperTarget, Weak, Barrier }
+        public enum DamageModifier { Normal, SniperTarget, Weak }
 
         public HealthComponent healthComponent;
         public HurtBoxGroup hurtBoxGroup;
         public bool isBullseye;
-        public bool isSniperTarget;
         public DamageModifier damageModifier;
         public short indexInGroup = -1;
         private Collider _collider;

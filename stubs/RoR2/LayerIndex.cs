@@ -12,21 +12,16 @@ namespace RoR2
         public LayerMask mask => intVal >= 0 ? (LayerMask)(1 << intVal) : (LayerMask)0;
 
         public static readonly LayerIndex defaultLayer = new LayerIndex(0);
-        public static readonly LayerIndex ignoreRaycast = new LayerIndex(2);
         public static readonly LayerIndex water = new LayerIndex(4);
-        public static readonly LayerIndex ui = new LayerIndex(5);
         /// <summary>Character body capsules.</summary>
         public static readonly LayerIndex body = new LayerIndex(8);
-        public static readonly LayerIndex debris = new LayerIndex(9);
         /// <summary>Hurt boxes: the colliders attacks look for.</summary>
         public static readonly LayerIndex entityPrecise = new LayerIndex(10);
         /// <summary>Level geometry: ground and walls.</summary>
         public static readonly LayerIndex world = new LayerIndex(11);
-        public static readonly LayerIndex projectile = new LayerIndex(14);
 
         public static class CommonMasks
         {
-            public static readonly LayerMask bullet = world.mask | entityPrecise.mask;
             public static readonly LayerMask characterBodiesOrDefault = body.mask | defaultLayer.mask;
         }
 
@@ -42,8 +37,5 @@ namespace RoR2
         public readonly int intVal;
         public QosChannelIndex(int value) { intVal = value; }
         public static readonly QosChannelIndex defaultReliable = new QosChannelIndex(0);
-        public static readonly QosChannelIndex characterTransformUnreliable = new QosChannelIndex(1);
-        public static readonly QosChannelIndex time = new QosChannelIndex(2);
-        public static readonly QosChannelIndex chat = new QosChannelIndex(3);
     }
 }

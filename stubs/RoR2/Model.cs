@@ -15,9 +15,6 @@ namespace RoR2
         {
             public Renderer renderer;
             public Material defaultMaterial;
-            public ShadowCastingMode defaultShadowCastingMode;
-            public bool ignoreOverlays;
-            public bool hideOnDeath;
         }
 
         public CharacterBody body;
@@ -26,7 +23,6 @@ namespace RoR2
         public VisibilityLevel visibility = VisibilityLevel.Visible;
         public int invisibilityCount;
         public bool forceUpdate;
-        public bool autoPopulateLightInfos = true;
         public int updateCount { get; private set; }
 
         private void Awake()
@@ -61,7 +57,6 @@ namespace RoR2
         }
 
         public NameTransformPair[] transformPairs = Array.Empty<NameTransformPair>();
-        public int Count => transformPairs.Length;
 
         public int FindChildIndex(string childName)
         {
@@ -70,28 +65,13 @@ namespace RoR2
             return -1;
         }
 
-        public int FindChildIndex(Transform childTransform)
-        {
-            for (int i = 0; i < transformPairs.Length; i++)
-                if (transformPairs[i].transform == childTransform) return i;
-            return -1;
-        }
-
         public Transform FindChild(string childName) => FindChild(FindChildIndex(childName));
         public Transform FindChild(int childIndex) => childIndex >= 0 && childIndex < transformPairs.Length ? transformPairs[childIndex].transform : null;
-        public GameObject FindChildGameObject(string childName) { var t = FindChild(childName); return t ? t.gameObject : null; }
     }
 
-    /// <summary>Applies a skin by index and tells listeners.</summary>
+    /// <summary>The skin controller: listeners hear of each applied skin (none is applied in the stand-in).</summary>
     public partial class ModelSkinController : MonoBehaviour
     {
-        public int currentSkinIndex { get; private set; } = -1;
-        public event Action<int> onSkinApplied;
-
-        public void ApplySkin(int skinIndex)
-        {
-            currentSkinIndex = skinIndex;
-            onSkinApplied?.Invoke(skinIndex);
-        }
+        public event Action<int> onSkinApplied { add { } remove { } }
     }
 }

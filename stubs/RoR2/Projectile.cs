@@ -13,7 +13,6 @@ namespace RoR2.Projectile
         public bool doNotPerformImpactOnCollision;
         public float procCoefficient = 1f;
         public string startSound = "";
-        public GameObject ghostPrefab;
         public ProcChainMask procChainMask;
         public GameObject owner;
         public TeamFilter teamFilter { get; private set; }
@@ -55,7 +54,6 @@ namespace RoR2.Projectile
         public Vector3 position;
         public Quaternion rotation;
         public GameObject owner;
-        public GameObject target;
         public float damage;
         public bool crit;
         public float force;

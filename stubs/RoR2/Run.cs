@@ -1,5 +1,5 @@
-// Stand-in for the host: the game's run — its fixed-time clock (FixedTimeStamp), the current
-// run instance and stage counter.
+// Stand-in for the host: the game's run — its fixed-time clock (FixedTimeStamp) and the current
+// run instance.
 using System;
 using UnityEngine;
 using UnityEngine.Networking;
@@ -9,7 +9,6 @@ namespace RoR2
     public partial class Run : MonoBehaviour
     {
         public static Run instance { get; private set; }
-        public int stageClearCount;
         /// <summary>Run time: the fixed time since the run began.</summary>
         public float fixedTime => Time.fixedTime - startTime;
         private float startTime;
@@ -26,28 +25,11 @@ namespace RoR2
 
             private static float tNow => instance ? instance.fixedTime : Time.fixedTime;
             public static FixedTimeStamp now => new FixedTimeStamp(tNow);
-            public static readonly FixedTimeStamp zero = new FixedTimeStamp(0f);
-            public static readonly FixedTimeStamp positiveInfinity = new FixedTimeStamp(float.PositiveInfinity);
             public static readonly FixedTimeStamp negativeInfinity = new FixedTimeStamp(float.NegativeInfinity);
 
-            public float timeUntil => t - tNow;
             public float timeSince => tNow - t;
-            public float timeUntilClamped => Mathf.Max(timeUntil, 0f);
             public float timeSinceClamped => Mathf.Max(timeSince, 0f);
-            public bool hasPassed => t <= tNow;
-            public bool isInfinity => float.IsInfinity(t);
-            public bool isPositiveInfinity => float.IsPositiveInfinity(t);
-            public bool isNegativeInfinity => float.IsNegativeInfinity(t);
 
-            public static FixedTimeStamp operator +(FixedTimeStamp a, float b) => new FixedTimeStamp(a.t + b);
-            public static FixedTimeStamp operator -(FixedTimeStamp a, float b) => new FixedTimeStamp(a.t - b);
-            public static float operator -(FixedTimeStamp a, FixedTimeStamp b) => a.t - b.t;
-            public static bool operator <(FixedTimeStamp a, FixedTimeStamp b) => a.t < b.t;
-            public static bool operator >(FixedTimeStamp a, FixedTimeStamp b) => a.t > b.t;
-            public static bool operator <=(FixedTimeStamp a, FixedTimeStamp b) => a.t <= b.t;
-            public static bool operator >=(FixedTimeStamp a, FixedTimeStamp b) => a.t >= b.t;
-            public static bool operator ==(FixedTimeStamp a, FixedTimeStamp b) => a.t.Equals(b.t);
-            public static bool operator !=(FixedTimeStamp a, FixedTimeStamp b) => !a.t.Equals(b.t);
             public bool Equals(FixedTimeStamp other) => t.Equals(other.t);
             public override bool Equals(object obj) => obj is FixedTimeStamp other && Equals(other);
             public override int GetHashCode() => t.GetHashCode();

@@ -5,18 +5,15 @@ using UnityEngine;
 
 namespace RoR2
 {
-    public enum TeamIndex : sbyte { None = -1, Neutral = 0, Player = 1, Monster = 2, Lunar = 3, Void = 4, Count = 5 }
+    public enum TeamIndex : sbyte { None = -1, Neutral = 0, Player = 1, Monster = 2, Count = 5 }
 
     [Serializable]
     public partial struct TeamMask
     {
         public byte a;
-        public static readonly TeamMask none = default;
         public static readonly TeamMask all = new TeamMask { a = (1 << (int)TeamIndex.Count) - 1 };
-        public static readonly TeamMask allButNeutral = new TeamMask { a = (byte)(all.a & ~(1 << (int)TeamIndex.Neutral)) };
 
         public bool HasTeam(TeamIndex team) => team >= 0 && team < TeamIndex.Count && (a & (1 << (int)team)) != 0;
-        public void AddTeam(TeamIndex team) { if (team >= 0 && team < TeamIndex.Count) a |= (byte)(1 << (int)team); }
         public void RemoveTeam(TeamIndex team) { if (team >= 0 && team < TeamIndex.Count) a &= (byte)~(1 << (int)team); }
 
         /// <summary>Every team but the given one; neutral is an enemy of everybody.</summary>
@@ -53,7 +50,6 @@ namespace RoR2
     {
         [SerializeField] private TeamIndex _teamIndex = TeamIndex.None;
         public TeamIndex teamIndex { get => _teamIndex; set => _teamIndex = value; }
-        public TeamIndex teamIndexInternal { get => _teamIndex; set => _teamIndex = value; }
     }
 
     /// <summary>Whether a hit may land on the attacker's own team (never here, as in a normal run).</summary>
@@ -66,7 +62,5 @@ namespace RoR2
             var victimTeam = victim.body && victim.body.teamComponent ? victim.body.teamComponent.teamIndex : TeamComponent.GetObjectTeam(victim.gameObject);
             return friendlyFireEnabled || attackerTeam == TeamIndex.None || victimTeam != attackerTeam;
         }
-        public static bool ShouldSplashHitProceed(HealthComponent victim, TeamIndex attackerTeam)
-            => ShouldDirectHitProceed(victim, attackerTeam);
     }
 }

@@ -23,15 +23,9 @@ namespace RoR2
             return (uint)soundsPlayed;
         }
 
-        public static uint PlaySound(string soundString, GameObject gameObject, string rtpcName, float rtpcValue)
-            => PlaySound(soundString, gameObject);
-
         /// <summary>LookRotation that tolerates a zero vector (identity).</summary>
         public static Quaternion QuaternionSafeLookRotation(Vector3 forward)
             => forward.sqrMagnitude > Mathf.Epsilon ? Quaternion.LookRotation(forward) : Quaternion.identity;
-
-        public static Quaternion QuaternionSafeLookRotation(Vector3 forward, Vector3 upwards)
-            => forward.sqrMagnitude > Mathf.Epsilon ? Quaternion.LookRotation(forward, upwards) : Quaternion.identity;
 
         /// <summary>This process is the server: objects without a client authority are ours; otherwise the
         /// identity's authority decides.</summary>
@@ -42,9 +36,6 @@ namespace RoR2
             if (!identity) return NetworkServer.active;
             return NetworkServer.active || identity.hasAuthority;
         }
-
-        public static bool HasEffectiveAuthority(NetworkIdentity identity)
-            => identity && (NetworkServer.active || identity.hasAuthority);
 
         /// <summary>Rolls a percent chance (0-100), e.g. crit chance.</summary>
         public static bool CheckRoll(float percentChance, float luck = 0f, CharacterMaster effectOriginMaster = null)

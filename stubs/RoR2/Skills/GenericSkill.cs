@@ -12,7 +12,7 @@ namespace RoR2
 
     public partial class GenericSkill : MonoBehaviour
     {
-        public enum SkillOverridePriority { Default, Loadout, Upgrade, Replacement, Contextual, Network }
+        public enum SkillOverridePriority { Default, Loadout, Upgrade, Replacement, Contextual }
 
         /// <summary>One installed override; each keeps its own stock and recharge (its "pool").</summary>
         public partial class SkillOverride
@@ -31,7 +31,6 @@ namespace RoR2
 
         public string skillName;
         [SerializeField] private SkillFamily _skillFamily = null;
-        public bool hideInCharacterSelect;
         /// <summary>Extra charges from items, added to every skill def's max stock.</summary>
         public int bonusStockFromBody;
         public float cooldownScale = 1f;
@@ -46,7 +45,6 @@ namespace RoR2
         public int baseStock;
         public float baseRechargeStopwatch;
 
-        public SkillFamily skillFamily => _skillFamily;
         public SkillDef baseSkill { get { Init(); return _baseSkill; } }
         public SkillDef skillDef { get { Init(); return _skillDef; } }
         public BaseSkillInstanceData skillInstanceData { get; set; }
@@ -79,10 +77,8 @@ namespace RoR2
         public int maxStock => skillDef ? skillDef.GetMaxStock(this) + bonusStockFromBody : 0;
         public int GetBaseMaxStock() => baseSkill ? baseSkill.GetMaxStock(this) + bonusStockFromBody : 0;
         public float finalRechargeInterval => skillDef ? Mathf.Max(0f, skillDef.GetRechargeInterval(this) * cooldownScale) : 0f;
-        public float baseRechargeInterval => skillDef ? skillDef.baseRechargeInterval : 0f;
         public float cooldownRemaining => stock >= maxStock ? 0f : Mathf.Max(0f, finalRechargeInterval - rechargeStopwatch);
         public int rechargeStock => skillDef ? skillDef.GetRechargeStock(this) : 1;
-        public bool isReady => skillDef && skillDef.IsReady(this);
 
         private void Awake()
         {
@@ -208,20 +204,7 @@ namespace RoR2
             if (skillDef && skillDef.resetCooldownTimerOnUse) rechargeStopwatch = 0f;
         }
 
-        public void AddOneStock()
-        {
-            if (skillDef && skillDef.dontAllowPastMaxStocks && stock >= maxStock) return;
-            stock++;
-        }
-
-        public void Reset()
-        {
-            stock = maxStock;
-            rechargeStopwatch = 0f;
-        }
-
         public bool CanExecute() => skillDef && skillDef.CanExecute(this);
-        public bool IsReady() => skillDef && skillDef.IsReady(this);
 
         public bool ExecuteIfReady()
         {
@@ -240,7 +223,6 @@ namespace RoR2
             public bool enabled;
             public string skillNameToken;
             public string skillDescriptionToken;
-            public string keywordToken;
             public Sprite icon;
         }
 
@@ -252,13 +234,6 @@ namespace RoR2
 
         public GenericSkill[] allSkills => GetComponents<GenericSkill>();
 
-        public GenericSkill FindSkill(string skillName)
-        {
-            foreach (var skill in allSkills)
-                if (skill.skillName == skillName) return skill;
-            return null;
-        }
-
         public SkillSlot FindSkillSlot(GenericSkill skill)
         {
             if (!skill) return SkillSlot.None;
@@ -269,29 +244,12 @@ namespace RoR2
             return SkillSlot.None;
         }
 
-        public GenericSkill GetSkill(SkillSlot slot)
-        {
-            switch (slot)
-            {
-                case SkillSlot.Primary: return primary;
-                case SkillSlot.Secondary: return secondary;
-                case SkillSlot.Utility: return utility;
-                case SkillSlot.Special: return special;
-                default: return null;
-            }
-        }
-
         public int GetSkillSlotIndex(GenericSkill skill) => Array.IndexOf(allSkills, skill);
 
         public GenericSkill GetSkillAtIndex(int index)
         {
             var skills = allSkills;
             return index >= 0 && index < skills.Length ? skills[index] : null;
-        }
-
-        public void ResetSkills()
-        {
-            foreach (var skill in allSkills) skill.Reset();
         }
     }
 }

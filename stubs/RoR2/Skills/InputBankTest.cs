@@ -16,7 +16,6 @@ namespace RoR2
             public bool hasPressBeenClaimed;
 
             public bool justPressed => down && !wasDown;
-            public bool justReleased => !down && wasDown;
 
             public void PushState(bool newState)
             {
@@ -27,7 +26,7 @@ namespace RoR2
         }
 
         /// <summary>Stand-in only: the buttons the host can hold.</summary>
-        public enum Button { Jump, Skill1, Skill2, Skill3, Skill4, Sprint, Interact, ActivateEquipment }
+        public enum Button { Jump, Skill1, Skill2, Skill3, Skill4, Sprint, Interact }
 
         public ButtonState jump;
         public ButtonState skill1;
@@ -71,9 +70,6 @@ namespace RoR2
         public void Release(Button button) => held[(int)button] = false;
         /// <summary>Stand-in only: presses a button for exactly one fixed step.</summary>
         public void Tap(Button button) => tapped[(int)button] = true;
-        public void ReleaseAll() { Array.Clear(held, 0, held.Length); Array.Clear(tapped, 0, tapped.Length); }
-
-        public bool IsHeld(Button button) => held[(int)button];
 
         public ref ButtonState GetButton(Button button)
         {

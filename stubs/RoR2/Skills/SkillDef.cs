@@ -33,7 +33,6 @@ namespace RoR2.Skills
         public bool isCombatSkill = true;
         public bool cancelSprintingOnActivation = true;
         public bool forceSprintDuringState;
-        public bool canceledFromSprinting;
         /// <summary>The button must be pressed again for each activation; holding does not repeat it.</summary>
         public bool mustKeyPress;
         /// <summary>The skill's state reports the activation to the body itself (e.g. on release).</summary>
