@@ -15,7 +15,6 @@ namespace UnityEngine
         public bool loop;
         public int shortNameHash;
         public int fullPathHash;
-        public int nameHash => fullPathHash;
         public bool IsName(string name) { int hash = Animator.StringToHash(name); return hash == shortNameHash || hash == fullPathHash; }
     }
 
@@ -129,7 +128,6 @@ namespace UnityEngine
 
         public int GetLayerIndex(string layerName) => Array.FindIndex(Runs, r => r.Layer.name == layerName);
         public float GetLayerWeight(int layerIndex) => layerIndex >= 0 && layerIndex < Runs.Length ? Runs[layerIndex].Weight : 0f;
-        public void SetLayerWeight(int layerIndex, float weight) { if (layerIndex >= 0 && layerIndex < Runs.Length) Runs[layerIndex].Weight = weight; }
 
         // ---- parameters ----
 

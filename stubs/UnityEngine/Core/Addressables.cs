@@ -8,7 +8,7 @@ using UnityEngine.ResourceManagement.AsyncOperations;
 
 namespace UnityEngine.ResourceManagement.AsyncOperations
 {
-    public enum AsyncOperationStatus { None = 0, Succeeded = 1, Failed = 2 }
+    public enum AsyncOperationStatus { Succeeded = 1, Failed = 2 }
 
     internal sealed class AddressableOperation
     {
@@ -31,44 +31,14 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
         internal AddressableOperation m_Op;
         internal AsyncOperationHandle(AddressableOperation op) { m_Op = op; }
 
-        public bool IsValid() => m_Op != null;
         public bool IsDone => m_Op == null || m_Op.done;
-        public AsyncOperationStatus Status => m_Op?.status ?? AsyncOperationStatus.None;
-        public float PercentComplete => IsDone ? 1f : 0f;
-        public Exception OperationException => m_Op?.exception;
         public TObject Result => m_Op != null && m_Op.result is TObject t ? t : default;
-        public TObject WaitForCompletion() => Result;
-        public event Action<AsyncOperationHandle<TObject>> Completed
-        {
-            add
-            {
-                if (m_Op == null) return;
-                var self = this;
-                if (m_Op.done) value?.Invoke(self); else m_Op.completed += _ => value?.Invoke(self);
-            }
-            remove { }
-        }
         object IEnumerator.Current => null;
         bool IEnumerator.MoveNext() => !IsDone;
         void IEnumerator.Reset() { }
         public bool Equals(AsyncOperationHandle<TObject> other) => ReferenceEquals(m_Op, other.m_Op);
         public override bool Equals(object obj) => obj is AsyncOperationHandle<TObject> h && Equals(h);
         public override int GetHashCode() => m_Op?.GetHashCode() ?? 0;
-        public static implicit operator AsyncOperationHandle(AsyncOperationHandle<TObject> h) => new AsyncOperationHandle(h.m_Op);
-    }
-
-    public partial struct AsyncOperationHandle : IEnumerator
-    {
-        internal AddressableOperation m_Op;
-        internal AsyncOperationHandle(AddressableOperation op) { m_Op = op; }
-        public bool IsValid() => m_Op != null;
-        public bool IsDone => m_Op == null || m_Op.done;
-        public AsyncOperationStatus Status => m_Op?.status ?? AsyncOperationStatus.None;
-        public object Result => m_Op?.result;
-        public Exception OperationException => m_Op?.exception;
-        object IEnumerator.Current => null;
-        bool IEnumerator.MoveNext() => !IsDone;
-        void IEnumerator.Reset() { }
     }
 }
 
@@ -79,16 +49,8 @@ namespace UnityEngine.AddressableAssets
         static readonly Dictionary<string, Func<Object>> s_Factories = new Dictionary<string, Func<Object>>(StringComparer.Ordinal);
         static readonly Dictionary<string, Object> s_Loaded = new Dictionary<string, Object>(StringComparer.Ordinal);
 
-        /// <summary>Stand-in only: makes `key` loadable; the factory runs on the first load and its asset is kept.</summary>
-        public static void Register(string key, Func<Object> factory)
-        {
-            s_Factories[key] = factory ?? throw new ArgumentNullException(nameof(factory));
-            s_Loaded.Remove(key);
-        }
         /// <summary>Stand-in only: makes `key` load this asset.</summary>
         public static void Register(string key, Object asset) { s_Factories[key] = () => asset; s_Loaded[key] = asset; }
-        /// <summary>Stand-in only: whether `key` is registered.</summary>
-        public static bool IsRegistered(string key) => key != null && s_Factories.ContainsKey(key);
 
         /// <summary>Stand-in only: the asset for `key` (loading it on first use), or null when unknown.</summary>
         public static Object Resolve(string key)
@@ -125,10 +87,6 @@ namespace UnityEngine.AddressableAssets
             catch (Exception e) { Debug.LogException(e); op.Finish(null, e); }
             return new AsyncOperationHandle<TObject>(op);
         }
-
-        public static void Release<TObject>(AsyncOperationHandle<TObject> handle) { }
-        public static void Release(AsyncOperationHandle handle) { }
-        public static void Release<TObject>(TObject obj) { }
     }
 
     public partial class InvalidKeyException : Exception
@@ -142,10 +100,7 @@ namespace UnityEngine.AddressableAssets
         [SerializeField] string m_AssetGUID = "";
         public AssetReference() { }
         public AssetReference(string guid) { m_AssetGUID = guid ?? ""; }
-        public string AssetGUID => m_AssetGUID;
         public virtual object RuntimeKey => m_AssetGUID;
-        public virtual bool RuntimeKeyIsValid() => !string.IsNullOrEmpty(m_AssetGUID);
-        public AsyncOperationHandle<TObject> LoadAssetAsync<TObject>() => Addressables.LoadAssetAsync<TObject>(RuntimeKey);
         public override string ToString() => "[" + m_AssetGUID + "]";
     }
 
@@ -153,7 +108,6 @@ namespace UnityEngine.AddressableAssets
     public partial class AssetReferenceT<TObject> : AssetReference where TObject : Object
     {
         public AssetReferenceT(string guid) : base(guid) { }
-        public AsyncOperationHandle<TObject> LoadAssetAsync() => LoadAssetAsync<TObject>();
     }
 
     [Serializable]

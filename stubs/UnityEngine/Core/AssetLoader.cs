@@ -237,11 +237,6 @@ namespace UnityEngine
             using (JsonDocument doc = JsonDocument.Parse(json, Options))
                 return ReadValue(doc.RootElement, type, new Ctx { asset = "json" });
         }
-        internal static void FromJsonOverwrite(string json, object target)
-        {
-            using (JsonDocument doc = JsonDocument.Parse(json, Options))
-                Fill(target, doc.RootElement, new Ctx { asset = "json" }, skipType: false);
-        }
 
         static readonly Dictionary<Type, Dictionary<string, FieldInfo>> s_Fields = new Dictionary<Type, Dictionary<string, FieldInfo>>();
         static Dictionary<string, FieldInfo> FieldsOf(Type type)

@@ -13,14 +13,6 @@ namespace UnityEngine
         internal bool m_IsDone;
         Action<AsyncOperation> m_Completed;
         public bool isDone => m_IsDone;
-        public float progress => m_IsDone ? 1f : 0f;
-        public int priority { get; set; }
-        public bool allowSceneActivation { get; set; } = true;
-        public event Action<AsyncOperation> completed
-        {
-            add { if (m_IsDone) value?.Invoke(this); else m_Completed += value; }
-            remove { m_Completed -= value; }
-        }
         internal void Complete()
         {
             if (m_IsDone) return;
@@ -34,7 +26,6 @@ namespace UnityEngine
     {
         internal byte[] m_Bytes = new byte[0];
         public TextAsset() { }
-        public TextAsset(string text) { m_Bytes = Encoding.UTF8.GetBytes(text ?? ""); }
         internal TextAsset(byte[] bytes, string name) { m_Bytes = bytes ?? new byte[0]; m_Name = name; }
         public byte[] bytes => (byte[])m_Bytes.Clone();
         public string text
@@ -45,19 +36,12 @@ namespace UnityEngine
                 return Encoding.UTF8.GetString(m_Bytes, start, m_Bytes.Length - start);
             }
         }
-        public long dataSize => m_Bytes.Length;
         public override string ToString() => text;
     }
 
     public partial class AssetBundleCreateRequest : AsyncOperation
     {
         public AssetBundle assetBundle { get; internal set; }
-    }
-
-    public partial class AssetBundleRequest : AsyncOperation
-    {
-        public Object asset { get; internal set; }
-        public Object[] allAssets => asset ? new[] { asset } : new Object[0];
     }
 
     /// <summary>
@@ -99,8 +83,6 @@ namespace UnityEngine
             return request;
         }
 
-        public static AssetBundle[] GetAllLoadedAssetBundles() => s_Open.Where(b => b).ToArray();
-
         /// <summary>The file in the folder for an asset name, or null.</summary>
         internal string FindFile(string name)
         {
@@ -118,32 +100,12 @@ namespace UnityEngine
             return null;
         }
 
-        public bool Contains(string name) => FindFile(name) != null;
-        public string[] GetAllAssetNames() => Directory.GetFiles(m_Folder).Select(f => Path.GetFileName(f).ToLowerInvariant()).ToArray();
-
         public T LoadAsset<T>(string name) where T : Object => LoadAsset(name, typeof(T)) as T;
-        public Object LoadAsset(string name) => LoadAsset(name, typeof(Object));
         public Object LoadAsset(string name, Type type)
         {
             ThrowIfDestroyed();
             if (name == null) throw new ArgumentNullException(nameof(name));
             return AssetLoader.Load(this, name, type);
-        }
-        public AssetBundleRequest LoadAssetAsync<T>(string name) where T : Object => LoadAssetAsync(name, typeof(T));
-        public AssetBundleRequest LoadAssetAsync(string name, Type type)
-        {
-            var r = new AssetBundleRequest { asset = LoadAsset(name, type) };
-            r.Complete();
-            return r;
-        }
-
-        public void Unload(bool unloadAllLoadedObjects)
-        {
-            if (unloadAllLoadedObjects)
-                foreach (Object o in m_Loaded.Values.ToArray()) if (o) PlayerLoop.DestroyNow(o);
-            m_Loaded.Clear();
-            s_Open.Remove(this);
-            m_Destroyed = true;
         }
     }
 
@@ -156,6 +118,5 @@ namespace UnityEngine
             if (typeof(Object).IsAssignableFrom(type)) throw new ArgumentException("Cannot deserialize JSON to new instances of type '" + type.Name + ".'");
             return AssetLoader.FromJson(json, type);
         }
-        public static void FromJsonOverwrite(string json, object objectToOverwrite) => AssetLoader.FromJsonOverwrite(json, objectToOverwrite);
     }
 }

@@ -9,7 +9,7 @@ using System.Runtime.Serialization;
 
 namespace UnityEngine
 {
-    public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
+    public enum HideFlags { }
 
     public partial class Object
     {
@@ -59,16 +59,10 @@ namespace UnityEngine
         public override string ToString() => m_Name + " (" + GetType().FullName + ")";
 
         // ---- Instantiate ----
-        public static T Instantiate<T>(T original) where T : Object => (T)Clone(original, null, false, default, default, false);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Clone(original, parent, false, default, default, false);
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)Clone(original, parent, false, default, default, worldPositionStays);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Clone(original, null, true, position, rotation, true);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)Clone(original, parent, true, position, rotation, true);
-        public static Object Instantiate(Object original) => Clone(original, null, false, default, default, false);
-        public static Object Instantiate(Object original, Transform parent) => Clone(original, parent, false, default, default, false);
-        public static Object Instantiate(Object original, Transform parent, bool instantiateInWorldSpace) => Clone(original, parent, false, default, default, instantiateInWorldSpace);
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) => Clone(original, null, true, position, rotation, true);
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation, Transform parent) => Clone(original, parent, true, position, rotation, true);
 
         static Object Clone(Object original, Transform parent, bool placed, Vector3 position, Quaternion rotation, bool worldStays)
         {
@@ -98,19 +92,12 @@ namespace UnityEngine
         }
         public static void DontDestroyOnLoad(Object target) { }
 
-        public static T FindObjectOfType<T>() where T : Object => (T)FindObjectOfType(typeof(T));
         public static T[] FindObjectsOfType<T>() where T : Object
         {
             var found = FindObjectsOfType(typeof(T));
             var r = new T[found.Length];
             for (int i = 0; i < r.Length; i++) r[i] = (T)found[i];
             return r;
-        }
-        public static Object FindObjectOfType(Type type)
-        {
-            foreach (var c in PlayerLoop.AllComponents())
-                if (type.IsInstanceOfType(c) && !c.m_Destroyed && c.m_GameObject.m_Live && (!(c is Behaviour b) || b.enabled)) return c;
-            return null;
         }
         public static Object[] FindObjectsOfType(Type type)
         {

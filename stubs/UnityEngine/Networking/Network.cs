@@ -65,8 +65,6 @@ namespace UnityEngine.Networking
             }
         }
         public NetworkInstanceId netId => networkIdentity.netId;
-        /// <summary>Bits marked for the next state send (nothing is sent from here).</summary>
-        public uint syncVarDirtyBits => dirtyBits;
         public void SetDirtyBit(uint dirtyBit) => dirtyBits |= dirtyBit;
 
         public virtual bool OnSerialize(NetworkWriter writer, bool initialState) => false;
@@ -93,15 +91,6 @@ namespace UnityEngine.Networking
         {
             NetworkInstanceId id = identity.AssignedId;
             if (!id.IsEmpty() && objects.TryGetValue(id, out var found) && ReferenceEquals(found, identity)) objects.Remove(id);
-        }
-
-        /// <summary>Gives the object its net id.</summary>
-        public static void Spawn(GameObject obj)
-        {
-            NetworkIdentity identity = obj.GetComponent<NetworkIdentity>();
-            if (!identity) throw new InvalidOperationException("NetworkServer.Spawn: " + obj.name + " has no NetworkIdentity");
-            NetworkInstanceId id = identity.netId;
-            Console.WriteLine($"[net] spawned {obj.name} as netId {id}");
         }
 
         public static void Destroy(GameObject obj)

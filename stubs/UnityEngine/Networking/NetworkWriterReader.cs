@@ -13,8 +13,6 @@ namespace UnityEngine.Networking
 
         /// <summary>A copy of the bytes written.</summary>
         public byte[] ToArray() { var result = new byte[position]; Array.Copy(buffer, result, position); return result; }
-        /// <summary>The internal buffer (valid up to Position).</summary>
-        public byte[] AsArray() => buffer;
 
         private void Put(byte value)
         {

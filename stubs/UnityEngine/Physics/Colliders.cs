@@ -1,4 +1,4 @@
-// Stand-in for the host: the Unity engine's collider components (sphere, box, capsule, mesh)
+// Stand-in for the host: the Unity engine's collider components (box, capsule, mesh)
 // with their world-space shapes taken from the transform.
 using System;
 using System.Collections.Generic;
@@ -63,8 +63,6 @@ namespace UnityEngine
             onSegment = Vector3.Lerp(a, b, best);
             return bestDistance;
         }
-
-        internal static float MaxAbs(Vector3 v) => Mathf.Max(Mathf.Abs(v.x), Mathf.Max(Mathf.Abs(v.y), Mathf.Abs(v.z)));
 
         // Ray against a sphere; false if the origin is inside or the sphere is missed/behind.
         internal static bool RaySphere(Vector3 origin, Vector3 direction, Vector3 center, float radius, out float t)
@@ -170,31 +168,6 @@ namespace UnityEngine
             Vector3 ab = b - a; float lengthSq = ab.sqrMagnitude;
             if (lengthSq < 1e-12f) return a;
             return a + ab * Mathf.Clamp01(Vector3.Dot(point - a, ab) / lengthSq);
-        }
-    }
-
-    public partial class SphereCollider : Collider
-    {
-        public Vector3 center;
-        public float radius = 0.5f;
-
-        internal Vector3 WorldCenter => transform.TransformPoint(center);
-        internal float WorldRadius => radius * MaxAbs(transform.lossyScale);
-
-        public override Bounds bounds => new Bounds(WorldCenter, Vector3.one * (2f * WorldRadius));
-
-        public override Vector3 ClosestPoint(Vector3 position)
-        {
-            Vector3 c = WorldCenter, offset = position - c; float r = WorldRadius;
-            return offset.sqrMagnitude <= r * r ? position : c + offset.normalized * r;
-        }
-
-        internal override bool RaycastShape(Vector3 origin, Vector3 direction, float maxDistance, out float distance, out Vector3 normal)
-        {
-            normal = Vector3.zero;
-            if (!RaySphere(origin, direction, WorldCenter, WorldRadius, out distance) || distance > maxDistance) return false;
-            normal = (origin + direction * distance - WorldCenter).normalized;
-            return true;
         }
     }
 

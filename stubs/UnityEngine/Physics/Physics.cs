@@ -11,13 +11,11 @@ namespace UnityEngine
         public Vector3 normal { get; set; }
         public float distance { get; set; }
         public Collider collider { get; internal set; }
-        public Transform transform => collider ? collider.transform : null;
     }
 
     public partial struct LayerMask
     {
         private int mask;
-        public int value { get => mask; set => mask = value; }
         public static implicit operator int(LayerMask layerMask) => layerMask.mask;
         public static implicit operator LayerMask(int intVal) => new LayerMask { mask = intVal };
     }

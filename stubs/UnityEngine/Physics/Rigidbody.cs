@@ -5,13 +5,9 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum ForceMode { Force = 0, Impulse = 1, VelocityChange = 2, Acceleration = 5 }
-
     public partial class Rigidbody : Component
     {
         public Vector3 velocity;
-        public Vector3 angularVelocity;
-        public float mass = 1f;
         public float drag;
         public bool useGravity = true;
         public bool isKinematic;
@@ -20,24 +16,6 @@ namespace UnityEngine
 
         static Rigidbody() { PlayerLoop.onFixedUpdate += StepAll; }
         public Rigidbody() { all.Add(this); }
-
-        public Vector3 position { get => transform.position; set => transform.position = value; }
-        public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
-        public void MovePosition(Vector3 target) => transform.position = target;
-        public void MoveRotation(Quaternion target) => transform.rotation = target;
-
-        public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force)
-        {
-            if (isKinematic) return;
-            float dt = Time.fixedDeltaTime;
-            switch (mode)
-            {
-                case ForceMode.Force: velocity += force * (dt / mass); break;
-                case ForceMode.Acceleration: velocity += force * dt; break;
-                case ForceMode.Impulse: velocity += force / mass; break;
-                case ForceMode.VelocityChange: velocity += force; break;
-            }
-        }
 
         private static void StepAll()
         {

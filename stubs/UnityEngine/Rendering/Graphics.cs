@@ -7,9 +7,9 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine.Rendering
 {
-    public enum GraphicsDeviceType { Direct3D11 = 2, Null = 4, OpenGLES3 = 11, Metal = 16, OpenGLCore = 17, Direct3D12 = 18, Vulkan = 21 }
-    public enum ShadowCastingMode { Off = 0, On = 1, TwoSided = 2, ShadowsOnly = 3 }
-    public enum CompareFunction { Disabled = 0, Never = 1, Less = 2, Equal = 3, LessEqual = 4, Greater = 5, NotEqual = 6, GreaterEqual = 7, Always = 8 }
+    public enum GraphicsDeviceType { Null = 4, Vulkan = 21 }
+    public enum ShadowCastingMode { Off = 0, On = 1 }
+    public enum CompareFunction { Always = 8 }
 }
 
 namespace UnityEngine
@@ -44,12 +44,6 @@ namespace UnityEngine
         public static Action<DrawnMesh> onDrawMesh;
 
         internal static void BeginFrame() { frameDraws.Clear(); frameBlits.Clear(); }
-
-        public static void ResetCounters()
-        {
-            drawMeshCount = blitCount = 0;
-            frameDraws.Clear(); frameBlits.Clear(); drawsByMaterial.Clear(); maxTrianglesByMaterial.Clear();
-        }
 
         public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer, Camera camera = null, int submeshIndex = 0,
             MaterialPropertyBlock properties = null, ShadowCastingMode castShadows = ShadowCastingMode.On, bool receiveShadows = true)

@@ -5,12 +5,12 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum TextureWrapMode { Repeat = 0, Clamp = 1, Mirror = 2, MirrorOnce = 3 }
-    public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
-    public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, Default = 7 }
-    public enum RenderTextureReadWrite { Default = 0, Linear = 1, sRGB = 2 }
-    public enum ColorSpace { Uninitialized = -1, Gamma = 0, Linear = 1 }
+    public enum TextureWrapMode { Clamp = 1 }
+    public enum FilterMode { Bilinear = 1 }
+    public enum TextureFormat { RGBA32 = 4 }
+    public enum RenderTextureFormat { ARGB32 = 0, Default = 7 }
+    public enum RenderTextureReadWrite { Default = 0, sRGB = 2 }
+    public enum ColorSpace { Linear = 1 }
 
     public partial class Shader : Object
     {
@@ -27,7 +27,6 @@ namespace UnityEngine
             if (!ids.TryGetValue(name, out int id)) { idNames.Add(name); ids[name] = id = idNames.Count; }
             return id;
         }
-        internal static string IdName(int id) => id >= 1 && id <= idNames.Count ? idNames[id - 1] : "#" + id;
 
         /// <summary>The shader of that name (one object per name, made on first request).</summary>
         public static Shader Find(string name)
@@ -78,17 +77,13 @@ namespace UnityEngine
         }
 
         public bool HasProperty(int nameID) => store.Has(nameID) || shader && shader.Declares(nameID);
-        public bool HasProperty(string name) => HasProperty(Shader.PropertyToID(name));
 
         public void SetFloat(int nameID, float value) => store.Floats[nameID] = value;
         public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
-        public float GetFloat(int nameID) => store.Floats.TryGetValue(nameID, out float v) ? v : 0f;
-        public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
 
         public void SetColor(int nameID, Color value) => store.Vectors[nameID] = value;
         public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
         public Color GetColor(int nameID) => store.Vectors.TryGetValue(nameID, out Vector4 v) ? (Color)v : default;
-        public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
 
         public void SetVector(int nameID, Vector4 value) => store.Vectors[nameID] = value;
         public void SetVector(string name, Vector4 value) => SetVector(Shader.PropertyToID(name), value);
@@ -97,8 +92,8 @@ namespace UnityEngine
         public Texture GetTexture(int nameID) => store.Textures.TryGetValue(nameID, out Texture t) ? t : null;
         public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
 
-        public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
-        public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
+        public Color color { set => SetColor("_Color", value); }
+        public Texture mainTexture { get => GetTexture("_MainTex"); }
 
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
     }
@@ -111,22 +106,14 @@ namespace UnityEngine
         public void Clear() => store.Clear();
 
         public bool HasProperty(int nameID) => store.Has(nameID);
-        public bool HasProperty(string name) => HasProperty(Shader.PropertyToID(name));
 
         public void SetFloat(int nameID, float value) => store.Floats[nameID] = value;
-        public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
-        public float GetFloat(int nameID) => store.Floats.TryGetValue(nameID, out float v) ? v : 0f;
-        public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
         public void SetColor(int nameID, Color value) => store.Vectors[nameID] = value;
-        public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
         public Color GetColor(int nameID) => store.Vectors.TryGetValue(nameID, out Vector4 v) ? (Color)v : default;
-        public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
         public void SetVector(int nameID, Vector4 value) => store.Vectors[nameID] = value;
         public void SetVector(string name, Vector4 value) => SetVector(Shader.PropertyToID(name), value);
         public void SetTexture(int nameID, Texture value) => store.Textures[nameID] = value;
-        public void SetTexture(string name, Texture value) => SetTexture(Shader.PropertyToID(name), value);
         public Texture GetTexture(int nameID) => store.Textures.TryGetValue(nameID, out Texture t) ? t : null;
-        public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
     }
 
     public partial class Texture : Object
@@ -189,6 +176,6 @@ namespace UnityEngine
 
     public static partial class QualitySettings
     {
-        public static ColorSpace activeColorSpace { get; set; } = ColorSpace.Linear;
+        public static ColorSpace activeColorSpace { get; } = ColorSpace.Linear;
     }
 }

@@ -15,23 +15,19 @@ namespace UnityEngine
         [SerializeField] private List<string> blendShapes = new List<string>();
 
         public Bounds bounds { get; set; }
-        public Matrix4x4[] bindposes { get; set; } = new Matrix4x4[0];
+        public Matrix4x4[] bindposes { get; } = new Matrix4x4[0];
 
         public void MarkDynamic() { }
 
         public int vertexCount => vertexData.Length;
 
-        public Vector3[] vertices { get => (Vector3[])vertexData.Clone(); set => vertexData = value == null ? new Vector3[0] : (Vector3[])value.Clone(); }
-        public Color[] colors { get => (Color[])colorData.Clone(); set => colorData = value == null ? new Color[0] : (Color[])value.Clone(); }
+        public Vector3[] vertices { set => vertexData = value == null ? new Vector3[0] : (Vector3[])value.Clone(); }
         public Color32[] colors32
         {
-            get => Array.ConvertAll(colorData, c => (Color32)c);
             set => colorData = value == null ? new Color[0] : Array.ConvertAll(value, c => (Color)c);
         }
-        public Vector2[] uv { get => GetUV2(0); set => SetUVs(0, value); }
-        public int[] triangles { get => (int[])indexData.Clone(); set => SetTriangles(value, 0); }
-
-        private Vector2[] GetUV2(int channel) => uvData[channel] is Vector4[] data ? Array.ConvertAll(data, v => new Vector2(v.x, v.y)) : new Vector2[0];
+        public Vector2[] uv { set => SetUVs(0, value); }
+        public int[] triangles { set => SetTriangles(value, 0); }
 
         public void Clear(bool keepVertexLayout = true)
         {
@@ -50,29 +46,18 @@ namespace UnityEngine
         }
 
         public void SetVertices(List<Vector3> inVertices) => vertexData = Range(inVertices, 0, inVertices?.Count ?? 0);
-        public void SetVertices(Vector3[] inVertices) => vertexData = Range(inVertices, 0, inVertices?.Length ?? 0);
-        public void SetVertices(List<Vector3> inVertices, int start, int length) => vertexData = Range(inVertices, start, length);
         public void SetVertices(Vector3[] inVertices, int start, int length) => vertexData = Range(inVertices, start, length);
 
         private void StoreUV(int channel, Vector4[] data) { uvData[channel] = data; }
         public void SetUVs(int channel, List<Vector2> uvs) => SetUVs(channel, uvs, 0, uvs?.Count ?? 0);
         public void SetUVs(int channel, Vector2[] uvs) => SetUVs(channel, uvs, 0, uvs?.Length ?? 0);
-        public void SetUVs(int channel, List<Vector3> uvs) => StoreUV(channel, Array.ConvertAll(Range(uvs, 0, uvs?.Count ?? 0), v => new Vector4(v.x, v.y, v.z, 0f)));
         public void SetUVs(int channel, List<Vector4> uvs) => SetUVs(channel, uvs, 0, uvs?.Count ?? 0);
-        public void SetUVs(int channel, Vector4[] uvs) => SetUVs(channel, uvs, 0, uvs?.Length ?? 0);
         public void SetUVs(int channel, List<Vector2> uvs, int start, int length) => StoreUV(channel, Array.ConvertAll(Range(uvs, start, length), v => new Vector4(v.x, v.y, 0f, 0f)));
         public void SetUVs(int channel, Vector2[] uvs, int start, int length) => StoreUV(channel, Array.ConvertAll(Range(uvs, start, length), v => new Vector4(v.x, v.y, 0f, 0f)));
         public void SetUVs(int channel, List<Vector4> uvs, int start, int length) => StoreUV(channel, Range(uvs, start, length));
-        public void SetUVs(int channel, Vector4[] uvs, int start, int length) => StoreUV(channel, Range(uvs, start, length));
 
         public void SetColors(List<Color> inColors) => colorData = Range(inColors, 0, inColors?.Count ?? 0);
-        public void SetColors(Color[] inColors) => colorData = Range(inColors, 0, inColors?.Length ?? 0);
-        public void SetColors(List<Color32> inColors) => colorData = Array.ConvertAll(Range(inColors, 0, inColors?.Count ?? 0), c => (Color)c);
-        public void SetColors(Color32[] inColors) => colorData = Array.ConvertAll(Range(inColors, 0, inColors?.Length ?? 0), c => (Color)c);
-        public void SetColors(Color[] inColors, int start, int length) => colorData = Range(inColors, start, length);
         public void SetColors(Color32[] inColors, int start, int length) => colorData = Array.ConvertAll(Range(inColors, start, length), c => (Color)c);
-        public void SetColors(List<Color> inColors, int start, int length) => colorData = Range(inColors, start, length);
-        public void SetColors(List<Color32> inColors, int start, int length) => colorData = Array.ConvertAll(Range(inColors, start, length), c => (Color)c);
 
         /// <summary>Indices that point past the vertices are refused with an error, as the engine does.</summary>
         public void SetTriangles(List<int> inTriangles, int submesh, bool calculateBounds = true) => SetTriangles(inTriangles?.ToArray(), submesh, calculateBounds);
@@ -103,13 +88,9 @@ namespace UnityEngine
             bounds = result;
         }
 
-        // ---- blend shapes: only their names and frame weights are kept ----
+        // ---- blend shapes: only their names are kept ----
 
         public int blendShapeCount => blendShapes.Count;
         public string GetBlendShapeName(int shapeIndex) => blendShapes[shapeIndex];
-        public void AddBlendShapeFrame(string shapeName, float frameWeight, Vector3[] deltaVertices, Vector3[] deltaNormals, Vector3[] deltaTangents)
-        {
-            if (!blendShapes.Contains(shapeName)) blendShapes.Add(shapeName);
-        }
     }
 }

@@ -13,7 +13,6 @@ namespace UnityEngine
 
         [SerializeField] private Material[] m_Materials = new Material[0];
         [NonSerialized] private PropertyStore block;
-        [NonSerialized] private bool instanced;
 
         public bool enabled = true;
         public ShadowCastingMode shadowCastingMode = ShadowCastingMode.On;
@@ -25,36 +24,7 @@ namespace UnityEngine
 
         public Material sharedMaterial
         {
-            get { return m_Materials.Length > 0 ? m_Materials[0] : null; }
-            set { if (m_Materials.Length == 0) m_Materials = new Material[1]; m_Materials[0] = value; instanced = false; }
-        }
-
-        public Material[] sharedMaterials
-        {
-            get { return (Material[])m_Materials.Clone(); }
-            set { m_Materials = value == null ? new Material[0] : (Material[])value.Clone(); instanced = false; }
-        }
-
-        /// <summary>The renderer's own copies of its materials, made on first access.</summary>
-        public Material[] materials
-        {
-            get
-            {
-                if (!instanced)
-                {
-                    for (int i = 0; i < m_Materials.Length; i++)
-                        if (m_Materials[i]) m_Materials[i] = new Material(m_Materials[i]) { name = m_Materials[i].name + " (Instance)" };
-                    instanced = true;
-                }
-                return (Material[])m_Materials.Clone();
-            }
-            set { sharedMaterials = value; instanced = true; }
-        }
-
-        public Material material
-        {
-            get { Material[] list = materials; return list.Length > 0 ? list[0] : null; }
-            set { sharedMaterial = value; instanced = true; }
+            set { if (m_Materials.Length == 0) m_Materials = new Material[1]; m_Materials[0] = value; }
         }
 
         /// <summary>Copies the block's values onto the renderer; null removes them.</summary>
@@ -96,7 +66,6 @@ namespace UnityEngine
     public partial class MeshFilter : Component
     {
         public Mesh sharedMesh;
-        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
 
     public partial class MeshRenderer : Renderer
@@ -138,9 +107,9 @@ namespace UnityEngine
         }
     }
 
-    public enum LightType { Spot = 0, Directional = 1, Point = 2, Area = 3 }
-    public enum LightShadows { None = 0, Hard = 1, Soft = 2 }
-    public enum LightRenderMode { Auto = 0, ForcePixel = 1, ForceVertex = 2 }
+    public enum LightType { Point = 2 }
+    public enum LightShadows { None = 0 }
+    public enum LightRenderMode { Auto = 0, ForcePixel = 1 }
 
     public partial class Light : Behaviour
     {
