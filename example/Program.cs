@@ -105,13 +105,13 @@ static class Program
     static string State(CharacterBody body, string machine) =>
         EntityStateMachine.FindByCustomName(body.gameObject, machine).state?.GetType().Name ?? "none";
 
-    // What the model's animator plays on its override layers, and the clip the face follows.
+    // What the model's animator plays on its body and override layers, and the clip the face follows.
     static string Pose(CharacterBody jak)
     {
         var model = jak.modelLocator.modelTransform;
         var animator = model.GetComponent<Animator>();
         string Clip(string layer) => animator.GetCurrentAnimatorClipInfo(animator.GetLayerIndex(layer)).Select(c => c.clip.name).FirstOrDefault() ?? "-";
-        return $"gesture {Clip("Gesture, Override")}, full body {Clip("FullBody, Override")}, face follows {model.GetComponent<JakFace>().CurrentClip}";
+        return $"body layer {Clip("Body")}, gesture {Clip("Gesture, Override")}, full body {Clip("FullBody, Override")}, face follows {model.GetComponent<JakFace>().CurrentClip}";
     }
 
     static void Hold(CharacterBody jak, Button button, float seconds)
@@ -190,7 +190,7 @@ static class Program
                 PlayerLoop.Tick();
                 top = Mathf.Max(top, jak.footPosition.y);
             }
-            System.Console.WriteLine($"  jump held {held:0.00}s: height {top - start:0.00} m, grounded again {jak.characterMotor.isGrounded}");
+            System.Console.WriteLine($"  jump held {held:0.00}s: height {top - start:0.00} m, grounded again {jak.characterMotor.isGrounded}; {Pose(jak)}");
         }
         float floor = jak.footPosition.y;
         jak.inputBank.Tap(Button.Jump);

@@ -16,7 +16,7 @@ static class JakAssets
     public static AssetBundleCreateRequest BeginLoad()
     {
         string path = Path.Combine(PluginDirectory, BundleName);
-        if (!File.Exists(path) && !Directory.Exists(path)) throw new FileNotFoundException("Jak's AssetBundle is missing. Stage the plugin with scripts/Build-Unity.ps1.", path);
+        if (!File.Exists(path)) throw new FileNotFoundException("Jak's AssetBundle is missing. Stage the plugin with scripts/Build-Unity.ps1.", path);
         return AssetBundle.LoadFromFileAsync(path);
     }
 

@@ -42,11 +42,14 @@ public class PresentationJobs
     {
         Host.Load();
         var groups = JakContent.Survivor.displayPrefab.GetComponentInChildren<CharacterModel>().itemDisplayRuleSet.keyAssetRuleGroups;
-        Assert.Equal(JakItemDisplays.Data.entries.Length - 1, groups.Length);
+        Assert.Equal(JakItemDisplays.Data.entries.Length, groups.Length);
         Assert.Contains(groups, g => g.keyAsset is ItemDef);
         Assert.Contains(groups, g => g.keyAsset is EquipmentDef);
         Assert.Contains(groups, g => g.keyAsset is KeyItemDef);
-        Assert.Contains(BepInEx.Logging.Logger.Lines, l => l.Contains("Warning") && l.Contains("JakUnknownRelic"));
+        var set = ScriptableObject.CreateInstance<ItemDisplayRuleSet>();
+        JakItemDisplays.Fill(set, JakItemDisplays.Parse("{\"coreHeight\":0.5,\"entries\":[{\"key\":\"Hoof\"},{\"key\":\"NoSuchRelic\"}]}"));
+        Assert.Single(set.keyAssetRuleGroups);
+        Assert.Contains(BepInEx.Logging.Logger.Lines, l => l.Contains("Warning") && l.Contains("NoSuchRelic"));
     }
 
     [Fact] // J17
@@ -69,6 +72,8 @@ public class PresentationJobs
         }
         Assert.Contains("jakb-gun-stance-yellow", seen);
         Assert.Contains(seen, c => c.StartsWith("jakb-jump"));
+        PlayerLoop.Run(1.5f); // landed: the body layer and the face are back on the idle clip
+        Assert.Equal("jakb-gun-stance-yellow", face.CurrentClip);
     }
 
     [Fact] // J18

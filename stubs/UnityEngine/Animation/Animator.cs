@@ -136,17 +136,26 @@ namespace UnityEngine
 
         public float GetFloat(string name) => GetFloat(StringToHash(name));
         public float GetFloat(int id) => Build().floatValues.TryGetValue(id, out float value) ? value : 0f;
-        public void SetFloat(string name, float value) => SetFloat(StringToHash(name), value);
+        public void SetFloat(string name, float value) { if (Declared(name)) SetFloat(StringToHash(name), value); }
         public void SetFloat(int id, float value) => Build().floatValues[id] = value;
         /// <summary>Moves the value toward the target with the damping time constant.</summary>
-        public void SetFloat(string name, float value, float dampTime, float deltaTime) => SetFloat(StringToHash(name), value, dampTime, deltaTime);
+        public void SetFloat(string name, float value, float dampTime, float deltaTime) { if (Declared(name)) SetFloat(StringToHash(name), value, dampTime, deltaTime); }
         public void SetFloat(int id, float value, float dampTime, float deltaTime)
         {
             float current = GetFloat(id);
             SetFloat(id, dampTime <= 0f ? value : current + (value - current) * (1f - Mathf.Exp(-deltaTime / dampTime)));
         }
-        public void SetBool(string name, bool value) => SetBool(StringToHash(name), value);
+        public void SetBool(string name, bool value) { if (Declared(name)) SetBool(StringToHash(name), value); }
         public void SetBool(int id, bool value) => Build().boolValues[id] = value;
+
+        /// <summary>A parameter the controller doesn't declare is not set; that is said once.</summary>
+        private bool Declared(string parameter)
+        {
+            int id = StringToHash(parameter);
+            if (Build().floatValues.ContainsKey(id) || boolValues.ContainsKey(id)) return true;
+            if (warned.Add((controller ? controller.name : "") + "/" + parameter)) Console.WriteLine($"[anim] {name}: parameter '{parameter}' not declared");
+            return false;
+        }
 
         // ---- states ----
 
@@ -316,9 +325,11 @@ namespace UnityEngine
                 else
                 {
                     var state = lr.Current.State;
-                    if (!state.Looping && !string.IsNullOrEmpty(state.next) && lr.Current.Time >= state.Length)
+                    bool when = !string.IsNullOrEmpty(state.nextWhen);
+                    if (when ? boolValues.TryGetValue(StringToHash(state.nextWhen), out bool on) && on
+                        : !state.Looping && !string.IsNullOrEmpty(state.next) && lr.Current.Time >= state.Length)
                     {
-                        float overflow = lr.Current.Time - state.Length;
+                        float overflow = when ? 0f : lr.Current.Time - state.Length;
                         if (FindState(state.next, i, out var target) == i) Fade(i, target, state.nextDuration, overflow);
                         else Resolve(state.next, i, out _);
                     }

@@ -57,6 +57,8 @@ namespace UnityEngine
             public string next = "";
             /// <summary>Cross-fade seconds of that exit transition.</summary>
             public float nextDuration;
+            /// <summary>Bool parameter that, once true, takes the state to `next` without waiting for its end.</summary>
+            public string nextWhen = "";
             public StateMachineBehaviour[] behaviours = new StateMachineBehaviour[0];
 
             [NonSerialized] internal AnimationClip clipObject;

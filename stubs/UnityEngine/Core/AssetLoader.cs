@@ -35,7 +35,7 @@ namespace UnityEngine
                 var go = (GameObject)Load(bundle, name, typeof(GameObject));
                 return go ? go.GetComponent(type) : null;
             }
-            Type kind = Kind(file, type);
+            Type kind = Kind(bundle, file, type);
             if (kind == null) return null;
             string key = Path.GetFileName(file) + "|" + kind.FullName;
             if (bundle.m_Loaded.TryGetValue(key, out Object cached) && cached) return type.IsInstanceOfType(cached) ? cached : null;
@@ -51,7 +51,7 @@ namespace UnityEngine
         }
 
         /// <summary>The concrete type to build for a request of `type` from this file.</summary>
-        static Type Kind(string file, Type type)
+        static Type Kind(AssetBundle bundle, string file, Type type)
         {
             if (type == typeof(Texture)) return typeof(Texture2D);
             string ext = Path.GetExtension(file).ToLowerInvariant();
@@ -59,7 +59,7 @@ namespace UnityEngine
                 || type == typeof(Texture2D) || type == typeof(Sprite) || type.IsSealed;
             if (type != typeof(Object) && !type.IsAbstract && (plain || (ext != ".json" && ext != ".asset"))) return type;
             if (ext != ".json" && ext != ".asset") return type == typeof(Object) ? typeof(TextAsset) : null;
-            string text = File.ReadAllText(file).Trim();
+            string text = System.Text.Encoding.UTF8.GetString(bundle.Read(file)).Trim().TrimStart('\uFEFF');
             if (text.Length == 0) return type == typeof(Object) ? typeof(TextAsset) : type.IsAbstract ? null : type;
             try
             {
@@ -89,7 +89,7 @@ namespace UnityEngine
         static Object Make(AssetBundle bundle, string file, Type kind, string key)
         {
             string name = AssetName(file);
-            byte[] bytes = File.ReadAllBytes(file);
+            byte[] bytes = bundle.Read(file);
             if (kind == typeof(TextAsset)) return Cache(bundle, key, new TextAsset(bytes, name));
             if (kind == typeof(Shader)) return Cache(bundle, key, Shader.Find(name));
             if (kind == typeof(Texture2D)) return Cache(bundle, key, new Texture2D(1, 1) { name = name });

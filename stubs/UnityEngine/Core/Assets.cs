@@ -1,8 +1,10 @@
 // Stand-in for the host: the Unity engine's asset types (TextAsset, AssetBundle and its requests,
-// AsyncOperation) over the plain-form bundle folder described in README/SPEC.
+// AsyncOperation). The bundle file is the plain-form bundle folder packed as a zip archive (see the
+// README); an asset is read from the archive's entry named after it.
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Text;
 
@@ -45,12 +47,13 @@ namespace UnityEngine
     }
 
     /// <summary>
-    /// A bundle opened from a folder: LoadAsset finds the file named after the asset (flat, name or
-    /// name + .json/.bytes/.txt/.asset) and builds the object by the requested type (AssetLoader).
+    /// A bundle opened from its archive: LoadAsset finds the entry named after the asset (flat, name
+    /// or name + .json/.bytes/.txt/.asset) and builds the object by the requested type (AssetLoader).
     /// </summary>
     public partial class AssetBundle : Object
     {
-        internal string m_Folder;
+        internal string m_Path;
+        readonly Dictionary<string, byte[]> m_Entries = new Dictionary<string, byte[]>(StringComparer.Ordinal);
         internal readonly Dictionary<string, Object> m_Loaded = new Dictionary<string, Object>(StringComparer.Ordinal);
         static readonly List<AssetBundle> s_Open = new List<AssetBundle>();
         static readonly string[] Extensions = { ".json", ".bytes", ".txt", ".asset" };
@@ -59,20 +62,27 @@ namespace UnityEngine
 
         public static AssetBundle LoadFromFile(string path)
         {
-            if (string.IsNullOrEmpty(path) || !Directory.Exists(path))
+            if (string.IsNullOrEmpty(path) || !File.Exists(path))
             {
                 Debug.LogError("Unable to open archive file: " + path);
                 return null;
             }
             string full = Path.GetFullPath(path);
-            if (s_Open.Any(b => b && b.m_Folder == full))
+            if (s_Open.Any(b => b && b.m_Path == full))
             {
                 Debug.LogError("The AssetBundle '" + path + "' can't be loaded because another AssetBundle with the same files is already loaded.");
                 return null;
             }
-            var bundle = new AssetBundle { m_Folder = full, m_Name = Path.GetFileName(full.TrimEnd(Path.DirectorySeparatorChar)) };
+            var bundle = new AssetBundle { m_Path = full, m_Name = Path.GetFileName(full) };
+            using (ZipArchive archive = ZipFile.OpenRead(full))
+                foreach (ZipArchiveEntry entry in archive.Entries)
+                {
+                    var bytes = new MemoryStream();
+                    using (Stream stream = entry.Open()) stream.CopyTo(bytes);
+                    bundle.m_Entries[entry.FullName] = bytes.ToArray();
+                }
             s_Open.Add(bundle);
-            Console.WriteLine("[assets] opened bundle folder " + full);
+            Console.WriteLine("[assets] opened bundle " + full + " (" + bundle.m_Entries.Count + " entries)");
             return bundle;
         }
 
@@ -83,22 +93,22 @@ namespace UnityEngine
             return request;
         }
 
-        /// <summary>The file in the folder for an asset name, or null.</summary>
+        /// <summary>The archive's entry for an asset name, or null.</summary>
         internal string FindFile(string name)
         {
-            if (string.IsNullOrEmpty(name) || name.IndexOfAny(new[] { '/', '\\' }) >= 0 && !File.Exists(Path.Combine(m_Folder, name))) name = Path.GetFileName(name ?? "");
+            if (string.IsNullOrEmpty(name) || name.IndexOfAny(new[] { '/', '\\' }) >= 0 && !m_Entries.ContainsKey(name)) name = Path.GetFileName(name ?? "");
             if (string.IsNullOrEmpty(name)) return null;
-            string exact = Path.Combine(m_Folder, name);
-            if (File.Exists(exact)) return exact;
-            foreach (string ext in Extensions) if (File.Exists(exact + ext)) return exact + ext;
-            foreach (string file in Directory.GetFiles(m_Folder))
+            if (m_Entries.ContainsKey(name)) return name;
+            foreach (string ext in Extensions) if (m_Entries.ContainsKey(name + ext)) return name + ext;
+            foreach (string entry in m_Entries.Keys)
             {
-                string fn = Path.GetFileName(file);
-                if (string.Equals(fn, name, StringComparison.OrdinalIgnoreCase)) return file;
-                foreach (string ext in Extensions) if (string.Equals(fn, name + ext, StringComparison.OrdinalIgnoreCase)) return file;
+                if (string.Equals(entry, name, StringComparison.OrdinalIgnoreCase)) return entry;
+                foreach (string ext in Extensions) if (string.Equals(entry, name + ext, StringComparison.OrdinalIgnoreCase)) return entry;
             }
             return null;
         }
+
+        internal byte[] Read(string entry) => m_Entries[entry];
 
         public T LoadAsset<T>(string name) where T : Object => LoadAsset(name, typeof(T)) as T;
         public Object LoadAsset(string name, Type type)
