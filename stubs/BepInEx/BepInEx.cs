@@ -79,8 +79,6 @@ namespace BepInEx.Logging
     public partial class ManualLogSource
     {
         public string SourceName { get; }
-        /// <summary>Raised for every line written (level, source, text).</summary>
-        public event Action<LogLevel, string> LogEvent;
 
         public ManualLogSource(string sourceName) { SourceName = sourceName; }
 
@@ -88,7 +86,6 @@ namespace BepInEx.Logging
         {
             string text = data?.ToString() ?? "null";
             Logger.Write(level, SourceName, text);
-            LogEvent?.Invoke(level, text);
         }
 
         public void LogError(object data) => Log(LogLevel.Error, data);
@@ -101,8 +98,6 @@ namespace BepInEx.Logging
     {
         private static readonly List<string> lines = new List<string>();
         public static IReadOnlyList<string> Lines => lines;
-        /// <summary>Raised for every line written (level, source name, text).</summary>
-        public static event Action<LogLevel, string, string> MessageLogged;
 
         public static ManualLogSource CreateLogSource(string sourceName) => new ManualLogSource(sourceName);
 
@@ -112,7 +107,6 @@ namespace BepInEx.Logging
             lines.Add(line);
             if (level == LogLevel.Error || level == LogLevel.Fatal) System.Console.Error.WriteLine(line);
             else System.Console.WriteLine(line);
-            MessageLogged?.Invoke(level, source, text);
         }
     }
 }
@@ -133,7 +127,7 @@ namespace BepInEx.Bootstrap
                 pluginInfos[guid] = new PluginInfo { Metadata = new BepInPlugin(guid, name, version) };
         }
 
-        /// <summary>Loads every BaseUnityPlugin in the assembly (dependencies first); returns the started plug-ins.</summary>
+        /// <summary>Loads every BaseUnityPlugin in the assembly; returns the started plug-ins.</summary>
         public static List<BaseUnityPlugin> LoadPlugins(Assembly assembly)
         {
             R2API.R2API.EnsureRegistered();
@@ -141,25 +135,11 @@ namespace BepInEx.Bootstrap
                 .Where(t => typeof(BaseUnityPlugin).IsAssignableFrom(t) && !t.IsAbstract && t.GetCustomAttribute<BepInPlugin>() != null)
                 .ToList();
             var started = new List<BaseUnityPlugin>();
-            var pending = new List<Type>(candidates);
-            bool progress = true;
-            while (pending.Count > 0 && progress)
+            foreach (var type in candidates)
             {
-                progress = false;
-                foreach (var type in pending.ToArray())
-                {
-                    var hard = type.GetCustomAttributes<BepInDependency>()
-                        .Where(d => (d.Flags & BepInDependency.DependencyFlags.HardDependency) != 0).ToArray();
-                    if (hard.Any(d => !pluginInfos.ContainsKey(d.DependencyGUID) && pending.Any(p => p.GetCustomAttribute<BepInPlugin>().GUID == d.DependencyGUID)))
-                        continue;
-                    pending.Remove(type);
-                    progress = true;
-                    var plugin = LoadPlugin(type);
-                    if (plugin) started.Add(plugin);
-                }
+                var plugin = LoadPlugin(type);
+                if (plugin) started.Add(plugin);
             }
-            foreach (var type in pending)
-                log.LogError("Skipping " + type.Name + ": circular dependency");
             return started;
         }
 

@@ -49,7 +49,6 @@ namespace EntityStates
         protected Animator modelAnimator;
         protected bool hasModelAnimator;
         protected CharacterAnimParamAvailability characterAnimParamAvailability;
-        protected bool hasCharacterMotor, hasCharacterDirection, hasCharacterBody, hasInputBank;
 
         public override void OnEnter()
         {
@@ -57,10 +56,6 @@ namespace EntityStates
             modelAnimator = GetModelAnimator();
             hasModelAnimator = modelAnimator;
             characterAnimParamAvailability = CharacterAnimParamAvailability.FromAnimator(modelAnimator);
-            hasCharacterMotor = characterMotor;
-            hasCharacterDirection = characterDirection;
-            hasCharacterBody = characterBody;
-            hasInputBank = inputBank;
         }
 
         public override void FixedUpdate()
@@ -92,7 +87,6 @@ namespace EntityStates
     public partial class GenericCharacterMain : BaseCharacterMain
     {
         protected Vector3 moveVector;
-        protected Vector3 aimDirection;
         protected bool jumpInputReceived;
         protected bool sprintInputReceived;
 
@@ -116,7 +110,6 @@ namespace EntityStates
             if (!inputBank) return;
             moveVector = Vector3.ProjectOnPlane(inputBank.moveVector, Vector3.up);
             if (moveVector.sqrMagnitude > 1f) moveVector.Normalize();
-            aimDirection = inputBank.aimDirection;
             // A press is kept until a jump uses it; holding the button does not repeat jumps.
             jumpInputReceived |= inputBank.jump.justPressed;
             sprintInputReceived = inputBank.sprint.down;

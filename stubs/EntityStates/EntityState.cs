@@ -101,7 +101,6 @@ namespace EntityStates
     {
         public EntityStateMachine outer;
         public float fixedAge;
-        public float age;
 
         protected GameObject gameObject => outer ? outer.gameObject : null;
         protected Transform transform => outer ? outer.transform : null;
@@ -118,7 +117,7 @@ namespace EntityStates
         public virtual void OnEnter() { }
         public virtual void OnExit() { }
         public virtual void FixedUpdate() { fixedAge += Time.fixedDeltaTime; }
-        public virtual void Update() { age += Time.deltaTime; }
+        public virtual void Update() { }
         public virtual void OnSerialize(NetworkWriter writer) { }
         public virtual void OnDeserialize(NetworkReader reader) { }
         public virtual InterruptPriority GetMinimumInterruptPriority() => InterruptPriority.Any;
@@ -237,12 +236,8 @@ namespace EntityStates
         protected TeamIndex GetTeam() =>
             characterBody && characterBody.teamComponent ? characterBody.teamComponent.teamIndex : TeamIndex.None;
 
-        /// <summary>Kicks the view; there is no camera on the body here, so only the amounts are kept.</summary>
-        protected void AddRecoil(float verticalMin, float verticalMax, float horizontalMin, float horizontalMax)
-        {
-            lastRecoil = new Vector4(verticalMin, verticalMax, horizontalMin, horizontalMax);
-        }
-        protected Vector4 lastRecoil;
+        /// <summary>Kicks the view; there is no camera on the body here, so it does nothing.</summary>
+        protected void AddRecoil(float verticalMin, float verticalMax, float horizontalMin, float horizontalMax) { }
 
         /// <summary>Turns the character to face the aim for a while (here: at once, flat).</summary>
         protected void StartAimMode(float duration = 2f, bool snap = false) => StartAimMode(GetAimRay(), duration, snap);

@@ -1,7 +1,6 @@
 // Stand-in for the host: the game's character motor (RoR2.CharacterMotor) and facing
 // (RoR2.CharacterDirection). Each fixed step, before behaviours tick, the motor accelerates toward its
 // move direction, applies gravity in the air, moves through KinematicCharacterMotor and counts jumps.
-using System;
 using KinematicCharacterController;
 using UnityEngine;
 
@@ -22,7 +21,6 @@ namespace RoR2
         public float gravityScale = 1f;
         public bool disableAirControlUntilCollision;
         public Run.FixedTimeStamp lastGroundedTime = Run.FixedTimeStamp.negativeInfinity;
-        public event Action onHitGroundAuthority;
 
         private CharacterBody body;
 
@@ -89,7 +87,6 @@ namespace RoR2
                 {
                     jumpCount = 0;
                     disableAirControlUntilCollision = false;
-                    onHitGroundAuthority?.Invoke();
                 }
             }
             else if (wasGrounded)

@@ -16,8 +16,6 @@ namespace KinematicCharacterController
         public bool IsStableOnGround;
         public bool SnappingPrevented;
         public Vector3 GroundNormal;
-        public Vector3 GroundPoint;
-        public Collider GroundCollider;
     }
 
     public partial class KinematicCharacterMotor : MonoBehaviour
@@ -34,8 +32,6 @@ namespace KinematicCharacterController
         public int CollidableLayers = -1;
 
         public CharacterGroundingReport GroundingStatus;
-        public CharacterGroundingReport LastGroundingStatus;
-        public Vector3 BaseVelocity;
 
         private bool mustUnground;
         private float mustUngroundTimer;
@@ -122,7 +118,6 @@ namespace KinematicCharacterController
         /// floors stop.</summary>
         public void Simulate(ref Vector3 velocity, float deltaTime)
         {
-            LastGroundingStatus = GroundingStatus;
             bool ungrounding = MustUnground();
             Vector3 up = CharacterUp;
             Vector3 position = transform.position;
@@ -180,8 +175,6 @@ namespace KinematicCharacterController
                 {
                     report.FoundAnyGround = true;
                     report.GroundNormal = ground.normal;
-                    report.GroundPoint = ground.point;
-                    report.GroundCollider = ground.collider;
                     bool stable = IsStable(ground.normal);
                     if (stable && (!movingUp || GroundingStatus.IsStableOnGround))
                     {
@@ -195,7 +188,6 @@ namespace KinematicCharacterController
             }
             GroundingStatus = report;
             transform.position = position;
-            BaseVelocity = velocity;
 
             mustUnground = false;
             if (mustUngroundTimer > 0f) mustUngroundTimer -= deltaTime;

@@ -12,20 +12,15 @@ namespace R2API
         public const string PluginName = "R2API";
         public const string PluginVersion = "5.0.0";
 
-        /// <summary>R2API is present in this host: its identifiers count as loaded plug-ins.</summary>
+        /// <summary>R2API is present in this host: its identifier counts as a loaded plug-in.</summary>
         internal static void EnsureRegistered()
         {
             BepInEx.Bootstrap.Chainloader.RegisterLoaded(PluginGUID, PluginName, PluginVersion);
-            BepInEx.Bootstrap.Chainloader.RegisterLoaded(PrefabAPI.PluginGUID, "R2API.Prefab", PluginVersion);
-            BepInEx.Bootstrap.Chainloader.RegisterLoaded(LanguageAPI.PluginGUID, "R2API.Language", PluginVersion);
         }
     }
 
     public static partial class PrefabAPI
     {
-        public const string PluginGUID = R2API.PluginGUID + ".prefab";
-        private static readonly List<GameObject> networkPrefabs = new List<GameObject>();
-
         /// <summary>Copies a prefab (or live object) into a new prefab: kept inactive-as-prefab, never
         /// ticked; Instantiate makes live copies of it.</summary>
         public static GameObject InstantiateClone(GameObject g, string nameToSet, bool registerNetwork = true)
@@ -39,15 +34,12 @@ namespace R2API
             PlayerLoop.MarkPrefab(clone);
             clone.transform.SetParent(null, false);
             UnityEngine.Object.DestroyImmediate(holder);
-            if (registerNetwork && !networkPrefabs.Contains(clone)) networkPrefabs.Add(clone);
             return clone;
         }
     }
 
     public static partial class LanguageAPI
     {
-        public const string PluginGUID = R2API.PluginGUID + ".language";
-
         public static void Add(string key, string value) => RoR2.Language.SetString(key, value);
     }
 }

@@ -18,8 +18,6 @@ namespace RoR2
 
         /// <summary>Invoked once the game's content is loaded (after ContentManager.LoadContent); one-shot.</summary>
         public static event Action onLoad;
-        public static event Action onUpdate;
-        public static event Action onFixedUpdate;
 
         /// <summary>Invoked at the next Update, then forgotten.</summary>
         public static event Action onNextUpdate
@@ -40,13 +38,10 @@ namespace RoR2
 
         private void Update()
         {
-            onUpdate?.Invoke();
             var pending = nextUpdate;
             nextUpdate = null;
             pending?.Invoke();
         }
-
-        private void FixedUpdate() => onFixedUpdate?.Invoke();
 
         /// <summary>Stand-in only: starts the game's side — the application object, the console,
         /// the base-game assets (Commando body/master/material, Croco slashes, BoostJumpEffect,
@@ -146,14 +141,12 @@ namespace RoR2
     public partial class SceneCamera : MonoBehaviour
     {
         public static event Action<SceneCamera> onSceneCameraPreRender;
-        public static event Action<SceneCamera> onSceneCameraPostRender;
         public Camera camera { get; private set; }
 
         private void Awake() { camera = GetComponent<Camera>(); }
-        private void OnEnable() { Camera.onPreRender += PreRender; Camera.onPostRender += PostRender; }
-        private void OnDisable() { Camera.onPreRender -= PreRender; Camera.onPostRender -= PostRender; }
+        private void OnEnable() { Camera.onPreRender += PreRender; }
+        private void OnDisable() { Camera.onPreRender -= PreRender; }
         private void PreRender(Camera cam) { if (cam == camera) onSceneCameraPreRender?.Invoke(this); }
-        private void PostRender(Camera cam) { if (cam == camera) onSceneCameraPostRender?.Invoke(this); }
     }
 
     /// <summary>A connected player.</summary>

@@ -80,17 +80,6 @@ namespace RoR2
 
         public TeamIndex team => teamIndexOverride ?? TeamComponent.GetObjectTeam(owner);
 
-        /// <summary>Damage multiplier for the distance the bullet travelled.</summary>
-        public float FalloffFactor(float distance)
-        {
-            switch (falloffModel)
-            {
-                case FalloffModel.DefaultBullet: return 0.5f + Mathf.Clamp01((60f - distance) / 35f) * 0.5f;
-                case FalloffModel.Buckshot: return 0.25f + Mathf.Clamp01((25f - distance) / 18f) * 0.75f;
-                default: return 1f;
-            }
-        }
-
         /// <summary>Casts the bullet from origin along aimVector; it stops at the first world surface
         /// or enemy hurt box (hurt boxes of the owner and its team are passed through).</summary>
         public void Fire()
@@ -159,7 +148,7 @@ namespace RoR2
             {
                 attacker = attack.owner,
                 inflictor = attack.weapon,
-                damage = attack.damage * attack.FalloffFactor(hit.distance),
+                damage = attack.damage,
                 crit = attack.isCrit,
                 position = hit.point,
                 force = hit.ray.direction * attack.force,
@@ -183,12 +172,6 @@ namespace RoR2
         public enum FalloffModel { None, Linear, SweetSpot }
         public enum LoSType { None, NearestHit }
 
-        public struct Result
-        {
-            public int hitCount;
-            public Vector3[] hitPoints;
-        }
-
         public GameObject attacker;
         public GameObject inflictor;
         public TeamIndex teamIndex;
@@ -206,19 +189,8 @@ namespace RoR2
         public LoSType losType;
         public AttackerFiltering attackerFiltering;
 
-        private float Falloff(float distance)
-        {
-            float t = radius > 0f ? Mathf.Clamp01(distance / radius) : 0f;
-            switch (falloffModel)
-            {
-                case FalloffModel.Linear: return 1f - t;
-                case FalloffModel.SweetSpot: return t <= 0.25f ? 1f : 0.25f;
-                default: return 1f;
-            }
-        }
-
         /// <summary>Damages every enemy health component with a hurt box in the sphere once, at its nearest hurt box.</summary>
-        public Result Fire()
+        public void Fire()
         {
             var colliders = Physics.OverlapSphere(position, radius, LayerIndex.entityPrecise.mask, QueryTriggerInteraction.Collide);
             var nearest = new Dictionary<HealthComponent, (HurtBox box, Vector3 point, float distance)>();
@@ -235,7 +207,6 @@ namespace RoR2
                 if (!nearest.TryGetValue(hurtBox.healthComponent, out var best) || distance < best.distance)
                     nearest[hurtBox.healthComponent] = (hurtBox, point, distance);
             }
-            var points = new List<Vector3>();
             foreach (var pair in nearest)
             {
                 var (box, point, distance) = pair.Value;
@@ -244,7 +215,7 @@ namespace RoR2
                 {
                     attacker = attacker,
                     inflictor = inflictor,
-                    damage = baseDamage * Falloff(distance),
+                    damage = baseDamage,
                     crit = crit,
                     position = point,
                     force = (away.sqrMagnitude > 0f ? away.normalized : Vector3.up) * baseForce + bonusForce,
@@ -255,10 +226,8 @@ namespace RoR2
                     inflictedHurtbox = box
                 };
                 AttackLog.Apply(info, box);
-                points.Add(point);
             }
             System.Console.WriteLine($"[game] blast by {(attacker ? attacker.name : "?")} at {position} r={radius:0.##} ({baseDamage:0.##} dmg): {nearest.Count} hit — {AttackLog.Names(nearest.Keys)}");
-            return new Result { hitCount = points.Count, hitPoints = points.ToArray() };
         }
     }
 

@@ -67,7 +67,7 @@ namespace RoR2
         private static ItemDef Item(string name, string displayAddress)
         {
             var def = ScriptableObject.CreateInstance<ItemDef>();
-            def.name = name; def.nameToken = "ITEM_" + name.ToUpperInvariant() + "_NAME";
+            def.name = name;
             ItemCatalog.Register(def);
             Addressables.Register(displayAddress, BuildDisplay(displayAddress));
             return def;
@@ -76,7 +76,7 @@ namespace RoR2
         private static EquipmentDef Equipment(string name, string displayAddress)
         {
             var def = ScriptableObject.CreateInstance<EquipmentDef>();
-            def.name = name; def.nameToken = "EQUIPMENT_" + name.ToUpperInvariant() + "_NAME";
+            def.name = name;
             EquipmentCatalog.Register(def);
             Addressables.Register(displayAddress, BuildDisplay(displayAddress));
             return def;
@@ -85,7 +85,7 @@ namespace RoR2
         private static KeyItemDef KeyItem(string name, string displayAddress)
         {
             var def = ScriptableObject.CreateInstance<KeyItemDef>();
-            def.name = name; def.nameToken = "KEYITEM_" + name.ToUpperInvariant() + "_NAME";
+            def.name = name;
             KeyItemCatalog.Register(def);
             Addressables.Register(displayAddress, BuildDisplay(displayAddress));
             return def;
@@ -177,12 +177,9 @@ namespace RoR2
             var characterModel = model.AddComponent<CharacterModel>();
             characterModel.baseRendererInfos = new[] { new CharacterModel.RendererInfo { renderer = renderer, defaultMaterial = commandoMaterial } };
             var hurtBox = hurtBoxObject.AddComponent<HurtBox>();
-            hurtBox.isBullseye = true;
             var group = model.AddComponent<HurtBoxGroup>();
             group.hurtBoxes = new[] { hurtBox };
             group.mainHurtBox = hurtBox;
-            group.bullseyeCount = 1;
-            hurtBox.hurtBoxGroup = group;
             hurtBox.indexInGroup = 0;
             model.AddComponent<AimAnimator>();
 
@@ -308,7 +305,6 @@ namespace RoR2
             var body = instance.GetComponent<CharacterBody>();
             if (!body) throw new InvalidOperationException(bodyPrefab.name + " has no CharacterBody.");
             body.master = master;
-            master.AttachBody(body);
             // As the game does for a spawned survivor, the Body machine starts in the body's preferred state.
             var bodyMachine = EntityStateMachine.FindByCustomName(instance, "Body");
             if (bodyMachine && body.preferredInitialStateType.stateType != null)

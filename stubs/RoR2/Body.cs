@@ -60,14 +60,12 @@ namespace RoR2
         public CharacterDirection characterDirection { get; private set; }
         public SkillLocator skillLocator { get; private set; }
         public ModelLocator modelLocator { get; private set; }
-        public SfxLocator sfxLocator { get; private set; }
         public HurtBoxGroup hurtBoxGroup { get; private set; }
         public HurtBox mainHurtBox { get; private set; }
 
         private CharacterMaster _master;
         public CharacterMaster master { get => _master; set { _master = value; RecalculateStats(); } }
         public Inventory inventory => _master ? _master.inventory : null;
-        public float outOfCombatStopwatch { get; private set; }
 
         private bool _isSprinting;
         public bool isSprinting
@@ -103,8 +101,6 @@ namespace RoR2
         private readonly List<TimedBuff> timedBuffs = new List<TimedBuff>();
         private struct TimedBuff { public BuffIndex buffIndex; public float timer; }
 
-        public event Action<GenericSkill> onSkillActivatedAuthority;
-
         private void Awake()
         {
             healthComponent = GetComponent<HealthComponent>();
@@ -114,7 +110,6 @@ namespace RoR2
             characterDirection = GetComponent<CharacterDirection>();
             skillLocator = GetComponent<SkillLocator>();
             modelLocator = GetComponent<ModelLocator>();
-            sfxLocator = GetComponent<SfxLocator>();
             RecalculateStats();
         }
 
@@ -132,7 +127,6 @@ namespace RoR2
 
         private void FixedUpdate()
         {
-            outOfCombatStopwatch += Time.fixedDeltaTime;
             for (int i = timedBuffs.Count - 1; i >= 0; i--)
             {
                 var timed = timedBuffs[i];
@@ -210,11 +204,7 @@ namespace RoR2
         /// <summary>The authority's request; this process is the server, so it applies directly.</summary>
         public void AddTimedBuffAuthority(BuffIndex buffType, float duration) => AddTimedBuff(buffType, duration);
 
-        public void OnSkillActivated(GenericSkill skill)
-        {
-            if (skill && skill.skillDef && skill.skillDef.isCombatSkill) outOfCombatStopwatch = 0f;
-            onSkillActivatedAuthority?.Invoke(skill);
-        }
+        public void OnSkillActivated(GenericSkill skill) { }
 
         public void TriggerJumpEventGlobally()
         {
@@ -245,7 +235,6 @@ namespace RoR2
         public GameObject bodyPrefab;
         public TeamIndex teamIndex = TeamIndex.Monster;
         public float level = 1f;
-        private CharacterBody body;
 
         public Inventory inventory { get; private set; }
 
@@ -254,7 +243,5 @@ namespace RoR2
             inventory = GetComponent<Inventory>();
             if (!inventory) inventory = gameObject.AddComponent<Inventory>();
         }
-
-        internal void AttachBody(CharacterBody value) { body = value; }
     }
 }

@@ -15,19 +15,16 @@ namespace RoR2
     public partial class ItemDef : ScriptableObject
     {
         public ItemIndex itemIndex { get; internal set; } = ItemIndex.None;
-        public string nameToken;
     }
 
     public partial class EquipmentDef : ScriptableObject
     {
         public EquipmentIndex equipmentIndex { get; internal set; } = EquipmentIndex.None;
-        public string nameToken;
     }
 
     public partial class KeyItemDef : ScriptableObject
     {
         public KeyItemIndex keyItemIndex { get; internal set; } = KeyItemIndex.None;
-        public string nameToken;
     }
 
     /// <summary>A catalog of named definitions, indexed in registration order.</summary>
@@ -117,15 +114,12 @@ namespace RoR2
     {
         public partial class Node
         {
-            public readonly string name;
-            public readonly bool isFolder;
-            public readonly Node parent;
-            public Node(string name, bool isFolder, Node parent = null) { this.name = name; this.isFolder = isFolder; this.parent = parent; }
+            public Node(string name, bool isFolder, Node parent = null) { }
         }
     }
 
     [Flags]
-    public enum LimbFlags { None = 0, LeftArm = 1, RightArm = 2, LeftCalf = 4, RightCalf = 8, All = 15 }
+    public enum LimbFlags { None = 0 }
 
     public enum ItemDisplayRuleType { ParentedPrefab, LimbMask }
 
@@ -161,7 +155,6 @@ namespace RoR2
         private readonly Dictionary<ItemIndex, DisplayRuleGroup> itemGroups = new Dictionary<ItemIndex, DisplayRuleGroup>();
         private readonly Dictionary<EquipmentIndex, DisplayRuleGroup> equipmentGroups = new Dictionary<EquipmentIndex, DisplayRuleGroup>();
         private readonly Dictionary<KeyItemIndex, DisplayRuleGroup> keyItemGroups = new Dictionary<KeyItemIndex, DisplayRuleGroup>();
-        public bool runtimeValuesGenerated { get; private set; }
 
         /// <summary>Builds the per-index lookups from the key assets (one step per group).</summary>
         public IEnumerator GenerateRuntimeValuesAsync()
@@ -177,7 +170,6 @@ namespace RoR2
                 }
                 yield return null;
             }
-            runtimeValuesGenerated = true;
             System.Console.WriteLine($"[game] item display rule set {name}: {itemGroups.Count} items, {equipmentGroups.Count} equipment, {keyItemGroups.Count} key items");
         }
     }

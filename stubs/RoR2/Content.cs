@@ -45,8 +45,6 @@ namespace RoR2
         public readonly NamedAssetCollection<SkillFamily> skillFamilies = new NamedAssetCollection<SkillFamily>();
         public readonly NamedAssetCollection<Type> entityStateTypes = new NamedAssetCollection<Type>();
         public readonly NamedAssetCollection<EffectDef> effectDefs = new NamedAssetCollection<EffectDef>();
-        public readonly NamedAssetCollection<ItemDef> itemDefs = new NamedAssetCollection<ItemDef>();
-        public readonly NamedAssetCollection<EquipmentDef> equipmentDefs = new NamedAssetCollection<EquipmentDef>();
 
         /// <summary>Copies every collection of src into dest.</summary>
         public static void Copy(ContentPack src, ContentPack dest)
@@ -63,8 +61,6 @@ namespace RoR2
             dest.skillFamilies.CopyFrom(src.skillFamilies);
             dest.entityStateTypes.CopyFrom(src.entityStateTypes);
             dest.effectDefs.CopyFrom(src.effectDefs);
-            dest.itemDefs.CopyFrom(src.itemDefs);
-            dest.equipmentDefs.CopyFrom(src.equipmentDefs);
         }
     }
 }
@@ -82,8 +78,7 @@ namespace RoR2.ContentManagement
     /// <summary>Progress reporting shared by the three loading steps.</summary>
     public abstract partial class ContentLoadArgs
     {
-        public float progress { get; private set; }
-        public void ReportProgress(float fraction) { progress = Mathf.Clamp01(fraction); }
+        public void ReportProgress(float fraction) { }
     }
 
     public partial class LoadStaticContentAsyncArgs : ContentLoadArgs { }
@@ -91,15 +86,10 @@ namespace RoR2.ContentManagement
     public partial class GetContentPackAsyncArgs : ContentLoadArgs
     {
         public readonly ContentPack output;
-        public readonly int retriesRemaining;
-        public GetContentPackAsyncArgs(ContentPack output, int retriesRemaining = 0) { this.output = output; this.retriesRemaining = retriesRemaining; }
+        public GetContentPackAsyncArgs(ContentPack output) { this.output = output; }
     }
 
-    public partial class FinalizeAsyncArgs : ContentLoadArgs
-    {
-        public readonly ContentPack[] finalContentPacks;
-        public FinalizeAsyncArgs(ContentPack[] finalContentPacks) { this.finalContentPacks = finalContentPacks; }
-    }
+    public partial class FinalizeAsyncArgs : ContentLoadArgs { }
 
     public static partial class ContentManager
     {
@@ -141,7 +131,7 @@ namespace RoR2.ContentManagement
             }
             foreach (var provider in providers)
             {
-                var args = new FinalizeAsyncArgs(generated.ToArray());
+                var args = new FinalizeAsyncArgs();
                 Drive(provider.FinalizeAsync(args), maxSeconds, provider.identifier + " FinalizeAsync");
             }
             foreach (var pack in generated) Register(pack);
@@ -154,8 +144,6 @@ namespace RoR2.ContentManagement
         {
             packs.Add(pack);
             foreach (var buff in pack.buffDefs) BuffCatalog.Register(buff);
-            foreach (var item in pack.itemDefs) ItemCatalog.Register(item);
-            foreach (var equipment in pack.equipmentDefs) EquipmentCatalog.Register(equipment);
             System.Console.WriteLine($"[game] content pack {pack.identifier}: {pack.bodyPrefabs.Length} body, {pack.masterPrefabs.Length} master, " +
                 $"{pack.survivorDefs.Length} survivor, {pack.buffDefs.Length} buff, {pack.skillDefs.Length} skill defs, " +
                 $"{pack.skillFamilies.Length} skill families, {pack.effectDefs.Length} effects, {pack.projectilePrefabs.Length} projectile, " +
@@ -163,7 +151,7 @@ namespace RoR2.ContentManagement
         }
 
         /// <summary>Runs a loading coroutine on the player loop's coroutine runner (which waits on
-        /// yielded handles, async operations, nested enumerators) and ticks the loop until it ends;
+        /// yielded handles and nested enumerators) and ticks the loop until it ends;
         /// an exception thrown by the coroutine is rethrown here.</summary>
         private static void Drive(IEnumerator routine, float maxSeconds, string what)
         {

@@ -92,12 +92,8 @@ namespace RoR2
         public readonly DamageInfo damageInfo;
         public readonly HealthComponent victim;
         public readonly CharacterBody victimBody;
-        public readonly CharacterMaster victimMaster;
-        public readonly TeamIndex victimTeamIndex;
         public readonly GameObject attacker;
         public readonly CharacterBody attackerBody;
-        public readonly CharacterMaster attackerMaster;
-        public readonly TeamIndex attackerTeamIndex;
         public readonly float damageDealt;
         public readonly float combinedHealthBeforeDamage;
 
@@ -108,12 +104,8 @@ namespace RoR2
             this.damageDealt = damageDealt;
             this.combinedHealthBeforeDamage = combinedHealthBeforeDamage;
             victimBody = victim ? victim.body : null;
-            victimMaster = victimBody ? victimBody.master : null;
-            victimTeamIndex = victimBody && victimBody.teamComponent ? victimBody.teamComponent.teamIndex : TeamIndex.None;
             attacker = damageInfo.attacker;
             attackerBody = attacker ? attacker.GetComponent<CharacterBody>() : null;
-            attackerMaster = attackerBody ? attackerBody.master : null;
-            attackerTeamIndex = attacker ? TeamComponent.GetObjectTeam(attacker) : TeamIndex.None;
         }
     }
 
@@ -141,25 +133,13 @@ namespace RoR2
         }
 
         public static event Action<DamageReport> onServerDamageDealt;
-        public static event Action<DamageReport> onCharacterDeathGlobal;
-        public int hitEnemyCount { get; private set; }
-        public int hitAllCount { get; private set; }
 
-        /// <summary>On-hit procs for a victim (none are installed in the stand-in; the hit is counted).</summary>
-        public void OnHitEnemy(DamageInfo damageInfo, GameObject victim)
-        {
-            if (damageInfo == null || !victim || damageInfo.rejected) return;
-            hitEnemyCount++;
-        }
+        /// <summary>On-hit procs for a victim (none are installed in the stand-in).</summary>
+        public void OnHitEnemy(DamageInfo damageInfo, GameObject victim) { }
 
-        /// <summary>On-hit effects for any hit position (counted in the stand-in).</summary>
-        public void OnHitAll(DamageInfo damageInfo, GameObject hitObject)
-        {
-            if (damageInfo == null) return;
-            hitAllCount++;
-        }
+        /// <summary>On-hit effects for any hit position (none are installed in the stand-in).</summary>
+        public void OnHitAll(DamageInfo damageInfo, GameObject hitObject) { }
 
         internal static void ServerDamageDealt(DamageReport report) => onServerDamageDealt?.Invoke(report);
-        internal static void CharacterDeath(DamageReport report) => onCharacterDeathGlobal?.Invoke(report);
     }
 }

@@ -1,6 +1,5 @@
 // Stand-in for the host: the game's health component (health, regen, taking damage and
 // dying) and the body locators around it (model locator, sound locator, aim animator).
-using System;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.Networking;
@@ -18,8 +17,6 @@ namespace RoR2
         public float fullHealth => body ? body.maxHealth : health;
         public float fullShield => body ? body.maxShield : 0f;
         public float combinedHealth => health + shield + barrier;
-        public float lastHitTime { get; private set; } = float.NegativeInfinity;
-        public GameObject lastHitAttacker { get; private set; }
         private bool started;
 
         private void Awake() { body = GetComponent<CharacterBody>(); }
@@ -65,8 +62,6 @@ namespace RoR2
             float fromShield = Mathf.Min(shield, remaining); shield -= fromShield; remaining -= fromShield;
             health -= remaining;
             if ((damageInfo.damageType.damageType & DamageType.NonLethal) != 0 && health < 1f) health = 1f;
-            lastHitTime = Time.fixedTime;
-            lastHitAttacker = damageInfo.attacker;
             if (body && damageInfo.force != Vector3.zero && !(damageInfo.canRejectForce && body.isChampion))
             {
                 var motor = GetComponent<CharacterMotor>();
@@ -84,7 +79,6 @@ namespace RoR2
                 System.Console.WriteLine($"[game] {name} dies");
                 var death = GetComponent<CharacterDeathBehavior>();
                 if (death) death.OnDeath();
-                GlobalEventManager.CharacterDeath(report);
             }
         }
     }
@@ -95,12 +89,11 @@ namespace RoR2
         [SerializeField] private Transform _modelTransform;
         public Transform modelBaseTransform;
         public bool normalizeToFloor;
-        public event Action<Transform> onModelChanged;
 
         public Transform modelTransform
         {
             get => _modelTransform;
-            set { if (_modelTransform == value) return; _modelTransform = value; onModelChanged?.Invoke(value); }
+            set { if (_modelTransform == value) return; _modelTransform = value; }
         }
     }
 

@@ -11,8 +11,6 @@ namespace RoR2
         public enum DamageModifier { Normal, SniperTarget, Weak }
 
         public HealthComponent healthComponent;
-        public HurtBoxGroup hurtBoxGroup;
-        public bool isBullseye;
         public DamageModifier damageModifier;
         public short indexInGroup = -1;
         private Collider _collider;
@@ -40,12 +38,11 @@ namespace RoR2
     {
         public HurtBox[] hurtBoxes = Array.Empty<HurtBox>();
         public HurtBox mainHurtBox;
-        public int bullseyeCount;
 
         private void Awake()
         {
             for (short i = 0; i < hurtBoxes.Length; i++)
-                if (hurtBoxes[i]) { hurtBoxes[i].hurtBoxGroup = this; hurtBoxes[i].indexInGroup = i; }
+                if (hurtBoxes[i]) { hurtBoxes[i].indexInGroup = i; }
         }
     }
 

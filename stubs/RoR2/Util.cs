@@ -1,5 +1,5 @@
 // Stand-in for the host: the game's utility functions (sound playback — printed, since the
-// game's sound engine is not here —, safe look rotation, authority, luck rolls, raycasts
+// game's sound engine is not here —, safe look rotation, authority, chance rolls, raycasts
 // that skip the caster's own colliders) and surface definitions.
 using System;
 using System.Linq;
@@ -42,14 +42,7 @@ namespace RoR2
         {
             if (percentChance <= 0f) return false;
             if (percentChance >= 100f) return true;
-            int rolls = 1 + Mathf.Abs(Mathf.RoundToInt(luck));
-            bool result = luck >= 0f ? false : true;
-            for (int i = 0; i < rolls; i++)
-            {
-                bool roll = UnityEngine.Random.Range(0f, 100f) < percentChance;
-                result = luck >= 0f ? result || roll : result && roll;
-            }
-            return result;
+            return UnityEngine.Random.Range(0f, 100f) < percentChance;
         }
 
         public static bool CheckRoll(float percentChance, CharacterMaster master)

@@ -12,7 +12,7 @@ namespace RoR2
 
     public partial class GenericSkill : MonoBehaviour
     {
-        public enum SkillOverridePriority { Default, Loadout, Upgrade, Replacement, Contextual }
+        public enum SkillOverridePriority { Contextual = 4 }
 
         /// <summary>One installed override; each keeps its own stock and recharge (its "pool").</summary>
         public partial class SkillOverride

@@ -10,9 +10,6 @@ namespace UnityEngine
     {
         public float normalizedTime;
         public float length;
-        public float speed;
-        public float speedMultiplier;
-        public bool loop;
         public int shortNameHash;
         public int fullPathHash;
         public bool IsName(string name) { int hash = Animator.StringToHash(name); return hash == shortNameHash || hash == fullPathHash; }
@@ -54,7 +51,6 @@ namespace UnityEngine
         [NonSerialized] private RuntimeAnimatorController builtFor;
         [NonSerialized] private Animator builtBy;
         [NonSerialized] private Dictionary<int, float> floatValues;
-        [NonSerialized] private Dictionary<int, int> intValues;
         [NonSerialized] private Dictionary<int, bool> boolValues;
 
         public RuntimeAnimatorController runtimeAnimatorController
@@ -72,7 +68,7 @@ namespace UnityEngine
             builtBy = this; builtFor = controller;
             if (floatValues == null || !sameController)
             {
-                floatValues = new Dictionary<int, float>(); intValues = new Dictionary<int, int>(); boolValues = new Dictionary<int, bool>();
+                floatValues = new Dictionary<int, float>(); boolValues = new Dictionary<int, bool>();
             }
             var layers = new List<LayerRun>();
             if (controller)
@@ -82,7 +78,6 @@ namespace UnityEngine
                 {
                     int hash = parameter.nameHash;
                     if (parameter.type == AnimatorControllerParameterType.Float) floatValues[hash] = parameter.defaultFloat;
-                    else if (parameter.type == AnimatorControllerParameterType.Int) intValues[hash] = parameter.defaultInt;
                     else boolValues[hash] = parameter.defaultBool;
                 }
                 foreach (RuntimeAnimatorController.Layer layer in controller.layers ?? new RuntimeAnimatorController.Layer[0])
@@ -191,9 +186,6 @@ namespace UnityEngine
             {
                 normalizedTime = run.Time / length,
                 length = length,
-                speed = state.speed,
-                speedMultiplier = string.IsNullOrEmpty(state.speedParameter) ? 1f : GetFloat(state.speedParameter),
-                loop = state.Looping,
                 shortNameHash = StringToHash(state.name),
                 fullPathHash = StringToHash(runs[layer].Layer.name + "." + state.name),
             };

@@ -6,7 +6,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum AnimatorControllerParameterType { Float = 1, Int = 3, Bool = 4 }
+    public enum AnimatorControllerParameterType { Float = 1, Bool = 4 }
 
     [Serializable]
     public partial class AnimatorControllerParameter
@@ -14,7 +14,6 @@ namespace UnityEngine
         public string name = "";
         public AnimatorControllerParameterType type = AnimatorControllerParameterType.Float;
         public float defaultFloat;
-        public int defaultInt;
         public bool defaultBool;
         public int nameHash => Animator.StringToHash(name);
     }

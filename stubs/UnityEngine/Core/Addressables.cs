@@ -1,6 +1,6 @@
 // Stand-in for the host: Unity's Addressables (UnityEngine.AddressableAssets) and the resource
 // manager's operation handles (UnityEngine.ResourceManagement.AsyncOperations). Keys resolve through a
-// registry the game's stand-in fills with factories.
+// registry the game's stand-in fills with assets.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -46,21 +46,16 @@ namespace UnityEngine.AddressableAssets
 {
     public static partial class Addressables
     {
-        static readonly Dictionary<string, Func<Object>> s_Factories = new Dictionary<string, Func<Object>>(StringComparer.Ordinal);
         static readonly Dictionary<string, Object> s_Loaded = new Dictionary<string, Object>(StringComparer.Ordinal);
 
         /// <summary>Stand-in only: makes `key` load this asset.</summary>
-        public static void Register(string key, Object asset) { s_Factories[key] = () => asset; s_Loaded[key] = asset; }
+        public static void Register(string key, Object asset) { s_Loaded[key] = asset; }
 
-        /// <summary>Stand-in only: the asset for `key` (loading it on first use), or null when unknown.</summary>
+        /// <summary>Stand-in only: the asset for `key`, or null when unknown.</summary>
         public static Object Resolve(string key)
         {
             if (key == null) return null;
-            if (s_Loaded.TryGetValue(key, out Object o) && o) return o;
-            if (!s_Factories.TryGetValue(key, out var factory)) return null;
-            o = factory();
-            if (o) s_Loaded[key] = o;
-            return o;
+            return s_Loaded.TryGetValue(key, out Object o) ? o : null;
         }
 
         public static AsyncOperationHandle<TObject> LoadAssetAsync<TObject>(object key)
@@ -79,7 +74,7 @@ namespace UnityEngine.AddressableAssets
                 }
                 else
                 {
-                    var e = new InvalidKeyException("Exception of type 'UnityEngine.AddressableAssets.InvalidKeyException' was thrown., Key=" + k + ", Type=" + typeof(TObject));
+                    var e = new InvalidKeyException("Addressables: no " + typeof(TObject) + " is registered under the key " + k + ".");
                     Debug.LogError(e.Message);
                     op.Finish(null, e);
                 }

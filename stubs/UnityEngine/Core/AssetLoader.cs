@@ -143,8 +143,6 @@ namespace UnityEngine
             if (r.TryGetProperty("textures", out JsonElement tl) && tl.ValueKind == JsonValueKind.Object)
                 foreach (JsonProperty p in tl.EnumerateObject())
                     m.SetTexture(p.Name, p.Value.ValueKind == JsonValueKind.String ? (Texture)Load(ctx.bundle, p.Value.GetString(), typeof(Texture)) : null);
-            if (r.TryGetProperty("keywords", out JsonElement kw) && kw.ValueKind == JsonValueKind.Array)
-                foreach (JsonElement k in kw.EnumerateArray()) m.EnableKeyword(k.GetString());
             return m;
         }
 

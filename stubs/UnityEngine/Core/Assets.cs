@@ -1,5 +1,5 @@
 // Stand-in for the host: the Unity engine's asset types (TextAsset, AssetBundle and its requests,
-// AsyncOperation) over the plain-form bundle folder described in README/SPEC.
+// AsyncOperation) over the plain-form bundle folder described in README.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -61,13 +61,13 @@ namespace UnityEngine
         {
             if (string.IsNullOrEmpty(path) || !Directory.Exists(path))
             {
-                Debug.LogError("Unable to open archive file: " + path);
+                Debug.LogError("AssetBundle.LoadFromFile: no bundle folder at " + path);
                 return null;
             }
             string full = Path.GetFullPath(path);
             if (s_Open.Any(b => b && b.m_Folder == full))
             {
-                Debug.LogError("The AssetBundle '" + path + "' can't be loaded because another AssetBundle with the same files is already loaded.");
+                Debug.LogError("AssetBundle.LoadFromFile: " + path + " is already open as another bundle.");
                 return null;
             }
             var bundle = new AssetBundle { m_Folder = full, m_Name = Path.GetFileName(full.TrimEnd(Path.DirectorySeparatorChar)) };
@@ -115,7 +115,7 @@ namespace UnityEngine
         public static object FromJson(string json, Type type)
         {
             if (string.IsNullOrEmpty(json)) return null;
-            if (typeof(Object).IsAssignableFrom(type)) throw new ArgumentException("Cannot deserialize JSON to new instances of type '" + type.Name + ".'");
+            if (typeof(Object).IsAssignableFrom(type)) throw new ArgumentException("JsonUtility.FromJson: can't make a new " + type.Name + " from JSON, as it is an engine object.");
             return AssetLoader.FromJson(json, type);
         }
     }

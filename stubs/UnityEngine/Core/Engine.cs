@@ -33,15 +33,6 @@ namespace UnityEngine
     [AttributeUsage(AttributeTargets.Field)]
     public sealed partial class SerializeField : Attribute { }
 
-    [AttributeUsage(AttributeTargets.Field)]
-    public sealed partial class SerializeReference : Attribute { }
-
-    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true, Inherited = true)]
-    public sealed partial class RequireComponent : Attribute
-    {
-        public Type m_Type0, m_Type1, m_Type2;
-    }
-
     [AttributeUsage(AttributeTargets.Class, Inherited = false)]
     public sealed partial class DisallowMultipleComponent : Attribute { }
 

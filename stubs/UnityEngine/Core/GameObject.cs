@@ -110,14 +110,11 @@ namespace UnityEngine
             if (componentType == null || !typeof(Component).IsAssignableFrom(componentType) || componentType.IsAbstract)
                 throw new ArgumentException("AddComponent: " + componentType + " is not a concrete Component type.");
             if (componentType == typeof(Transform)) return m_Transform;
-            foreach (RequireComponent req in componentType.GetCustomAttributes(typeof(RequireComponent), true))
-                foreach (Type t in new[] { req.m_Type0, req.m_Type1, req.m_Type2 })
-                    if (t != null && GetComponent(t) == null) AddComponent(t);
             if (componentType.IsDefined(typeof(DisallowMultipleComponent), true))
                 foreach (Component existing in m_Components)
                     if (!existing.m_Destroyed && existing.GetType() == componentType)
                     {
-                        Debug.LogWarning("Can't add component '" + componentType.Name + "' to " + m_Name + " because such a component is already added to the game object!");
+                        Debug.LogWarning("AddComponent: " + m_Name + " already has a " + componentType.Name + ", and only one is allowed.");
                         return null;
                     }
             var c = (Component)ObjectCloner.CreateInstance(componentType);

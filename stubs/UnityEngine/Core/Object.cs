@@ -35,7 +35,7 @@ namespace UnityEngine
 
         internal void ThrowIfDestroyed()
         {
-            if (m_Destroyed) throw new MissingReferenceException("The object of type '" + GetType().Name + "' has been destroyed but you are still trying to access it.");
+            if (m_Destroyed) throw new MissingReferenceException(GetType().Name + " was used after it was destroyed.");
         }
 
         public static implicit operator bool(Object o) => !(o is null) && o.IsAlive;
@@ -228,7 +228,7 @@ namespace UnityEngine
             if (f.FieldType.IsPointer || f.FieldType.IsByRef) return false;
             if (f.DeclaringType.Assembly == StubAssembly) return true; // engine/game stand-ins: their whole state
             if (f.IsInitOnly || f.IsNotSerialized) return false;
-            return f.IsPublic || f.IsDefined(typeof(SerializeField), true) || f.IsDefined(typeof(SerializeReference), true);
+            return f.IsPublic || f.IsDefined(typeof(SerializeField), true);
         }
 
         internal static void CopyFields(object src, object dst, Dictionary<object, object> map, int depth)

@@ -49,8 +49,8 @@ namespace UnityEngine
 
         // ---- the render pass ----
 
-        /// <summary>Frames rendered (one per RenderAll) and camera passes run so far.</summary>
-        public static int framesRendered, cameraPasses;
+        /// <summary>Frames rendered (one per RenderAll) so far.</summary>
+        public static int framesRendered;
 
         /// <summary>Runs every enabled camera once (the player loop's render hook).</summary>
         public static void RenderAll()
@@ -71,7 +71,6 @@ namespace UnityEngine
 
         private void Render(List<Renderer> renderers)
         {
-            cameraPasses++;
             onPreCull?.Invoke(this);
             GeometryUtility.CalculateFrustumPlanes(this, frustum);
             foreach (Renderer renderer in renderers.ToArray())

@@ -61,19 +61,17 @@ namespace UnityEngine
     public partial class Material : Object
     {
         internal PropertyStore store = new PropertyStore();
-        private readonly HashSet<string> keywords = new HashSet<string>(StringComparer.Ordinal);
 
         public Shader shader { get; set; }
 
         public Material(Shader shader) { this.shader = shader; }
         private Material() { }
-        /// <summary>A copy of the source's shader, values, keywords and queue.</summary>
+        /// <summary>A copy of the source's shader, values and queue.</summary>
         public Material(Material source)
         {
             shader = source.shader;
             name = source.name;
             store.CopyFrom(source.store);
-            keywords.UnionWith(source.keywords);
         }
 
         public bool HasProperty(int nameID) => store.Has(nameID) || shader && shader.Declares(nameID);
@@ -95,7 +93,7 @@ namespace UnityEngine
         public Color color { set => SetColor("_Color", value); }
         public Texture mainTexture { get => GetTexture("_MainTex"); }
 
-        public void EnableKeyword(string keyword) => keywords.Add(keyword);
+        public void EnableKeyword(string keyword) { }
     }
 
     public sealed partial class MaterialPropertyBlock
@@ -143,8 +141,6 @@ namespace UnityEngine
         public int depth { get; set; }
         public RenderTextureFormat format { get; set; }
         public bool useMipMap { get; set; }
-        /// <summary>How many blits wrote into this texture.</summary>
-        public int blitCount { get; internal set; }
 
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format = RenderTextureFormat.Default,
             RenderTextureReadWrite readWrite = RenderTextureReadWrite.Default)
