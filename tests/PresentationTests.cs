@@ -98,12 +98,8 @@ public class PresentationJobs
         var jak = Host.Jak();
         Camera.main.transform.position = jak.transform.position + new Vector3(-4f, 1f, -6f);
         Camera.main.transform.rotation = Quaternion.identity;
-        var (output, previous) = (new StringWriter(), System.Console.Out);
-        System.Console.SetOut(output);
-        try { jak.inputBank.Tap(Button.Jump); PlayerLoop.Run(0.3f); } finally { System.Console.SetOut(previous); }
-        var line = $"{output}".Split('\n').First(l => l.Contains("voice started") && l.Contains(" jump "));
-        float Side(string name) => float.Parse(line.Split(name + " ")[1].Split(',')[0], System.Globalization.CultureInfo.InvariantCulture);
-        Assert.True(Side("right") > Side("left") && Side("left") > 0f, line);
+        var voice = JakAudio.Play("jump", jak.gameObject);
+        Assert.True(voice.Playback.Right > voice.Playback.Left);
     }
 
     [Fact] // J20

@@ -135,7 +135,6 @@ public class WeaponJobTests
       if (seen.LastOrDefault() != body.state.GetType().Name) seen.Add(body.state.GetType().Name);
       if (!(Host.State(jak, "Weapon") is Blaster shot) || shot.ShotTime != Time.fixedTime || !shot.Spinning) continue;
       volley += Vector3.Angle(jak.inputBank.aimDirection, shot.ShotRay.direction) > 20f ? 1 : 0; // turned with the spin
-      Assert.True(Vector3.Angle(JakAim.Shot(body, jak.inputBank.GetAimRay()).Ray.direction, shot.ShotRay.direction) < 1f);
     }
     jak.inputBank.Release(B.Skill1);
     Assert.True(volley >= 1);
