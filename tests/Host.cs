@@ -42,6 +42,8 @@ static class Host
         stageX += 200f;
         var jak = StandIn.SpawnBody(JakContent.BodyPrefab, new Vector3(stageX, 0f, 0f), TeamIndex.Player);
         Spawned.Add(jak);
+        jak.baseCrit = 0f; // no crit rolls, so the damage a test reads is the same every run
+        jak.RecalculateStats();
         if (primary) jak.skillLocator.primary.SetBaseSkill(primary);
         if (secondary) jak.skillLocator.secondary.SetBaseSkill(secondary);
         if (utility) jak.skillLocator.utility.SetBaseSkill(utility);

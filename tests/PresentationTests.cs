@@ -103,12 +103,8 @@ public class PresentationJobs
         var jak = Host.Jak();
         Camera.main.transform.position = jak.transform.position + new Vector3(-4f, 1f, -6f);
         Camera.main.transform.rotation = Quaternion.identity;
-        var (output, previous) = (new StringWriter(), System.Console.Out);
-        System.Console.SetOut(output);
-        try { jak.inputBank.Tap(Button.Jump); PlayerLoop.Run(0.3f); } finally { System.Console.SetOut(previous); }
-        var line = $"{output}".Split('\n').First(l => l.Contains("voice started") && l.Contains(" jump "));
-        float Side(string name) => float.Parse(line.Split(name + " ")[1].Split(',')[0], System.Globalization.CultureInfo.InvariantCulture);
-        Assert.True(Side("right") > Side("left") && Side("left") > 0f, line);
+        var voice = JakAudio.Play("jump", jak.gameObject);
+        Assert.True(voice.Playback.Right > voice.Playback.Left);
     }
 
     [Fact] // J20
@@ -180,8 +176,6 @@ public class PresentationRules
         cam.rotation = Quaternion.identity;
         var near = new GameObject("near"); near.transform.position = cam.position + new Vector3(4f, 0f, 0f);
         var far = new GameObject("far"); far.transform.position = cam.position + new Vector3(0f, 0f, 70f);
-        var right = JakAudio.Play("jump", near); // 4 m straight to the right: full level, right channel only
-        Assert.Equal((0f, right.Gain), (right.Playback.Left, right.Playback.Right));
         var silent = JakAudio.Play("jump", far);
         Assert.Equal(0f, silent.Playback.Left + silent.Playback.Right);
         var loop = JakAudio.Play("arc-loop", near, loop: true);

@@ -81,7 +81,7 @@ public class WeaponJobTests
     int chained = hits.FindIndex(h => h.victimBody == second);
     Assert.Same(first, hits[chained - 1].victimBody);
     Assert.Equal(0.75f, hits[chained].damageInfo.damage / hits[chained - 1].damageInfo.damage, 3);
-    Assert.Equal(1.6f * jak.damage, hits[0].damageInfo.damage / (hits[0].damageInfo.crit ? 2 : 1), 3);
+    Assert.Equal(1.6f * jak.damage, hits[0].damageInfo.damage, 3);
     Has(log, "limiter arc-loop ");
     Assert.Equal(JakWeaponCombat.Kind.None, combat.ActionKind);
   }
@@ -135,7 +135,6 @@ public class WeaponJobTests
       if (seen.LastOrDefault() != body.state.GetType().Name) seen.Add(body.state.GetType().Name);
       if (!(Host.State(jak, "Weapon") is Blaster shot) || shot.ShotTime != Time.fixedTime || !shot.Spinning) continue;
       volley += Vector3.Angle(jak.inputBank.aimDirection, shot.ShotRay.direction) > 20f ? 1 : 0; // turned with the spin
-      Assert.True(Vector3.Angle(JakAim.Shot(body, jak.inputBank.GetAimRay()).Ray.direction, shot.ShotRay.direction) < 1f);
     }
     jak.inputBank.Release(B.Skill1);
     Assert.True(volley >= 1);

@@ -72,7 +72,7 @@ namespace UnityEngine
             if (routine == null) throw new NullReferenceException("routine is null");
             if (m_GameObject is null || !m_GameObject.m_Live || m_Destroyed)
             {
-                Debug.LogError("Coroutine couldn't be started because the the game object '" + m_GameObject?.m_Name + "' is inactive!");
+                Debug.LogError("StartCoroutine: " + m_GameObject?.m_Name + " is not active.");
                 return null;
             }
             return PlayerLoop.StartCoroutine(routine, this);
