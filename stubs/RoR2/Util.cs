@@ -38,15 +38,12 @@ namespace RoR2
         }
 
         /// <summary>Rolls a percent chance (0-100), e.g. crit chance.</summary>
-        public static bool CheckRoll(float percentChance, float luck = 0f, CharacterMaster effectOriginMaster = null)
+        public static bool CheckRoll(float percentChance, CharacterMaster master)
         {
             if (percentChance <= 0f) return false;
             if (percentChance >= 100f) return true;
             return UnityEngine.Random.Range(0f, 100f) < percentChance;
         }
-
-        public static bool CheckRoll(float percentChance, CharacterMaster master)
-            => CheckRoll(percentChance, 0f, master);
 
         /// <summary>Raycast that ignores the body's own colliders and hurt boxes; nearest other hit.</summary>
         public static bool CharacterRaycast(GameObject bodyObject, Ray ray, out RaycastHit hitInfo, float maxDistance,
