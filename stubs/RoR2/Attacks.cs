@@ -209,7 +209,7 @@ namespace RoR2
             }
             foreach (var pair in nearest)
             {
-                var (box, point, distance) = pair.Value;
+                var (box, point, _) = pair.Value;
                 Vector3 away = point - position;
                 var info = new DamageInfo
                 {

@@ -150,8 +150,8 @@ namespace RoR2.ContentManagement
                 $"{pack.entityStateTypes.Length} entity states");
         }
 
-        /// <summary>Runs a loading coroutine on the player loop's coroutine runner (which waits on
-        /// yielded handles and nested enumerators) and ticks the loop until it ends;
+        /// <summary>Runs a loading coroutine on the player loop's coroutine runner (which runs nested
+        /// enumerators and resumes after anything else a frame later) and ticks the loop until it ends;
         /// an exception thrown by the coroutine is rethrown here.</summary>
         private static void Drive(IEnumerator routine, float maxSeconds, string what)
         {
