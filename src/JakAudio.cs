@@ -74,8 +74,8 @@ internal sealed class JakAudio : MonoBehaviour
         // Drops finished voices before the duplicate-loop search so a stopped loop is not reused.
         instance.voices.RemoveAll(v => v.Playback.Stopped);
         // A looping request for a key this owner is already looping only retunes the running
-        // voice, so calling it every frame never stacks copies.
-        if (loop) foreach (Voice existing in instance.voices) if (existing.Owner == owner && existing.Key == key && existing.Playback.Loop) { existing.SetPlaybackParameters(pitchMod, volume1024); return existing; }
+        // voice, so calling it every frame never stacks copies; a voice fading out is not taken up.
+        if (loop) foreach (Voice existing in instance.voices) if (existing.Owner == owner && existing.Key == key && existing.Playback.Loop && !existing.Fading) { existing.SetPlaybackParameters(pitchMod, volume1024); return existing; }
         float actual = menu ? gain : JakSoundLevels.GameplayGain(gain, clip.Peak);
         Voice voice = new Voice { Key = key, Owner = owner, Gain = actual, Menu = menu, Playback = instance.mixer.Play(clip.Samples, loop, menu ? null : JakArcAudio.Create(key, actual)) };
         // The mixer can hand back an already stopped playback; that counts as not playing.

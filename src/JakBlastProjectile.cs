@@ -144,15 +144,18 @@ namespace JakSurvivor
                 // The sweep starts a skin width behind the origin so a surface already touching
                 // the sphere is still reported.
                 Vector3 start = origin - step / distance * Skin;
-                float sweepRadius = thickness;
+                // The sweep takes the size the next step's check will have, so a growing blast
+                // does not swell into the wall it stopped at.
+                float sweepRadius = JakBlast.Radius(Age + seconds) * 0.1f;
                 Vector3 direction = step / distance;
                 float sweepDistance = distance + Skin;
                 if (Physics.SphereCast(start, sweepRadius, direction, out RaycastHit wall, sweepDistance,
                                        LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
                 {
-                    // The blast stops a skin short of the hit, clamped at zero, so it never ends
-                    // up inside the wall.
-                    next = origin + step / distance * Mathf.Max(0f, wall.distance - Skin);
+                    // The hit lies a skin less than its distance from the origin, since the sweep
+                    // began a skin behind; the blast stops a skin short of it, clamped at zero, so it
+                    // never ends up touching the wall.
+                    next = origin + step / distance * Mathf.Max(0f, wall.distance - 2f * Skin);
                     grounded = true;
                     normal = wall.normal;
                     // Slide changes the velocity along the wall normal and may report that the hit

@@ -95,10 +95,11 @@ namespace JakSurvivor {
 			return byEffect;
 		}
 		public static void LoadData() {
-			// Validation runs before Data is set, so a bad bundle leaves Data null instead of
-			// half-loaded.
-			Assets = JakAssets.Get<JakEffectsAsset>("JakEffectsData");
-			ValidateAssets(Assets);
+			// Validation runs before Assets and Data are set, so a bad bundle leaves both as they
+			// were instead of half-loaded.
+			var asset = JakAssets.Get<JakEffectsAsset>("JakEffectsData");
+			ValidateAssets(asset);
+			Assets = asset;
 			Data = new Snapshot(Assets.particles, Assets.groups, Assets.models);
 		}
 		internal static void ValidateAssets(JakEffectsAsset asset) {

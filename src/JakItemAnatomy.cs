@@ -46,7 +46,7 @@ namespace JakSurvivor
                         // Summing arm and leg spans keeps a usable sideways direction even when
                         // one limb pair is bent.
                         Vector3 across = at("UpperArmR") - at("UpperArmL") + at("ThighR") - at("ThighL");
-                        return Quaternion.LookRotation(Vector3.ProjectOnPlane(Vector3.Cross(across, at("Head") - at("Pelvis")), forward), forward);
+                        return Quaternion.LookRotation(forward, Vector3.ProjectOnPlane(Vector3.Cross(across, at("Head") - at("Pelvis")), forward));
                 }
 
                 /// <summary>

@@ -180,7 +180,7 @@ namespace JakSurvivor
             // Scrolls one UV unit every 150 ticks, then wraps to keep the value within (0, 1].
             UVShift += (tick - previous) / -150f;
             UVShift -= (int)UVShift;
-            if (UVShift < 1f) UVShift += 1f;
+            if (UVShift <= 0f) UVShift += 1f;
         }
 
         internal struct Vertex { internal JakArcRope.V Position; internal float U, V; internal byte Alpha; internal float Distance;
@@ -244,7 +244,7 @@ namespace JakSurvivor
             // not smear backwards.
             if (v < previousV && n1 >= 2 && n2 >= 2)
             {
-                var t = (6f + v - previousV) / 6f;
+                var t = (6f + UVShift - previousV) / (6f + v - previousV);
                 var a = JakArcRope.V.Lerp(one[n1 - 2].Position, horizontalLeft, t); var b = JakArcRope.V.Lerp(one[n1 - 1].Position, horizontalRight, t);
                 var c = JakArcRope.V.Lerp(two[n2 - 2].Position, verticalLeft, t); var d = JakArcRope.V.Lerp(two[n2 - 1].Position, verticalRight, t);
                 var dist = one[n1 - 1].Distance + (distance - one[n1 - 1].Distance) * t;

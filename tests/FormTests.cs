@@ -150,6 +150,15 @@ public class FormTests
     False(shot);
   }
   [Fact]
+  public void DarkBlastSlidesAlongAWallItHitsAtAnAngle()
+  {
+    var j = Dark(); StandIn.CreateWall(j.footPosition + new Vector3(4f, 5f, 50f), new Vector3(0.5f, 10f, 100f));
+    I(j).aimDirection = new Vector3(0.25f, 0f, 1f).normalized; I(j).Tap(Skill4); JakBlastProjectile shot = null;
+    for (int i = 0; i < 90 && !shot; i++) { Ticks(1); shot = Shots().FirstOrDefault(); }
+    NotNull(shot); Ticks(20); var at = shot.transform.position; Ticks(3);
+    True(at.x > j.footPosition.x + 3f && (shot.transform.position - at).magnitude > 1f); // past the hit it moves on along the wall
+  }
+  [Fact]
   public void BlastRules()
   {
     Equal(2f, JakBlast.Radius(-1f)); Equal(5f, JakBlast.Radius(0.5f)); Equal(6f, JakBlast.Radius(9f));

@@ -138,6 +138,9 @@ public class PresentationRules
             Assert.Throws<InvalidDataException>(() => JakItemDisplays.Parse(bad));
         // A limb mask rule needs no child.
         Assert.Single(JakItemDisplays.Parse(Displays("0.5", "Hoof", "{\"ruleType\":1}")).entries);
+        var bones = new Dictionary<string, Vector3> { ["Pelvis"] = Vector3.up, ["Head"] = 2f * Vector3.up, ["UpperArmL"] = Vector3.left, ["UpperArmR"] = Vector3.right,
+            ["LowerArmR"] = 2f * Vector3.right, ["ThighL"] = Vector3.left, ["ThighR"] = Vector3.right };
+        Assert.Equal(Vector3.right, JakItemAnatomy.Frame("UpperArmR", b => bones[b]) * Vector3.forward); // an anchor's frame faces along its axis
     }
 
     static byte[] Wave(params (string id, byte[] body)[] chunks)
@@ -182,7 +185,10 @@ public class PresentationRules
         Assert.Same(loop, JakAudio.Play("arc-loop", near, loop: true, pitchMod: 1536f));
         Assert.Equal(2f, loop.Playback.Rate, 3);
         JakAudio.Stop(loop);
-        Assert.NotSame(loop, JakAudio.Play("arc-loop", near, loop: true));
+        var again = JakAudio.Play("arc-loop", near, loop: true);
+        Assert.NotSame(loop, again);
+        JakAudio.Fade(again, 1f);
+        Assert.NotSame(again, JakAudio.Play("arc-loop", near, loop: true)); // a fading loop is not taken up again
         int played = Util.soundsPlayed;
         Assert.Null(JakAudio.Play("no-such-clip", near, "Play_fallback"));
         Assert.Equal((played + 1, "Play_fallback"), (Util.soundsPlayed, Util.lastSoundPlayed));

@@ -66,8 +66,8 @@ namespace JakSurvivor.States
         private static bool Hit(BulletAttack attack, ref BulletAttack.BulletHit hit) { attack.hitEffectPrefab = JakEffects.Get(hit.hitHurtBox ? "hit" : "terrain"); return BulletAttack.defaultHitCallback.Invoke(attack, ref hit); }
         public override void FixedUpdate() { base.FixedUpdate(); if (fixedAge >= duration && isAuthority) outer.SetNextStateToMain(); }
         /// <summary>
-        /// A shot fired while not spinning can be interrupted by anything once the spin no longer
-        /// owns the gun.
+        /// A shot fired while not spinning can be interrupted by anything once the spin owns the
+        /// gun, so the spin's volley takes over; any other shot keeps the gun for its interval.
         /// </summary>
         public override InterruptPriority GetMinimumInterruptPriority() => Spinning || !JakAim.SpinOwnsGun(body) ? InterruptPriority.Skill : InterruptPriority.Any;
     }
