@@ -160,7 +160,7 @@ sealed class JakArcTracker : MonoBehaviour
                 sparkInterval = 5 * JakLightningBolt.IntRange(random, 3, 5);
                 int count = JakLightningBolt.IntRange(random, 3, 5);
                 for (int i = 0; i < count; i++)
-                    JakShock.ProbeReplace(gameObject, terminalSpec, JakShock.Channel.ArcTerminal,
+                    JakShock.ProbeReplace(gameObject, terminalSpec, JakShock.TipParticle.ArcTerminal,
                         JakArcWorld.ToVector(Rope.Path.Points[Rope.Path.Count - 1]), null, Layer, 10);
             }
             if (State == Phase.Active) CosmeticSweep();
@@ -217,7 +217,7 @@ sealed class JakArcTracker : MonoBehaviour
             victims.Add(hit.healthComponent.GetInstanceID()); CosmeticHitCount++;
             // Roughly two in ten cosmetic hits spawn an impact burst.
             if (JakLightningBolt.IntRange(random, 0, 10) < 2)
-                JakShock.Probe(gameObject, explodeSpec, JakShock.Channel.ArcImpact, JakShock.VictimJoint(hit),
+                JakShock.Probe(gameObject, explodeSpec, JakShock.TipParticle.ArcImpact, JakShock.VictimJoint(hit),
                     hit.healthComponent.gameObject, Layer, 10);
         }
     }

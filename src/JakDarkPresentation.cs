@@ -18,7 +18,7 @@ namespace JakSurvivor
         /// <summary>
         /// Victim effects use this fixed joint count for Jak's side of the between-bolts.
         /// </summary>
-        internal const int Drawable2JointCount = 62;
+        internal const int JakJointCount = 62;
 
         public Transform[] Nodes;
 
@@ -128,14 +128,14 @@ namespace JakSurvivor
                 {
                     JakDarkCombat.VictimSnapshot snapshot = combat.Victims[index];
                     Victim existing = null;
-                    for (int found = 0; found < victims.Count; found++)
+                    for (int candidate = 0; candidate < victims.Count; candidate++)
                     {
                         // Matches on id and start time, so a re-hit enemy with a new entry gets a
                         // fresh effect.
-                        if (victims[found].Id == snapshot.NetId &&
-                            victims[found].StartedAt == snapshot.StartedAt)
+                        if (victims[candidate].Id == snapshot.NetId &&
+                            victims[candidate].StartedAt == snapshot.StartedAt)
                         {
-                            existing = victims[found];
+                            existing = victims[candidate];
                             break;
                         }
                     }
@@ -226,7 +226,7 @@ namespace JakSurvivor
                 // VictimEvent reads this, since the shared delegate carries no victim of its own.
                 currentVictim = victim;
                 victim.State.AdvanceFrame(
-                    aura, true, true, Drawable2JointCount, 0, victimEvent);
+                    aura, true, true, JakJointCount, 0, victimEvent);
             }
             currentVictim = null;
         }

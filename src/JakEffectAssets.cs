@@ -85,15 +85,15 @@ namespace JakSurvivor {
 				foreach (var track in clip.tracks) {
 					// Finds the key at or before the sample time; before the first key it uses key
 					// 0.
-					int next = Array.BinarySearch(track.times, sampled); if (next < 0) next = Mathf.Max(0, ~next - 1);
-					next = Mathf.Min(next, track.times.Length - 1); var last = Mathf.Min(next + 1, track.times.Length - 1);
+					int key = Array.BinarySearch(track.times, sampled); if (key < 0) key = Mathf.Max(0, ~key - 1);
+					key = Mathf.Min(key, track.times.Length - 1); var nextKey = Mathf.Min(key + 1, track.times.Length - 1);
 					// Equal indices mean the last key or a single key, so the value is held and
 					// the division by zero is avoided.
-					float amount = next == last ? 0 : Mathf.Clamp01((sampled - track.times[next]) / (track.times[last] - track.times[next]));
+					float amount = key == nextKey ? 0 : Mathf.Clamp01((sampled - track.times[key]) / (track.times[nextKey] - track.times[key]));
 					// Kind 1 is rotation, kind 0 position, and any other kind scale.
-					if (track.kind == 1) Bones[track.bone].localRotation = Quaternion.Slerp(Quat(track.values, next * 4), Quat(track.values, last * 4), amount);
+					if (track.kind == 1) Bones[track.bone].localRotation = Quaternion.Slerp(Quat(track.values, key * 4), Quat(track.values, nextKey * 4), amount);
 					else {
-						var value = Vector3.Lerp(Vec(track.values, next * 3), Vec(track.values, last * 3), amount);
+						var value = Vector3.Lerp(Vec(track.values, key * 3), Vec(track.values, nextKey * 3), amount);
 						if (track.kind == 0) Bones[track.bone].localPosition = value; else Bones[track.bone].localScale = value;
 					}
 				}

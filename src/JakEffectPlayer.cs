@@ -87,14 +87,14 @@ internal sealed class JakEffectPlayer : MonoBehaviour {
         int first = simulation.Particles.Count;
         simulation.Launch(part);
         for (int i = first; i < simulation.Particles.Count; i++) {
-            var par = simulation.Particles[i];
-            Place(par, JakParticleSimulation.Field.X, JakParticleSimulation.Field.Y,
+            var particle = simulation.Particles[i];
+            Place(particle, JakParticleSimulation.Field.X, JakParticleSimulation.Field.Y,
                 JakParticleSimulation.Field.Z, rotation, point);
-            Place(par, JakParticleSimulation.Field.VelX, JakParticleSimulation.Field.VelY,
+            Place(particle, JakParticleSimulation.Field.VelX, JakParticleSimulation.Field.VelY,
                 JakParticleSimulation.Field.VelZ, rotation, Vector3.zero);
-            Place(par, JakParticleSimulation.Field.AccelX, JakParticleSimulation.Field.AccelY,
+            Place(particle, JakParticleSimulation.Field.AccelX, JakParticleSimulation.Field.AccelY,
                 JakParticleSimulation.Field.AccelZ, rotation, Vector3.zero);
-            if (timer > 0) par.Lifetime = timer;
+            if (timer > 0) particle.Lifetime = timer;
         }
     }
     private static void Place(JakParticleSimulation.Particle particle,
@@ -248,7 +248,7 @@ internal sealed class JakEffectPlayer : MonoBehaviour {
             simulation.ClearParticles();
             ScatterVisual = new(transform.position, transform.rotation, visualScale,
                 Mode == "scatter-hit", data.start, data.genericBool);
-            lifetime = 0.2f;
+            lifetime = JakScatterBurst.Duration;
         }
         else if (Mode == "tracer") {
             var muzzle = data.ResolveChildLocatorTransformReference();

@@ -16,7 +16,7 @@ namespace JakSurvivor
                 /// One weight per face target, sized to JakFaceSimulation.TargetCount, which
                 /// Evaluate checks and otherwise throws on.
                 /// </summary>
-                private readonly float[] weights = new float[13];
+                private readonly float[] weights = new float[JakFaceSimulation.TargetCount];
                 private readonly List<AnimatorClipInfo> clips = new List<AnimatorClipInfo>(32);
                 private readonly Plane[] frustum = new Plane[6];
                 private int renderedFrame = -1;
@@ -244,7 +244,7 @@ namespace JakSurvivor
 
                 /// <summary>
                 /// Fallback for cameras that see the body before LateUpdate has rendered it this
-                /// frame; the first in-frustum renderer on a culled layer triggers one render.
+                /// frame; the first in-frustum renderer on a layer the camera renders triggers one render.
                 /// </summary>
                 private void PrepareCamera(Camera camera)
                 {

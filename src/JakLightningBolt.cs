@@ -229,8 +229,7 @@ namespace JakSurvivor
         internal byte Alpha(float distance)
         {
             // Alpha starts at 128 and falls to zero at RepeatDistance, scaled by the fade.
-            var a = (byte)(int)(128f * (1f - JakArcRope.Clamp(distance / RepeatDistance)) * FadeScalar);
-            return a;
+            return (byte)(int)(128f * (1f - JakArcRope.Clamp(distance / RepeatDistance)) * FadeScalar);
         }
 
         private void Pair(JakArcRope.V position, float distance, JakArcRope.V tangent, JakArcRope.V cameraUp, Vertex[] one, Vertex[] two, ref int n1, ref int n2, ref float previousV)

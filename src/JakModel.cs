@@ -14,12 +14,12 @@ namespace JakSurvivor
         {
             var locator = bodyPrefab.GetComponent<ModelLocator>();
             // The existing model is replaced in place, taking over its parent and local transform.
-            var base_ = locator.modelTransform;
-            var instance = UnityEngine.Object.Instantiate(prefab, base_.parent);
+            var oldModel = locator.modelTransform;
+            var instance = UnityEngine.Object.Instantiate(prefab, oldModel.parent);
             instance.name = "mdlJak";
-            instance.transform.localPosition = base_.localPosition;
-            instance.transform.localRotation = base_.localRotation;
-            instance.transform.localScale = base_.localScale;
+            instance.transform.localPosition = oldModel.localPosition;
+            instance.transform.localRotation = oldModel.localRotation;
+            instance.transform.localScale = oldModel.localScale;
             var model = instance.GetComponent<CharacterModel>();
             var body = bodyPrefab.GetComponent<CharacterBody>();
             model.body = body;
@@ -40,9 +40,9 @@ namespace JakSurvivor
                 direction.modelAnimator = instance.GetComponent<Animator>();
                 // Direction targets inside the old model would dangle once it is destroyed, so
                 // they are moved to the new root.
-                if (direction.targetTransform && (direction.targetTransform == base_ || direction.targetTransform.IsChildOf(base_)))
+                if (direction.targetTransform && (direction.targetTransform == oldModel || direction.targetTransform.IsChildOf(oldModel)))
                     direction.targetTransform = instance.transform;
-                if (direction.overrideAnimatorForwardTransform && direction.overrideAnimatorForwardTransform.IsChildOf(base_))
+                if (direction.overrideAnimatorForwardTransform && direction.overrideAnimatorForwardTransform.IsChildOf(oldModel))
                     direction.overrideAnimatorForwardTransform = instance.transform;
             }
             foreach (var aim in instance.GetComponents<AimAnimator>())
@@ -52,7 +52,7 @@ namespace JakSurvivor
             }
             PrepareMaterials(instance);
             // Destroyed immediately rather than at frame end, since this works on a prefab.
-            UnityEngine.Object.DestroyImmediate(base_.gameObject);
+            UnityEngine.Object.DestroyImmediate(oldModel.gameObject);
         }
 
         public static void PrepareMaterials(GameObject model)

@@ -106,15 +106,15 @@ namespace JakSurvivor {
 			}
 			if (impact) {
 				// The impact glow grows from 0.2 to 0.5 times size as it fades.
-				float size = (0.2f + (1f - fade) * 0.3f) * this.size;
-				mesh.Quad(hot, contact, right * size, up * size, new Color(2f, 0.5f, 0.08f, fade));
+				float glowSize = (0.2f + (1f - fade) * 0.3f) * this.size;
+				mesh.Quad(hot, contact, right * glowSize, up * glowSize, new Color(2f, 0.5f, 0.08f, fade));
 				// Six sparks at 60 degree steps radiate around the contact point in screen space.
 				for (int index = 0; index < 6; ++index) {
 					float angle = index * Mathf.PI / 3f;
 					Vector3 direction = right * Mathf.Cos(angle) + up * Mathf.Sin(angle);
-					mesh.Quad(hot, contact + direction * size * 1.6f,
+					mesh.Quad(hot, contact + direction * glowSize * 1.6f,
 						Vector3.Cross(camera.transform.forward, direction) * (0.04f * this.size),
-						direction * size * 0.7f, hotColor);
+						direction * glowSize * 0.7f, hotColor);
 				}
 			} else {
 				float flash = JakScatterBurst.Fade(age, JakScatterBurst.FlashDuration);

@@ -136,15 +136,15 @@ private void OnEnable() {
 		public override void OnStateEnter(Animator animator, AnimatorStateInfo stateInfo,
 				int layerIndex) {
 			// The behaviour runs on the animator; the display sits on it or a parent.
-			JakSelectDisplay dio = animator.GetComponentInParent<JakSelectDisplay>();
-			if (dio) dio.EnterStep(sound, gain, gun, darkFrom, darkUntil);
+			JakSelectDisplay display = animator.GetComponentInParent<JakSelectDisplay>();
+			if (display) display.EnterStep(sound, gain, gun, darkFrom, darkUntil);
 		}
 		public override void OnStateUpdate(Animator animator, AnimatorStateInfo stateInfo,
 				int layerIndex) {
-			JakSelectDisplay dio = animator.GetComponentInParent<JakSelectDisplay>();
+			JakSelectDisplay display = animator.GetComponentInParent<JakSelectDisplay>();
 			// Normalized time times state length gives seconds into the state, matching the
 			// darkFrom and darkUntil window.
-			if (dio) dio.UpdateStep(stateInfo.normalizedTime * stateInfo.length, gun,
+			if (display) display.UpdateStep(stateInfo.normalizedTime * stateInfo.length, gun,
 				darkFrom, darkUntil);
 		}
 	}

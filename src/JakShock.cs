@@ -15,7 +15,7 @@ namespace JakSurvivor {
 		/// Tip particles of the Arc Wielder's shocks: the sparks where the beam ends on a surface,
 		/// and the burst where it strikes a victim.
 		/// </summary>
-		internal static class Channel {
+		internal static class TipParticle {
 			internal const int ArcTerminal = 168, ArcImpact = 664;
 		}
 		/// <summary>

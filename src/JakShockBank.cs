@@ -17,9 +17,9 @@ namespace JakSurvivor
         /// <summary>
         /// Fixed pool of 64 beams. A launch while all are live takes over the oldest one.
         /// </summary>
-        private readonly Shock[] shocks = new Shock[64];
-        private readonly bool[] occupied = new bool[64];
-        private readonly float[] ages = new float[64];
+        private readonly Shock[] shocks = new Shock[JakShockSimulation.OwnerLimit];
+        private readonly bool[] occupied = new bool[JakShockSimulation.OwnerLimit];
+        private readonly float[] ages = new float[JakShockSimulation.OwnerLimit];
         private readonly System.Random random = new System.Random();
         private JakEffectPlayer tips;
         private bool retiring;

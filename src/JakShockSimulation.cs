@@ -76,7 +76,7 @@ namespace JakSurvivor
         }
 
         internal readonly V[] Line = new V[32];
-        internal readonly V[] Meet = new V[32];
+        internal readonly V[] Target = new V[32];
         private readonly Random random;
         private readonly Func<double> draw;
         private Rgba start;
@@ -164,8 +164,8 @@ namespace JakSurvivor
             callbacks = 0;
             // Only the ends of the target line are set here. The interior is filled by the first
             // Update.
-            Meet[0] = from;
-            Meet[Points - 1] = to;
+            Target[0] = from;
+            Target[Points - 1] = to;
         }
 
         internal Rgba ColorAt(int point)
@@ -223,8 +223,8 @@ namespace JakSurvivor
                 else
                 {
                     Callback();
-                    Meet[0] = from;
-                    Meet[Points - 1] = to;
+                    Target[0] = from;
+                    Target[Points - 1] = to;
                     Update(ticks);
                 }
             }
@@ -249,7 +249,7 @@ namespace JakSurvivor
             float speed = ticks * 0.2f;
             if (Spec.distanceScaling)
                 BoxSize = Spec.boxSize * Math.Max(1f, Math.Min(5f,
-                    (Meet[0] - Meet[last]).Length / Spec.adjustDistance));
+                    (Target[0] - Target[last]).Length / Spec.adjustDistance));
             // Counter falls by 0.2 per tick, and a new random target is drawn when it reaches
             // zero.
             Counter = Math.Max(0f, Counter - speed);
@@ -261,15 +261,15 @@ namespace JakSurvivor
             }
             if (Counter <= 0f)
             {
-                Fractal(Meet, 0, last, BoxSize, Spec.reduction, draw);
+                Fractal(Target, 0, last, BoxSize, Spec.reduction, draw);
                 // The first target is copied straight in, so the beam starts in shape instead of
                 // sliding out from zero.
-                if (first) Array.Copy(Meet, Line, Points);
+                if (first) Array.Copy(Target, Line, Points);
                 Counter = Spec.mergeCount;
             }
             float merge = Math.Max(0f, Math.Min(1f, Spec.mergeFactor * speed));
             // The visible line eases toward the target by a clamped fraction each advance.
-            for (int i = 0; i < Points; i++) Line[i] += (Meet[i] - Line[i]) * merge;
+            for (int i = 0; i < Points; i++) Line[i] += (Target[i] - Line[i]) * merge;
         }
 
         private void Fade(float ticks)

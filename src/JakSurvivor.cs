@@ -50,7 +50,7 @@ namespace JakSurvivor
 
             var bodyHandle = Addressables.LoadAssetAsync<GameObject>("RoR2/Base/Commando/CommandoBody.prefab");
             var masterHandle = Addressables.LoadAssetAsync<GameObject>("RoR2/Base/Commando/CommandoMonsterMaster.prefab");
-            var materialHandle = Addressables.LoadAssetAsync<Material>("RoR2/Base/Commando/matCommandoDualies.mat");
+            var materialHandle = Addressables.LoadAssetAsync<Material>(JakModel.MaterialTemplateKey);
             var slashHandle = Addressables.LoadAssetAsync<GameObject>("RoR2/Base/Croco/CrocoSlash.prefab");
             var finisherSlashHandle = Addressables.LoadAssetAsync<GameObject>("RoR2/Base/Croco/CrocoComboFinisherSlash.prefab");
 

@@ -99,7 +99,7 @@ namespace JakSurvivor
             if (body && body.inputBank)
             {
                 var forward = body.characterDirection ? body.characterDirection.animatorForward : transform.forward;
-                var move = (Vector3)body.inputBank.moveVector;
+                var move = body.inputBank.moveVector;
                 // Projects the move vector onto the animator's right and forward axes, so a
                 // sideways input on a body facing +Z gives (1, 0).
                 direction = new Vector2(Vector3.Dot(move, Vector3.Cross(Vector3.up, forward)),
@@ -139,12 +139,12 @@ namespace JakSurvivor
         {
             // An exit animation only plays when leaving dark form on a living body, not on death
             // or when already armed.
-            bool wasDark = dark && !value && model && model.body && model.body.healthComponent.alive;
+            bool leavingDark = dark && !value && model && model.body && model.body.healthComponent.alive;
             dark = value;
             // Dark form has no gun, so any weapon action still running is stopped.
             if (value && JakAnimator.HasWeaponAction(Animator)) JakAnimator.StopWeaponAction(Animator);
             ApplyAppearance();
-            if (wasDark && Animator)
+            if (leavingDark && Animator)
             {
                 string exitPose = JakFaceSimulation.ExitAnimation(face.CurrentClip);
                 // This exit pose skips the exit cross-fade.
