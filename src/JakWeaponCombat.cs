@@ -129,19 +129,18 @@ namespace JakSurvivor
             var direction = shot.Ray.direction.normalized;
             if (!shot.Spinning && direction.sqrMagnitude > 0f)
             {
-                var griddleOrigin = body.transform.position;
-                // Named still, but it is true while the body is airborne.
-                bool still = body.characterMotor && !body.characterMotor.isGrounded;
-                var candidates = targets.CollectArc(griddleOrigin, body.teamComponent.teamIndex,
+                var bodyOrigin = body.transform.position;
+                bool airborne = body.characterMotor && !body.characterMotor.isGrounded;
+                var candidates = targets.CollectArc(bodyOrigin, body.teamComponent.teamIndex,
                                                     arcFocus, out int count);
                 try
                 {
                     var previous = arcFocus ? new ArcFocus { Health = arcFocus.healthComponent.GetInstanceID(),
                                                              Box = arcFocus.GetInstanceID() } : default;
                     targets.ArcVisibilityOrigin = muzzle;
-                    int selected = JakArcTargeting.Select(new System.Numerics.Vector3(griddleOrigin.x, griddleOrigin.y, griddleOrigin.z),
+                    int selected = JakArcTargeting.Select(new System.Numerics.Vector3(bodyOrigin.x, bodyOrigin.y, bodyOrigin.z),
                                                           new System.Numerics.Vector3(direction.x, direction.y, direction.z),
-                                                          candidates, count, targets, previous, still);
+                                                          candidates, count, targets, previous, airborne);
                     if (selected >= 0) nextFocus = targets.ArcBox(selected);
                 }
                 finally { targets.ReleaseArc(); }
@@ -264,10 +263,10 @@ namespace JakSurvivor
                     || !JakWeaponTargets.Visible(wave.Origin, point)
                     || !wave.AddVictim(box.healthComponent.GetInstanceID())) continue;
                 WaveHitCount++;
-                float strength = JakWeaponRules.WaveDamage(wave.Strength, distance) * wave.Damage;
+                float damage = JakWeaponRules.WaveDamage(wave.Strength, distance) * wave.Damage;
                 // Knockback points straight out from the wave's origin.
                 Vector3 force = (point - wave.Origin).normalized * 500f;
-                Hit(box, point, strength, wave.Crit, 1f, DamageSource.Secondary, force);
+                Hit(box, point, damage, wave.Crit, 1f, DamageSource.Secondary, force);
             }
             targets.Clear();
         }

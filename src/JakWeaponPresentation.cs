@@ -96,8 +96,8 @@ namespace JakSurvivor
         public static float WaveDamage(float strength, float distance)
         {
             float spread = WaveRadius(strength) - 3f;
-            float center = spread > 0f ? Clamp01((distance - 3f) / spread) : 0f;
-            return Math.Max(2f, 10f * Clamp01(strength)) * (1f - .5f * center);
+            float edgeFraction = spread > 0f ? Clamp01((distance - 3f) / spread) : 0f;
+            return Math.Max(2f, 10f * Clamp01(strength)) * (1f - .5f * edgeFraction);
         }
         /// <summary>
         /// Each further arc target takes 75% of the previous one: index 0 is 1.6, index 2 is 0.9.
@@ -220,10 +220,10 @@ namespace JakSurvivor
                 }
                 // If either pooled effect has been reused for something else (lease mismatch), the
                 // pair is retired together.
-                bool missingChild = visual.Burst && (!visual.Burst.IsLease(visual.BurstLease) || !visual.Ring || !visual.Ring.IsLease(visual.RingLease));
+                bool leaseLost = visual.Burst && (!visual.Burst.IsLease(visual.BurstLease) || !visual.Ring || !visual.Ring.IsLease(visual.RingLease));
                 // A wave lives 1.1 s, longer than its .7 s maximum lifetime, so the fade-out can
                 // finish.
-                if (visual.Elapsed >= 1.1f || !visual.Burst || missingChild) Retire(visual);
+                if (visual.Elapsed >= JakEffectPlayer.WaveVisualDuration || !visual.Burst || leaseLost) Retire(visual);
                 else
                 {
                     visual.Burst.SampleWave(visual.Radius, visual.Elapsed, visual.Grounded, visual.Ground, visual.Normal);
@@ -262,7 +262,7 @@ namespace JakSurvivor
         {
             // Waves at or past 1.1 s are never spawned, so a late report cannot create a visual
             // that would retire at once.
-            if (!CanRender || id == 0 || elapsed >= 1.1f) return;
+            if (!CanRender || id == 0 || elapsed >= JakEffectPlayer.WaveVisualDuration) return;
             WaveVisual visual = null, free = null;
             foreach (var candidate in waves)
                 if (candidate.Id == id) { visual = candidate; break; }

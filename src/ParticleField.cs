@@ -368,7 +368,7 @@ namespace JakSurvivor {
             p.Set(Field.ScaleX, p.Get(Field.ScaleX, 1) + p.Get(Field.ScalevelX) * scale); p.Set(Field.ScaleY, p.Get(Field.ScaleY, 1) + p.Get(Field.ScalevelY) * scale);
             p.Set(Field.RotZ, p.Get(Field.RotZ) + p.Get(Field.RotvelZ) * scale);
             // Channels default to 128 and are clamped to 0..255.
-            for (int i = 0; i < Colors.Length; i++) p.Set(Colors[i], (float)Math.Max(0, Math.Min(255, p.Get(Colors[i], 128) + p.Get(Fades[i]) * scale)));
+            for (int i = 0; i < Colors.Length; i++) p.Set(Colors[i], Math.Max(0, Math.Min(255, p.Get(Colors[i], 128) + p.Get(Fades[i]) * scale)));
         }
     }
 }

@@ -48,16 +48,16 @@ namespace JakSurvivor
         internal bool TryVisiblePoint(Collider collider, out Vector3 point)
         {
             Bounds bounds = collider.bounds;
-            float reach; int request;
-            for (request = -1; request < 8; request++)
+            float reach; int corner;
+            for (corner = -1; corner < 8; corner++)
             {
-                // Bits 0, 1 and 2 of request pick the sign of the x, y and z extent. For example,
-                // request 5 gives (+x, -y, +z).
-                Vector3 target = request < 0 ? bounds.center : bounds.center + Vector3.Scale(bounds.extents, new Vector3((request & 1) == 0 ? -1f : 1f, (request & 2) == 0 ? -1f : 1f, (request & 4) == 0 ? -1f : 1f));
+                // Bits 0, 1 and 2 of corner pick the sign of the x, y and z extent. For example,
+                // corner 5 gives (+x, -y, +z).
+                Vector3 target = corner < 0 ? bounds.center : bounds.center + Vector3.Scale(bounds.extents, new Vector3((corner & 1) == 0 ? -1f : 1f, (corner & 2) == 0 ? -1f : 1f, (corner & 4) == 0 ? -1f : 1f));
                 point = collider.ClosestPoint(ClosestFanPoint(target));
                 // Alternating projections between the fan and the collider may not converge, so
                 // they are capped at four extra rounds.
-                for (int g = 0; g < 4 && !Contains(point); g++) point = collider.ClosestPoint(ClosestFanPoint(point));
+                for (int round = 0; round < 4 && !Contains(point); round++) point = collider.ClosestPoint(ClosestFanPoint(point));
                 if (TrySurface(collider, ref point)) return true;
             }
             var center = bounds.center - Origin;

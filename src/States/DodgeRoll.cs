@@ -25,7 +25,7 @@ public sealed class DodgeRoll : BaseCharacterMain, ISkillState {
                 InterruptPriority.Skill);
         }
         PlayCrossfade("Gesture, Override", "Empty", 0.05f);
-        PlayAnimation("BodyAction", "Roll", "Roll.playbackRate", 0.45f, 0f);
+        PlayAnimation("BodyAction", "Roll", "Roll.playbackRate", JakRoll.Duration, 0f);
         JakAudio.Play(JakRoll.RollSound(characterBody.footPosition), gameObject);
     }
 
@@ -50,18 +50,18 @@ public sealed class DodgeRoll : BaseCharacterMain, ISkillState {
             characterMotor.walkSpeed > 0f ? carry / characterMotor.walkSpeed : Vector3.zero;
 
         // The leap is allowed within 0.2 s of leaving the ground and only while a jump is left.
-        bool altitudeGrace = (grounded || characterMotor.lastGroundedTime.timeSince <= 0.2f) &&
+        bool canLeap = (grounded || characterMotor.lastGroundedTime.timeSince <= JakJump.GroundGraceWindow) &&
                              JakJump.SpentCount(characterMotor.jumpCount, grounded) < characterBody.maxJumpCount;
         // An early press is remembered but dropped as soon as the grace lapses.
-        leapRequested = altitudeGrace && (leapRequested || inputBank.jump.justPressed);
+        leapRequested = canLeap && (leapRequested || inputBank.jump.justPressed);
         // A leap fires no earlier than 0.25 s into the 0.45 s roll; only the flat carry passes on.
-        if (leapRequested && fixedAge >= 0.25f && altitudeGrace) {
+        if (leapRequested && fixedAge >= JakRoll.LeapOpensAt && canLeap) {
             outer.SetNextState(new RollLeap {
                 carry = Vector3.ProjectOnPlane(carry, Vector3.up),
             });
             return;
         }
-        if (fixedAge >= 0.45f) outer.SetNextStateToMain();
+        if (fixedAge >= JakRoll.Duration) outer.SetNextStateToMain();
     }
 
     public override void OnExit() {

@@ -43,7 +43,7 @@ public class JakMain : GenericCharacterMain {
         if (!characterMotor || Rooted) return;
         int count = characterMotor.jumpCount;
         // Ledge grace: a tap shortly after walking off a ledge still counts as the ground jump.
-        if (jumpInputReceived && count == 1 && ledgeGrace && !Grounded && characterMotor.lastGroundedTime.timeSince <= 0.2f) {
+        if (jumpInputReceived && count == 1 && ledgeGrace && !Grounded && characterMotor.lastGroundedTime.timeSince <= JakJump.GroundGraceWindow) {
             count = characterMotor.jumpCount = 0;
         }
         // Jumps past the base count go through the plain base jump, and the custom hold is

@@ -7,10 +7,10 @@ namespace JakSurvivor.States
 {
     public sealed class ArcWielder : BaseSkillState
     {
-        private JakWeaponCombat combat; private EntityStateMachine body; private JakVisuals visuals; private uint id; private float sampledRate; private bool accepted;
+        private JakWeaponCombat combat; private EntityStateMachine bodyMachine; private JakVisuals visuals; private uint id; private float sampledRate; private bool accepted;
         public override void OnEnter()
         {
-            base.OnEnter(); body = EntityStateMachine.FindByCustomName(gameObject, "Body"); combat = GetComponent<JakWeaponCombat>(); visuals = JakVisuals.Find(GetModelTransform());
+            base.OnEnter(); bodyMachine = EntityStateMachine.FindByCustomName(gameObject, "Body"); combat = GetComponent<JakWeaponCombat>(); visuals = JakVisuals.Find(GetModelTransform());
             // Only the authority picks the action id and attack rate. Other peers take both from
             // the serialized state so that all machines agree.
             if (isAuthority) { id = combat.AllocateActionId(); sampledRate = JakWeaponRules.SampleRate(attackSpeedStat); }
@@ -19,7 +19,7 @@ namespace JakSurvivor.States
             accepted = combat.Begin(JakWeaponCombat.Kind.Arc, id, sampledRate, fixedAge);
             if (!accepted) { if (isAuthority) outer.SetNextStateToMain(); return; }
             if (visuals) { visuals.SetWeaponMode(JakWeaponMode.ArcWielder); if (fixedAge > 0f) JakAnimator.ArcLoop(visuals.Animator, sampledRate); else JakAnimator.ArcStart(visuals.Animator, sampledRate); }
-            if (!JakAim.Shot(body, GetAimRay()).Spinning) StartAimMode(2f);
+            if (!JakAim.Shot(bodyMachine, GetAimRay()).Spinning) StartAimMode(2f);
         }
         public override void FixedUpdate()
         {
@@ -27,7 +27,7 @@ namespace JakSurvivor.States
             // Ends the beam when weapons are disallowed, the slot's skill changed, or the
             // authority released the key.
             if (!JakWeaponCombat.CanUseWeapons(characterBody) || !activatorSkillSlot || activatorSkillSlot.skillDef != JakContent.ArcWielder || (isAuthority && !IsKeyDownAuthority())) { combat.End(id); if (isAuthority) outer.SetNextStateToMain(); return; }
-            if (!JakAim.Shot(body, GetAimRay()).Spinning) StartAimMode(2f);
+            if (!JakAim.Shot(bodyMachine, GetAimRay()).Spinning) StartAimMode(2f);
         }
         public override void OnExit()
         {
@@ -46,14 +46,14 @@ namespace JakSurvivor.States
 
     public sealed class Blaster : BaseSkillState
     {
-        private float duration; private EntityStateMachine body;
+        private float duration; private EntityStateMachine bodyMachine;
         internal bool Spinning { get; private set; }
         internal Ray ShotRay { get; private set; }
         internal float ShotTime { get; private set; }
         public override void OnEnter()
         {
-            base.OnEnter(); body = EntityStateMachine.FindByCustomName(gameObject, "Body");
-            var shot = JakAim.Shot(body, GetAimRay()); Spinning = shot.Spinning; duration = shot.Interval(.3f) / attackSpeedStat; var ray = shot.Ray;
+            base.OnEnter(); bodyMachine = EntityStateMachine.FindByCustomName(gameObject, "Body");
+            var shot = JakAim.Shot(bodyMachine, GetAimRay()); Spinning = shot.Spinning; duration = shot.Interval(.3f) / attackSpeedStat; var ray = shot.Ray;
             ShotRay = ray; ShotTime = Time.fixedTime;
             if (!shot.Spinning) StartAimMode(GetAimRay(), 2f);
             PlayCrossfade("Gesture, Override", "FireBlaster", "Blaster.playbackRate", duration, duration / 8f);
@@ -69,7 +69,7 @@ namespace JakSurvivor.States
         /// A shot fired while not spinning can be interrupted by anything once the spin owns the
         /// gun, so the spin's volley takes over; any other shot keeps the gun for its interval.
         /// </summary>
-        public override InterruptPriority GetMinimumInterruptPriority() => Spinning || !JakAim.SpinOwnsGun(body) ? InterruptPriority.Skill : InterruptPriority.Any;
+        public override InterruptPriority GetMinimumInterruptPriority() => Spinning || !JakAim.SpinOwnsGun(bodyMachine) ? InterruptPriority.Skill : InterruptPriority.Any;
     }
 
     public sealed class DarkBlast : JakMain, ISkillState
@@ -78,7 +78,7 @@ namespace JakSurvivor.States
         /// The phase boundaries are in clip seconds at rate 1. The code compares them against
         /// fixedAge * Rate, so at rate 2 the launch mark falls at about 0.233 s.
         /// </summary>
-        private const float Period = 1.3333308f, Launch = .46666574f, Recovery = .7333319f;
+        private const float Period = 1.3333308f, Launch = JakBlast.LaunchTime, Recovery = .7333319f;
         public GenericSkill activatorSkillSlot { get; set; }
         internal Phase CurrentPhase; internal float Rate;
         internal bool Launched { get; private set; }

@@ -6,7 +6,7 @@ using UnityEngine.Networking;
 
 namespace JakSurvivor.States;
 
-/// <summary>The secondary's board ride: the board carries the character along the steered direction,
+/// <summary>The utility's board ride: the board carries the character along the steered direction,
 /// follows the ground, can ollie, and ends on a skill press after a second or after four seconds.</summary>
 public sealed class JetBoard : BaseCharacterMain, ISkillState {
     private Vector3 direction;
@@ -76,15 +76,15 @@ public sealed class JetBoard : BaseCharacterMain, ISkillState {
         }
         // The running jump hold steps before a new ollie can start this tick.
         jump.Step(characterBody.transform.position.y, inputBank.jump.down, grounded, ref carry.y);
-        int altSpent = JakJump.SpentCount(characterMotor.jumpCount, grounded);
+        int spentJumps = JakJump.SpentCount(characterMotor.jumpCount, grounded);
         // One ollie per airtime, within 0.2 s of leaving the ground, while jumps remain.
-        if (inputBank.jump.justPressed && !ollied && (grounded || fixedAge - lastGrounded < 0.2f)
-            && altSpent < characterBody.maxJumpCount) {
+        if (inputBank.jump.justPressed && !ollied && (grounded || fixedAge - lastGrounded < JakJump.GroundGraceWindow)
+            && spentJumps < characterBody.maxJumpCount) {
             bool quick = rig.QuickJumpWindow;
             carry.y = jump.Start(JakJump.Kind.Board, characterBody.transform.position.y, carry.y,
                 quick ? 2f : 0f);
             // Rewriting the count makes the ollie spend a jump like a normal one.
-            characterMotor.jumpCount = altSpent + 1;
+            characterMotor.jumpCount = spentJumps + 1;
             characterMotor.Motor.ForceUnground(0f);
             ollied = true;
             JakAudio.Play(quick ? "board-q-jump" : JakJump.Get(JakJump.Kind.Board).Sound, gameObject);

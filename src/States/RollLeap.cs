@@ -13,23 +13,23 @@ public sealed class RollLeap : JakMain {
 
     public override void OnEnter() {
         base.OnEnter();
-        PlayAnimation("BodyAction", "RollLeap", "Roll.playbackRate", 0.65f, 0f);
+        PlayAnimation("BodyAction", "RollLeap", "Roll.playbackRate", JakRoll.LeapDuration, 0f);
         var step = JakJump.Get(JakJump.Kind.Roll);
         JakAudio.Play(step.Sound, gameObject, null, false, step.Gain);
         if (!isAuthority) return;
         bool grounded = characterMotor.isGrounded && !characterMotor.Motor.MustUnground();
-        int altSpent = JakJump.SpentCount(characterMotor.jumpCount, grounded);
+        int spentJumps = JakJump.SpentCount(characterMotor.jumpCount, grounded);
         // No inventory counts as zero boosts.
         int boosts = characterBody.inventory
             ? characterBody.inventory.GetItemCountEffective(RoR2Content.Items.JumpBoost) : 0;
         // The boost needs a base jump left, sprinting, a boost item, and non-zero move speed and
         // air control.
-        bool quail = altSpent < characterBody.baseJumpCount && characterBody.isSprinting && boosts > 0
+        bool quail = spentJumps < characterBody.baseJumpCount && characterBody.isSprinting && boosts > 0
             && characterBody.moveSpeed > 0f && characterBody.acceleration * characterMotor.airControl > 0f;
         // The boost is added along the carry, so a zero carry gains nothing.
         if (quail) carry += carry.normalized * JakJump.QuailSpeed(boosts, characterBody.acceleration, characterMotor.airControl);
         // The leap spends one jump on top of those already spent.
-        characterMotor.jumpCount = altSpent + 1;
+        characterMotor.jumpCount = spentJumps + 1;
         Vector3 momentum = carry;
         momentum.y = jump.Start(JakJump.Kind.Roll, characterBody.transform.position.y, characterMotor.velocity.y, 0f);
         characterMotor.velocity = momentum;
@@ -67,8 +67,8 @@ public sealed class RollLeap : JakMain {
         base.FixedUpdate();
         // The leap lasts at most 0.65 s; landing ends it only after the first 0.0667 s, so the
         // takeoff tick does not end it at once.
-        if (isAuthority && (fixedAge >= 0.65f
-                            || (fixedAge >= 0.06666667f && characterMotor.isGrounded)))
+        if (isAuthority && (fixedAge >= JakRoll.LeapDuration
+                            || (fixedAge >= JakRoll.LeapLandingMinimum && characterMotor.isGrounded)))
             ReturnToMain();
     }
 

@@ -4,7 +4,7 @@ using UnityEngine.Networking;
 
 namespace JakSurvivor.States;
 
-/// <summary>Timed exit from a complete Spin A; OnExit gives J.2 its queued action.</summary>
+/// <summary>Timed exit from a complete spin attack; OnExit hands its queued jump on to the next state.</summary>
 public sealed class SpinRecovery : JakMain
 {
   /// <summary>
@@ -22,7 +22,7 @@ public sealed class SpinRecovery : JakMain
     timeline = JakContent.SpinCatalog.Timeline(Variant, Rate);
     var recipe = JakSpinRecipe.Get(Variant);
     if (recipe.EndOverlay != null && !JakAnimator.HasWeaponAction(GetModelAnimator()))
-      PlayCrossfade("Gesture, Override", JakAnimator.Spin.EndState(Variant), "Spin.playbackRate", .3f / Rate, .05f);
+      PlayCrossfade("Gesture, Override", JakAnimator.Spin.EndState(Variant), "Spin.playbackRate", JakSpin.RecoverySeconds / Rate, .05f);
   }
 
   public override void FixedUpdate()

@@ -73,7 +73,7 @@ public sealed class WaveConcussor : BaseSkillState
       outer.SetNextStateToMain();
       return;
     }
-    // Commit before sending projectile traffic.
+    // WaveRecovery commits the wave on entry, using the values captured here.
     var next = new WaveRecovery
     {
       activatorSkillSlot = activatorSkillSlot,
