@@ -104,8 +104,8 @@ namespace JakSurvivor
             /// The Arc Wielder copy's name: "@armed" gives way to "@arc", e.g. jakb-jump-fall@arc,
             /// and other clips take "@arc" on the end, e.g. jakb-gun-front-run@back@arc.
             /// </summary>
-            internal static string ArcClip(string direction) =>
-                (direction.EndsWith("@armed", StringComparison.Ordinal) ? direction.Substring(0, direction.Length - "@armed".Length) : direction) + "@arc";
+            internal static string ArcClip(string clip) =>
+                (clip.EndsWith("@armed", StringComparison.Ordinal) ? clip.Substring(0, clip.Length - "@armed".Length) : clip) + "@arc";
 
             /// <summary>
             /// A clip of frames source frames spans frames - 1 of them, so a 5-frame trim of a

@@ -15,7 +15,7 @@ namespace JakSurvivor
     internal static class JakArcTargeting
     {
         internal const float Reach = 88f, ConeDegrees = 30f, AirReach = 30f;
-        private static readonly float ConeTangent = (float)Math.Tan(Math.PI / 6);
+        private static readonly float ConeTangent = (float)Math.Tan(ConeDegrees * Math.PI / 180);
         private const byte Eligible = 1, Occluded = 2;
         internal static int Select(Vector3 origin, Vector3 direction, ArcCandidate[] candidates, int count, IArcWorld world, ArcFocus focus, bool airborne = false)
         {

@@ -37,11 +37,11 @@ sealed class JakArcTracker : MonoBehaviour
         presentation = GetComponent<JakWeaponPresentation>();
         combat = GetComponent<JakWeaponCombat>();
         if (!body) return;
-        Transform body_model = body.modelLocator ? body.modelLocator.modelTransform : null;
+        Transform bodyModel = body.modelLocator ? body.modelLocator.modelTransform : null;
         // A new model or muzzle makes the cached meshes, rope and bolts stale, so the beam is torn
         // down and rebuilt from scratch.
-        if (model != body_model || muzzle != follow) Kill();
-        model = body_model;
+        if (model != bodyModel || muzzle != follow) Kill();
+        model = bodyModel;
         muzzle = follow;
         requested = true;
         // If the muzzle effect was destroyed or re-leased to someone else while active, drop to
@@ -181,7 +181,7 @@ sealed class JakArcTracker : MonoBehaviour
         bool active = State == Phase.Active;
         // Active: ease-out of spin speed over 109226.664; inactive: linear over twice that, so the
         // spin sound drops faster after release.
-        float target = active ? 1 - Square(1 - JakArcRope.Clamp(speed / 109226.664f)) : JakArcRope.Clamp(speed / 218453.33f);
+        float target = active ? 1 - Square(1 - JakArcRope.Clamp(speed / 109226.664f)) : JakArcRope.Clamp(speed / JakGunSpin.MaximumSpeed);
         // Spin intensity moves toward its target by at most 2 per second, e.g. 0 to 1 takes half a
         // second.
         float delta = 2 * Time.deltaTime;
@@ -347,11 +347,11 @@ sealed class JakArcWorld : JakArcRope.IWorld
     {
         targets.Clear();
         TeamMask enemies = Enemies;
-        var readOnlyInstancesList = CharacterBody.readOnlyInstancesList;
+        var bodies = CharacterBody.readOnlyInstancesList;
         bool focusable = JakWeaponTargets.Eligible(Focus, enemies);
-        for (int i = 0; i < readOnlyInstancesList.Count; i++)
+        for (int i = 0; i < bodies.Count; i++)
         {
-            CharacterBody body = readOnlyInstancesList[i];
+            CharacterBody body = bodies[i];
             HurtBox target = body ? body.mainHurtBox : null;
             // The locked focus hurtbox replaces the body's main hurtbox so the rope aims at the
             // focused part.

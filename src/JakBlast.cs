@@ -44,17 +44,17 @@ internal static class JakBlast
         if (speed <= 1e-8f) return false;
         float dot = vx * nx + vy * ny + vz * nz;
         // Head-on means the velocity points more than 0.3 of its speed into the normal.
-        bool hurt = dot / speed < -.3f;
+        bool headOn = dot / speed < -.3f;
         // Removes 1.2 times the normal component, so the result bounces slightly away from the
         // surface.
         float rx = vx - nx * 1.2f * dot, ry = vy - ny * 1.2f * dot, rz = vz - nz * 1.2f * dot;
-        float horizontal = (float)Math.Sqrt(rx * rx + ry * ry + rz * rz);
-        float y = Math.Min(.4f, horizontal <= 1e-8f ? 0f : ry / horizontal) / 4096f;
+        float reflectedSpeed = (float)Math.Sqrt(rx * rx + ry * ry + rz * rz);
+        float y = Math.Min(.4f, reflectedSpeed <= 1e-8f ? 0f : ry / reflectedSpeed) / 4096f;
         float factor = speed / (float)Math.Sqrt(rx * rx + y * y + rz * rz);
         // A zero horizontal velocity makes the factor infinite; the speed then goes straight up.
-        if (float.IsInfinity(factor) || float.IsNaN(factor)) { vx = vz = 0f; vy = speed; return hurt; }
+        if (float.IsInfinity(factor) || float.IsNaN(factor)) { vx = vz = 0f; vy = speed; return headOn; }
         vx = rx * factor; vy = y * factor; vz = rz * factor;
-        return hurt;
+        return headOn;
     }
 
     internal static bool Impacts(bool flagged, float height, float fireHeight, float speed)

@@ -84,7 +84,7 @@ namespace JakSurvivor
             if (!NetworkServer.active) { return; }
 
             bornAt = RoR2.Run.FixedTimeStamp.now;
-            velocity = transform.forward * 60f;
+            velocity = transform.forward * JakBlast.Speed;
             fireHeight = transform.position.y;
             // Until a wall is touched, the impact normal faces back toward the shooter. The wall
             // effect uses it for its orientation.
@@ -104,7 +104,7 @@ namespace JakSurvivor
         private void FixedUpdate()
         {
             if (!NetworkServer.active) { return; }
-            if (Age >= 4f) { NetworkServer.Destroy(gameObject); return; }
+            if (Age >= JakBlast.Lifetime) { NetworkServer.Destroy(gameObject); return; }
 
             float seconds = Time.fixedDeltaTime;
             float radius = Radius;
@@ -119,9 +119,7 @@ namespace JakSurvivor
             // That finds floor up to half a radius below the centre for lifting.
             Vector3 floorCheck = next + Vector3.up * radius * 0.5f;
             float floorRadius = radius * 0.5f;
-            Vector3 probeDirection = Vector3.down;
-            float probeDistance = radius;
-            if (Physics.SphereCast(floorCheck, floorRadius, probeDirection, out RaycastHit floor, probeDistance,
+            if (Physics.SphereCast(floorCheck, floorRadius, Vector3.down, out RaycastHit floor, radius,
                                    LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
             {
                 next.y += JakBlast.Lift(next.y, floor.point.y, radius, seconds);
@@ -129,11 +127,9 @@ namespace JakSurvivor
 
             Vector3 step = next - origin;
             float distance = step.magnitude;
-            Vector3 currentCenter = origin;
-            float centreRadius = thickness;
             // If the centre already sits inside world geometry, the blast does not move this step
             // and counts as grounded for stall tracking.
-            bool grounded = Physics.CheckSphere(currentCenter, centreRadius, LayerIndex.world.mask,
+            bool grounded = Physics.CheckSphere(origin, thickness, LayerIndex.world.mask,
                                                 QueryTriggerInteraction.Ignore);
             if (grounded)
             {
@@ -217,9 +213,9 @@ namespace JakSurvivor
 
                 // The victim's bounds centre is projected onto the travel segment. Damage is then
                 // placed at the collider point nearest that sample, not at the blast centre.
-                Vector3 nearestOnPath = collider.bounds.center - start;
+                Vector3 offset = collider.bounds.center - start;
                 float fraction = JakBlast.SegmentFraction(
-                    nearestOnPath.x, nearestOnPath.y, nearestOnPath.z,
+                    offset.x, offset.y, offset.z,
                     segment.x, segment.y, segment.z);
                 Vector3 sample = start + segment * fraction;
                 Vector3 point = collider.ClosestPoint(sample);

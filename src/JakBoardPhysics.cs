@@ -75,12 +75,12 @@ namespace JakSurvivor
             float cushion = Seek(state.Cushion, CushionTarget(phase, grounded, height), speed * seconds);
             // On a grounded frame the spring is fed last frame's vertical speed as the
             // pre-collision speed. The difference from the current speed is the landing jolt.
-            float step = grounded && seconds > 0 ? state.VerticalSpeed : verticalSpeed;
+            float preCollisionSpeed = grounded && seconds > 0 ? state.VerticalSpeed : verticalSpeed;
             // While dismounting, the shock eases back to zero instead of being simulated.
             Spring shock = phase == JakBoardPhase.Dismounting
                 ? new Spring(Seek(state.Shock, 0, 5 * seconds), 0)
                 : StepSpring(new Spring(state.Shock, state.ShockVelocity),
-                    seconds, grounded, step, verticalSpeed, 0, horizontalSpeed);
+                    seconds, grounded, preCollisionSpeed, verticalSpeed, 0, horizontalSpeed);
 
             return new State(phase, cushion, shock.Offset, shock.Velocity, grounded, verticalSpeed,
                 airborne, landed, phase == JakBoardPhase.Riding && UsesAirPose(grounded, airborne, height),

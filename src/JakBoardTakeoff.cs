@@ -16,12 +16,12 @@ namespace JakSurvivor
             float seconds)
         {
             float backstep = .1f;
-            float ground = .005f;
+            float probeDistance = .005f;
             // When snapping is allowed, the probe reaches as far as the motor would snap: the
             // capsule radius, or the step height if larger, plus extra detection distance.
             if (!motor.GroundingStatus.SnappingPrevented)
             {
-                ground = (motor.StepHandling == StepHandlingMethod.None
+                probeDistance = (motor.StepHandling == StepHandlingMethod.None
                     ? motor.CurrentCapsuleRadius
                     : Mathf.Max(motor.CurrentCapsuleRadius, motor.MaxStepHeight))
                     + motor.GroundDetectionExtraDistance;
@@ -29,7 +29,7 @@ namespace JakSurvivor
 
             Vector3 position = motor.TransientPosition;
             if (!motor.GroundingStatus.SnappingPrevented
-                && Sweep(motor, position, backstep, ground, out RaycastHit hit) > 0
+                && Sweep(motor, position, backstep, probeDistance, out RaycastHit hit) > 0
                 && Stable(motor, hit))
             {
                 // The start point is first snapped down onto stable ground, as the motor would,
@@ -48,7 +48,7 @@ namespace JakSurvivor
             }
 
             const float preventSnapping = .015f;
-            int count = Sweep(motor, candidate, backstep, ground, out _);
+            int count = Sweep(motor, candidate, backstep, probeDistance, out _);
             for (int i = 0; i < count; i++)
             {
                 // Stable ground still within 0.015 after the step would snap the motor back down,

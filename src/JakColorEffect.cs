@@ -243,7 +243,7 @@ namespace JakSurvivor
                         && OwnMaterial(material) && material.HasProperty(MainTexId)
                         && material.HasProperty(EmTexId) && material.HasProperty(EmColorId)
                         && material.HasProperty(EmPowerId);
-                    Color screen = multiplier;
+                    Color colorScale = multiplier;
                     if (applyShockShader)
                     {
                         // The part of the multiplier above 1 goes to emission and the part up to 1
@@ -252,7 +252,7 @@ namespace JakSurvivor
                         Color boost = new Color(
                             Mathf.Max(0, multiplier.r - 1), Mathf.Max(0, multiplier.g - 1),
                             Mathf.Max(0, multiplier.b - 1), 0);
-                        screen = new Color(Mathf.Min(1, multiplier.r),
+                        colorScale = new Color(Mathf.Min(1, multiplier.r),
                             Mathf.Min(1, multiplier.g), Mathf.Min(1, multiplier.b), 1);
                         Texture main = working.HasProperty(MainTexId)
                             ? working.GetTexture(MainTexId) : material.GetTexture(MainTexId);
@@ -261,7 +261,7 @@ namespace JakSurvivor
                         working.SetFloat(EmPowerId, 1);
                     }
 
-                    working.SetColor(ColorId, source * screen);
+                    working.SetColor(ColorId, source * colorScale);
                     working.SetColor(FlashId, flash + emissive);
                     renderer.SetPropertyBlock(working);
                 }

@@ -99,7 +99,7 @@ namespace JakSurvivor
                 Run.FixedTimeStamp.now.t);
             // Runs the same check Update uses, so an entry that would be dropped on the next frame
             // is never added.
-            if (!Continue(entry, hurt, body))
+            if (!ShouldKeep(entry, hurt, body))
             {
                 return;
             }
@@ -126,7 +126,7 @@ namespace JakSurvivor
                 IsReaction((EntityState)NextStateField.GetValue(machine), hurt);
         }
 
-        private static bool Continue(
+        private static bool ShouldKeep(
             VictimSnapshot entry,
             SetStateOnHurt hurt,
             CharacterBody caster)
@@ -194,7 +194,7 @@ namespace JakSurvivor
                 SetStateOnHurt hurt = victim == null
                     ? null
                     : victim.GetComponent<SetStateOnHurt>();
-                if (!Continue(victims[index], hurt, body))
+                if (!ShouldKeep(victims[index], hurt, body))
                 {
                     RemoveVictim(index);
                 }
