@@ -1,4 +1,3 @@
-// J10-J16, J21, J22.
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -10,7 +10,7 @@ using Button = RoR2.InputBankTest.Button;
 
 public class PresentationJobs
 {
-    [Fact] // J2
+    [Fact]
     public void SelectEntrancePlaysStepsWithSoundsAndDarkLight()
     {
         Host.Load();
@@ -37,7 +37,7 @@ public class PresentationJobs
         Assert.True(light > 1f);
     }
 
-    [Fact] // J3
+    [Fact]
     public void ItemDisplaysBuiltUnknownKeyDropped()
     {
         Host.Load();
@@ -52,7 +52,7 @@ public class PresentationJobs
         Assert.Contains(BepInEx.Logging.Logger.Lines, l => l.Contains("Warning") && l.Contains("NoSuchRelic"));
     }
 
-    [Fact] // J17
+    [Fact]
     public void FaceWeightsFollowPlayingClip()
     {
         var jak = Host.Jak();
@@ -76,7 +76,7 @@ public class PresentationJobs
         Assert.Equal("jakb-gun-stance-yellow", face.CurrentClip);
     }
 
-    [Fact] // J18
+    [Fact]
     public void WeaponModeBarrelSpinAndDaxterSocket()
     {
         Host.Load(); // the skill defs exist only after the load
@@ -97,7 +97,7 @@ public class PresentationJobs
         Assert.True(model.GetComponent<JakDaxter>().OnBoard);
     }
 
-    [Fact] // J19
+    [Fact]
     public void JumpSoundIsPannedTowardJak()
     {
         var jak = Host.Jak();
@@ -107,7 +107,7 @@ public class PresentationJobs
         Assert.True(voice.Playback.Right > voice.Playback.Left);
     }
 
-    [Fact] // J20
+    [Fact]
     public void BlasterHitEffectEmitsAndDrawsParticles()
     {
         var jak = Host.Jak();
